@@ -1,0 +1,7 @@
+namespace JalnoBex.Server.Config;
+
+public enum PageScaling
+{
+    FitToPage,
+    Actual,
+}

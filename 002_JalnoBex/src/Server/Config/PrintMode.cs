@@ -1,0 +1,7 @@
+namespace JalnoBex.Server.Config;
+
+public enum PrintMode
+{
+    Sync,
+    Async,
+}

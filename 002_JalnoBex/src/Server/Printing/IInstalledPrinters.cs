@@ -1,0 +1,6 @@
+namespace JalnoBex.Server.Printing;
+
+public interface IInstalledPrinters
+{
+    IReadOnlyCollection<string> Names();
+}

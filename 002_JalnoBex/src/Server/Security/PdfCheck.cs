@@ -1,0 +1,9 @@
+namespace JalnoBex.Server.Security;
+
+public enum PdfCheck
+{
+    Ok,
+    NotPdf,
+    Truncated,
+    Encrypted,
+}

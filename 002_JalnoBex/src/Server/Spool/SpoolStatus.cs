@@ -1,0 +1,7 @@
+namespace JalnoBex.Server.Spool;
+
+public enum SpoolStatus
+{
+    Pending,
+    Failed,
+}

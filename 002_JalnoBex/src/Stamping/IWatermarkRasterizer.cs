@@ -1,0 +1,8 @@
+namespace JalnoBex.Stamping;
+
+internal interface IWatermarkRasterizer
+{
+    float MeasureEm(string text);
+
+    byte[] RenderCoverage(string text, StampPlan plan);
+}
