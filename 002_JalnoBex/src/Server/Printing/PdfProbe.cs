@@ -38,13 +38,13 @@ internal sealed class PdfProbe
         // The startup and page limits equal the configured page timeout; one request may take up
         // to twice that.
         var budget = new WorkerBudget(
-            StartupTimeout: page,
-            StartupTimeoutCeiling: page,
-            PageTimeout: page,
-            RequestCeiling: TimeSpan.FromTicks(page.Ticks * 2),
-            ShutdownTimeout: TimeSpan.FromSeconds(3),
-            MaxEnvelopeLife: TimeSpan.FromMinutes(10),
-            MemoryBytes: options.PdfCheckMemoryMb * 1024L * 1024L);
+            OpenTimeout: page,
+            PageSizeTimeout: page,
+            RenderTimeout: page,
+            TotalBase: TimeSpan.FromTicks(page.Ticks * 2),
+            PerPage: TimeSpan.FromSeconds(3),
+            TotalMax: TimeSpan.FromMinutes(10),
+            MemoryLimitBytes: options.PdfCheckMemoryMb * 1024L * 1024L);
         return new PdfProbe(WorkerCommand.ForCurrentProcess(), budget, warn);
     }
 
