@@ -112,7 +112,7 @@ builder.Services.AddSingleton<IPdfPrinter>(sp =>
     // Re-probed from the current settings each time, so a change takes effect
     // without a restart. The log sink observes every probe warning.
     return PrinterBackends.Printer(() => PdfProbe.From(options.CurrentValue.Printing,
-        line => probeLog.LogWarning("{Warning}", line)));
+        line => probeLog.LogWarning("{Warning}", line)), () => options.CurrentValue.Printing.SubmitTimeout);
 });
 builder.Services.AddSingleton<PrintDispatcher>();
 builder.Services.AddHostedService(sp => sp.GetRequiredService<PrintDispatcher>());

@@ -27,8 +27,10 @@ internal sealed record WorkerCommand(string FileName, IReadOnlyList<string> Argu
                             ?? throw new InvalidOperationException("Cannot determine the executable path.");
 
         // When run through the dotnet host, the worker needs the entry assembly path first, or
-        // dotnet would take the switch as its own argument.
-        if (string.Equals(Path.GetFileNameWithoutExtension(executable), "dotnet", StringComparison.OrdinalIgnoreCase))
+        // dotnet would take the switch as its own argument. Under Mono the executable is the mono
+        // runtime, which needs the same.
+        if (string.Equals(Path.GetFileNameWithoutExtension(executable), "dotnet", StringComparison.OrdinalIgnoreCase)
+            || Type.GetType("Mono.Runtime") is not null)
         {
             string? entry = Assembly.GetEntryAssembly()?.Location;
             // A single-file app reports an empty Location, so it falls through to running the

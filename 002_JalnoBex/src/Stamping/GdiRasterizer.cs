@@ -2,6 +2,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
+using App.Watermark;
 
 namespace JalnoBex.Stamping;
 
@@ -29,9 +30,9 @@ internal sealed class GdiRasterizer : IWatermarkRasterizer
 
     public byte[] RenderCoverage(string text, StampPlan plan)
     {
-        using var canvas = new Bitmap(plan.RenderWidth, plan.RenderHeight, PixelFormat.Format32bppArgb);
+        using var canvas = new Bitmap(plan.Width, plan.Height, PixelFormat.Format32bppArgb);
         using (var graphics = Graphics.FromImage(canvas))
-        using (var font = new Font(FontFamily, plan.FontSizePixels, FontStyle.Regular, GraphicsUnit.Pixel))
+        using (var font = new Font(FontFamily, plan.FontPx, FontStyle.Regular, GraphicsUnit.Pixel))
         using (var format = (StringFormat)StringFormat.GenericTypographic.Clone())
         {
             // The background must be black and the ink white, so the red channel read below is the
@@ -43,25 +44,25 @@ internal sealed class GdiRasterizer : IWatermarkRasterizer
             // No wrapping: the stamp is a single line.
             format.FormatFlags |= StringFormatFlags.NoWrap;
             graphics.DrawString(text, font, Brushes.White,
-                new RectangleF(0, 0, plan.RenderWidth, plan.RenderHeight), format);
+                new RectangleF(0, 0, plan.Width, plan.Height), format);
         }
 
         // One byte per pixel, row-major with no padding, the same layout the PDFium rasteriser
         // returns.
-        var coverage = new byte[plan.RenderWidth * plan.RenderHeight];
-        var rect = new Rectangle(0, 0, plan.RenderWidth, plan.RenderHeight);
+        var coverage = new byte[plan.Width * plan.Height];
+        var rect = new Rectangle(0, 0, plan.Width, plan.Height);
         var data = canvas.LockBits(rect, ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
         try
         {
-            var row = new byte[plan.RenderWidth * 4];
-            for (var y = 0; y < plan.RenderHeight; y++)
+            var row = new byte[plan.Width * 4];
+            for (var y = 0; y < plan.Height; y++)
             {
                 // Rows are copied one at a time because the locked stride can be wider than width
                 // times four.
                 Marshal.Copy(data.Scan0 + y * data.Stride, row, 0, row.Length);
                 // BGRA rows: black background, white glyphs, so red equals coverage.
-                for (var x = 0; x < plan.RenderWidth; x++)
-                    coverage[y * plan.RenderWidth + x] = row[x * 4 + 2];
+                for (var x = 0; x < plan.Width; x++)
+                    coverage[y * plan.Width + x] = row[x * 4 + 2];
             }
         }
         finally { canvas.UnlockBits(data); }

@@ -1,3 +1,5 @@
+using App.Watermark;
+
 namespace JalnoBex.Stamping;
 
 internal interface IWatermarkRasterizer

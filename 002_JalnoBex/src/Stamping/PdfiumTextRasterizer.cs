@@ -1,3 +1,4 @@
+using App.Watermark;
 using JalnoBex.Pdf;
 
 namespace JalnoBex.Stamping;
@@ -47,8 +48,8 @@ internal sealed class PdfiumTextRasterizer : IWatermarkRasterizer
     public byte[] RenderCoverage(string text, StampPlan plan)
     {
         PdfiumRenderer.EnsureLoaded();
-        var width = plan.RenderWidth;
-        var height = plan.RenderHeight;
+        var width = plan.Width;
+        var height = plan.Height;
 
         // The canvas is zeroed native memory with the same BGRA layout PDFium writes.
         using var canvas = PixelBuffer.Create(width, height);
@@ -64,7 +65,7 @@ internal sealed class PdfiumTextRasterizer : IWatermarkRasterizer
                     throw new InvalidOperationException("The PDF engine could not create a scratch page.");
                 try
                 {
-                    var label = NewText(doc, text, plan.FontSizePixels);
+                    var label = NewText(doc, text, plan.FontPx);
                     // Bounds are read before the object is placed, so the transform can shift the
                     // ink to the left edge.
                     if (PdfiumNative.FPDFPageObj_GetBounds(

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using App.Watermark;
 using JalnoBex.Pdf;
 
 namespace JalnoBex.Stamping;
@@ -46,15 +47,15 @@ internal static class WatermarkStamp
         // Blank text has no candidate, so the failure comes back at once without calling the
         // rasteriser.
         if (string.IsNullOrWhiteSpace(text))
-            return StampPlan.Fail("no watermark");
+            return StampPlan.Failure("no watermark");
         rasterizer ??= Rasterizer;
 
-        var last = StampPlan.Fail("no candidate");
+        var last = StampPlan.Failure("no candidate");
         foreach (var candidate in Candidates(text))
         {
             last = ApplyOne(buffer, dpi, candidate, rasterizer);
             // The first candidate that lands wins; later, shorter forms are never drawn over it.
-            if (last.Succeeded) return last;
+            if (last.Draw) return last;
         }
         // When every candidate fails, the reason of the last attempt is returned.
         return last;
@@ -71,18 +72,18 @@ internal static class WatermarkStamp
         // Measures the diagonal without writing it, so the straight stamp can still be chosen when
         // the diagonal does not fit.
         DiagonalAttempt? committable = PrepareDiagonal(buffer, dpi, text, rasterizer, out _);
-        if (committable is { } done && DiagonalWriter.Fits(done.Glyph, done.Drawable))
+        if (committable is { } done && CellAnalyzer.HasMajorityCoverage(done.Glyph, done.Drawable))
             return done.Commit(buffer);
 
         // When no diagonal fits, a straight stamp is required; without one the page is refused.
         var stamped = Apply(buffer, dpi, text, rasterizer);
-        if (!stamped.Succeeded)
+        if (!stamped.Draw)
             throw new StampFailedException(
                 $"The stamp \"{text}\" could not be placed on this page ({stamped.Reason}), " +
                 "so the page was not printed.");
 
         // A diagonal that is visible but does not fit whole still goes on the page.
-        if (committable is { } fallback && DiagonalWriter.IsVisible(fallback.Glyph, fallback.Drawable))
+        if (committable is { } fallback && CellAnalyzer.HasMinorCoverage(fallback.Glyph, fallback.Drawable))
             fallback.Commit(buffer);
 
         return stamped;
@@ -98,8 +99,8 @@ internal static class WatermarkStamp
     {
         if (PrepareDiagonal(buffer, dpi, text, rasterizer, out var earlyout) is not { } done)
             return earlyout;
-        if (!DiagonalWriter.Fits(done.Glyph, done.Drawable))
-            return StampPlan.Fail("no room for the diagonal");
+        if (!CellAnalyzer.HasMajorityCoverage(done.Glyph, done.Drawable))
+            return StampPlan.Failure("no room for the diagonal");
         return done.Commit(buffer);
     }
 
@@ -115,12 +116,10 @@ internal static class WatermarkStamp
         /// </summary>
         public StampPlan Commit(JalnoBex.Pdf.PixelBuffer buffer)
         {
-            var tiles = DiagonalWriter.Write(
+            var tiles = CellAnalyzer.DarkenCells(
                 buffer.AsSpan(), buffer.Width, buffer.Height, buffer.Stride, Plan,
                 Coverage, Allow);
-            var committed = Plan;
-            committed.StampedBands = tiles;
-            return committed;
+            return Plan with { Changed = tiles };
         }
     }
 
@@ -129,7 +128,7 @@ internal static class WatermarkStamp
         IWatermarkRasterizer? rasterizer, out StampPlan failure)
     {
         // Stays the blank-text reason unless a later step records a more specific failure.
-        failure = StampPlan.Fail("no watermark");
+        failure = StampPlan.Failure("no watermark");
         if (string.IsNullOrWhiteSpace(text)) return null;
         try
         {
@@ -139,47 +138,42 @@ internal static class WatermarkStamp
 
             // Adds 4 percent to the width; for example 5.00 em becomes 5.20 em.
             var em = rasterizer.MeasureEm(text) * WidthSafety;
-            var plan = DiagonalLayout.Plan(buffer.Width, buffer.Height, dpi, em);
-            if (!plan.Succeeded)
+            var plan = DiagonalLayout.FitDiagonal(buffer.Width, buffer.Height, dpi, em);
+            if (!plan.Draw)
             {
                 failure = plan;
                 return null;
             }
 
             // The text is drawn flat at its own size, then turned onto the page.
-            DiagonalLayout.RenderSize(plan.FontSizePixels, em, out var renderWidth, out var renderHeight);
-            var flat = plan;
-            flat.OffsetX = 0;
-            flat.OffsetY = 0;
-            flat.RenderWidth = renderWidth;
-            flat.RenderHeight = renderHeight;
-            flat.Angle = 0f;
-            // Rendered flat at the origin with no angle; DiagonalMask turns it onto the page
+            DiagonalLayout.MeasureFontBox(plan.FontPx, em, out var renderWidth, out var renderHeight);
+            var flat = plan with { X = 0, Y = 0, Width = renderWidth, Height = renderHeight, AngleDeg = 0f };
+            // Rendered flat at the origin with no angle; ImageRotator turns it onto the page
             // afterwards.
             var coverage = rasterizer.RenderCoverage(text, flat);
             // An empty coverage means the font drew nothing, so no diagonal is attempted.
             if (!GlyphBounds(coverage, renderWidth, renderHeight, out var centreX, out var centreY))
             {
-                failure = StampPlan.Fail("the engine drew no text");
+                failure = StampPlan.Failure("the engine drew no text");
                 return null;
             }
 
-            var glyphMask = DiagonalMask.Build(
+            var glyphMask = ImageRotator.RotateImage(
                 coverage, renderWidth, renderHeight, centreX, centreY,
-                buffer.Width / 2d, buffer.Height / 2d, plan.Angle,
-                plan.OffsetX, plan.OffsetY, plan.RenderWidth, plan.RenderHeight);
-            var allow = FreeSpaceMask.Build(
+                buffer.Width / 2d, buffer.Height / 2d, plan.AngleDeg,
+                plan.X, plan.Y, plan.Width, plan.Height);
+            var allow = MaskBuilder.BuildPageMask(
                 buffer.AsSpan(), buffer.Width, buffer.Height, buffer.Stride, dpi,
-                plan.OffsetX, plan.OffsetY, plan.RenderWidth, plan.RenderHeight);
-            var (glyph, drawable) = DiagonalWriter.Measure(
+                plan.X, plan.Y, plan.Width, plan.Height);
+            var (glyph, drawable) = CellAnalyzer.CountCells(
                 buffer.AsSpan(), buffer.Width, buffer.Height, buffer.Stride, plan, glyphMask, allow);
             // Set in advance, so a caller that finds the attempt does not fit reports this reason.
-            failure = StampPlan.Fail("no room for the diagonal");
+            failure = StampPlan.Failure("no room for the diagonal");
             return new DiagonalAttempt(plan, glyphMask, allow, glyph, drawable);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            failure = StampPlan.Fail("the engine could not draw the diagonal");
+            failure = StampPlan.Failure("the engine could not draw the diagonal");
             return null;
         }
     }
@@ -244,25 +238,23 @@ internal static class WatermarkStamp
     {
         var em = rasterizer.MeasureEm(text) * WidthSafety;
         var span = buffer.AsSpan();
-        var plan = StraightPlacer.Plan(span, buffer.Width, buffer.Height, buffer.Stride, dpi, em);
-        if (!plan.Succeeded)
+        var plan = StampLayout.FindStampPlan(span, buffer.Width, buffer.Height, buffer.Stride, dpi, em);
+        if (!plan.Draw)
             return plan;
 
         var coverage = rasterizer.RenderCoverage(text, plan);
         // The ink area is the baseline for judging whether enough of the stamp shows after
         // stamping.
-        var ink = TileStamper.InkArea(coverage);
-        var verdict = TileStamper.Stamp(span, buffer.Width, buffer.Height, buffer.Stride, plan, coverage);
-        if (!TileStamper.IsVisible(verdict, ink))
+        var ink = StampPainter.CountInk(coverage);
+        var verdict = StampPainter.DrawOnWhite(span, buffer.Width, buffer.Height, buffer.Stride, plan, coverage);
+        if (!StampPainter.IsCoverageAdequate(verdict, ink))
         {
             // The low-tone pass writes over the same pixels as the first pass.
-            verdict = TileStamper.StampLowTone(span, buffer.Width, buffer.Height, buffer.Stride, plan, coverage);
-            if (!TileStamper.IsVisible(verdict, ink))
-                return StampPlan.Fail("the stamp stayed invisible");
+            verdict = StampPainter.DrawAnywhere(span, buffer.Width, buffer.Height, buffer.Stride, plan, coverage);
+            if (!StampPainter.IsCoverageAdequate(verdict, ink))
+                return StampPlan.Failure("the stamp stayed invisible");
         }
 
-        var result = plan;
-        result.StampedBands = verdict;
-        return result;
+        return plan with { Changed = verdict };
     }
 }

@@ -27,7 +27,7 @@ public static partial class ClaimedFile
     {
         try
         {
-            return System.Security.Principal.WindowsIdentity.GetCurrent().User?.Value
+            return (OperatingSystem.IsWindows() ? System.Security.Principal.WindowsIdentity.GetCurrent().User?.Value : null)
                 ?? Environment.UserName;
         }
         catch (Exception ex) when (ex is UnauthorizedAccessException or System.Security.SecurityException)
@@ -53,14 +53,14 @@ public static partial class ClaimedFile
     public static string NameFor(string original, int pid, string identity, DateTimeOffset at, string? random = null)
         => $"{original}.printing-{pid}-{identity}-{at.ToUnixTimeSeconds():x8}-{random ?? Guid.NewGuid().ToString("N")[..12]}";
 
-    public static bool IsClaim(string path) => ClaimName().IsMatch(path);
+    public static bool IsClaim(string path) => ClaimName.IsMatch(path);
 
     /// <summary>Everything the claim-name shape says about a claimed file, without touching the disk.</summary>
     public static ClaimInfo? Describe(string path)
     {
         // The id and time groups are optional together, so a name without them still parses, and
         // Identity and ClaimedAt come back as null.
-        var m = ClaimName().Match(path);
+        var m = ClaimName.Match(path);
         if (!m.Success || !int.TryParse(m.Groups["pid"].Value, out var pid)) return null;
         return new ClaimInfo(
             pid,
@@ -98,12 +98,12 @@ public static partial class ClaimedFile
     /// <summary>The original file name behind a claim, or the path itself when it is not a claim.</summary>
     public static string OriginalOf(string path)
     {
-        var m = ClaimName().Match(path);
+        var m = ClaimName.Match(path);
         return m.Success ? m.Groups["orig"].Value : path;
     }
 
     /// <summary>Whether a path bears a name Restore gives a refused claim.</summary>
-    public static bool IsRefusedName(string path) => RefusedName().IsMatch(path);
+    public static bool IsRefusedName(string path) => RefusedName.IsMatch(path);
 
     private static string LockName(string path) => path + ".claiming";
 
@@ -202,9 +202,7 @@ public static partial class ClaimedFile
     /// <summary>
     /// The pattern is case-insensitive, so the hex groups also match upper-case digits.
     /// </summary>
-    [GeneratedRegex(@"^(?<orig>.+\.cprint)\.printing-(?<pid>\d+)(?:-(?<id>[0-9a-f]{8})-(?<ts>[0-9a-f]{8}))?-[0-9a-f]{12}$", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase)]
-    private static partial Regex ClaimName();
+    private static readonly Regex ClaimName = new(@"^(?<orig>.+\.cprint)\.printing-(?<pid>\d+)(?:-(?<id>[0-9a-f]{8})-(?<ts>[0-9a-f]{8}))?-[0-9a-f]{12}$", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
 
-    [GeneratedRegex(@"\.refused(-\d+)?\.cprint$", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase)]
-    private static partial Regex RefusedName();
+    private static readonly Regex RefusedName = new(@"\.refused(-\d+)?\.cprint$", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
 }

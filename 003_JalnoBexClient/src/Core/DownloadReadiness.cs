@@ -18,7 +18,7 @@ public interface IFileProbe
     /// <summary>Whether the file can be opened for read without asking anyone else to let it go.</summary>
     bool OpensWithoutWriter(string path);
     /// <summary>A change marker that catches same-size rewrites; null when the file cannot be inspected.</summary>
-    (long length, DateTime lastWriteUtc)? Stamp(string path);
+    FileStamp? Stamp(string path);
 }
 
 public sealed class DiskFileProbe : IFileProbe
@@ -31,12 +31,12 @@ public sealed class DiskFileProbe : IFileProbe
         try { return new FileInfo(path).Length; }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return -1; }
     }
-    public (long length, DateTime lastWriteUtc)? Stamp(string path)
+    public FileStamp? Stamp(string path)
     {
         try
         {
             var info = new FileInfo(path);
-            return info is { Exists: true } ? (info.Length, info.LastWriteTimeUtc) : null;
+            return info is { Exists: true } ? new FileStamp(info.Length, info.LastWriteTimeUtc) : null;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return null; }
     }

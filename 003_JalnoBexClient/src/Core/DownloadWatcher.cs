@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using Timer = System.Threading.Timer;
 
 namespace JalnoBex.Client.Core;
 
@@ -35,10 +36,10 @@ public sealed class DownloadWatcher : IDownloadWatcher, IDisposable
     private readonly Lock _gate = new();
     private readonly Dictionary<string, PendingFile> _pending = new(StringComparer.OrdinalIgnoreCase);
     // Recently-seen fingerprints, oldest first.
-    private readonly OrderedDictionary<string, (long Length, DateTime TimeUtc)> _remembered =
+    private readonly OrderedDictionary<string, FileStamp> _remembered =
         new(StringComparer.OrdinalIgnoreCase);
     // Fingerprints of claims recovered at startup, keyed by the original file name.
-    private readonly Dictionary<string, (long Length, DateTime TimeUtc)> _quiet = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, FileStamp> _quiet = new(StringComparer.OrdinalIgnoreCase);
     // Paths whose timeout has already been logged, so each is logged once.
     private readonly HashSet<string> _timedOutLogged = new(StringComparer.OrdinalIgnoreCase);
 
@@ -262,7 +263,7 @@ public sealed class DownloadWatcher : IDownloadWatcher, IDisposable
         if (track) Wake();
     }
 
-    private void Remember(string path, (long Length, DateTime TimeUtc) stamp)
+    private void Remember(string path, FileStamp stamp)
     {
         lock (_gate)
         {

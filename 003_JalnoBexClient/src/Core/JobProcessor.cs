@@ -3,6 +3,7 @@ using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
 using JalnoBex.Core;
 using JalnoBex.Pdf;
+using Timer = System.Threading.Timer;
 
 namespace JalnoBex.Client.Core;
 
@@ -284,7 +285,8 @@ public sealed class JobProcessor(
             PrinterChoice choice = PrinterResolver.Resolve(doc.Printing, cfg, catalogInstalled, catalogDefault);
             if (choice.Name == null)
             {
-                results[i] = new DocumentResult(i, name, JobOutcome.Refused, choice.Error, 0);
+                // Failed, not refused: a document that found no printer is kept for a retry.
+                results[i] = new DocumentResult(i, name, JobOutcome.Failed, choice.Error, 0);
                 plan.Add(new PlannedDocument(i, name, null, doc.Printing.Copies, doc.Pdf.Length, choice.Error));
                 continue;
             }
@@ -299,7 +301,7 @@ public sealed class JobProcessor(
         // printer.
         var printerNames = Enumerable.Range(0, n).Where(i => choices[i] != null).ToList();
 
-        // With no printer for any document, Finish records every document as refused without
+        // With no printer for any document, Finish records every document as failed without
         // asking for confirmation.
         if (printerNames.Count == 0)
             return Finish(job, Complete(results), choices);
@@ -605,7 +607,7 @@ public sealed class JobProcessor(
 
         // keepFile is false here; whether the file is kept follows from the outcome and the retry
         // file in Process.
-        return new JobResult(outcome, message, pages, results, retryFile, keepFile: false);
+        return new JobResult(outcome, message, pages, results, retryFile, KeepFile: false);
     }
 
     private JobResult Cancel(JobView job, string? printerName)
@@ -631,7 +633,7 @@ public sealed class JobProcessor(
             if (origin == JobOrigin.Watched) WatchedRefusalToast(message);
             else Toasts.Error("Print job not printed", message);
         }
-        return new JobResult(JobOutcome.Refused, message, keepFile: keepFile);
+        return new JobResult(JobOutcome.Refused, message, KeepFile: keepFile);
     }
 
     /// <summary>
@@ -693,7 +695,7 @@ public sealed class JobProcessor(
         Span<byte> material = stackalloc byte[16 + 4];
         job.Id.TryWriteBytes(material);
         BitConverter.TryWriteBytes(material[16..], index);
-        return new Guid(SHA256.HashData(material)[..16]);
+        return new Guid(SHA256.HashData(material).AsSpan(0, 16).ToArray());
     }
 
     // -- helpers ----------------------------------------------------------------

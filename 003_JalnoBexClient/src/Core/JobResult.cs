@@ -9,7 +9,7 @@ namespace JalnoBex.Client.Core
         JobOutcome Outcome,
         string Message,
         int Pages = 0,
-        IReadOnlyList<DocumentResult> Documents = null,
-        string RetryFile = null,
+        IReadOnlyList<DocumentResult>? Documents = null,
+        string? RetryFile = null,
         bool KeepFile = false);
 }

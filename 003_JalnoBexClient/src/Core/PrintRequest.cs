@@ -22,4 +22,4 @@ public sealed record Confirmation(string PrinterName, int Copies);
 /// What the confirmation dialog shows before anything is sent — one row per file.
 /// <see cref="Problem"/> is non-null for a file that will be skipped.
 /// </summary>
-public sealed record PlannedDocument(int Index, string Name, string Printer, int Copies, int PdfBytes, string? Problem);
+public sealed record PlannedDocument(int Index, string Name, string? Printer, int Copies, int PdfBytes, string? Problem);

@@ -1,3 +1,4 @@
+using JalnoBex.Core;
 using JalnoBex.Protocol;
 
 namespace JalnoBex.Client.Core;
@@ -26,7 +27,7 @@ public sealed class RetryStore : IRetryStore
     /// Writes a signed copy of the job holding only the copies at the given indexes.
     /// Returns the path of the copy, or null when it could not be written.
     /// </summary>
-    public string? Save(JobFile job, IReadOnlyList<int> indexes, DateTimeOffset now)
+    public string? Save(JobView job, IReadOnlyList<int> indexes, DateTimeOffset now)
     {
         try
         {
@@ -37,13 +38,13 @@ public sealed class RetryStore : IRetryStore
 
             // Each index must be valid for job.Copies(); an index out of range throws, and that
             // exception is not caught below.
-            var retained = indexes.Select(i => job.Copies()[i]).ToList();
+            var retained = indexes.Select(i => job.Documents[i]).ToList();
             // Signed under the "local-retry" key id, which SignatureChecker accepts without a
             // tenant or environment.
             byte[] package = DocumentWriter.Write(
                 "local-retry", key, name, now,
-                job.TenantId() ?? "", job.Environment() ?? "",
-                job.Printer() ?? "", job.Title() ?? "", retained, null, job.Format());
+                job.Tenant ?? "", job.Environment ?? "",
+                job.Printer ?? "", job.Name, retained, job.Intent, job.Format, job.Company);
 
             Directory.CreateDirectory(RetryDirectory);
             // Only the first 8 characters of the GUID are used, so two copies could share a name
@@ -107,7 +108,7 @@ public sealed class RetryStore : IRetryStore
 public sealed class NullRetryStore : IRetryStore
 {
     /// <summary>Keeps nothing; always reports that no copy was written.</summary>
-    public string? Save(JobFile job, IReadOnlyList<int> indexes, DateTimeOffset now) => null;
+    public string? Save(JobView job, IReadOnlyList<int> indexes, DateTimeOffset now) => null;
 
     /// <summary>Keeps nothing, so there is nothing to remember.</summary>
     public void NoteKept(string path) { }

@@ -18,10 +18,10 @@ public static class SignatureChecker
         "This file was not sent by a Business Central you have connected to this PC. In Business Central, choose Connect This PC (Anslut den "
         + "här datorn) on the Cloud Printers page (Molnskrivare).";
 
-    public static SignatureResult Check(DocumentFile package, ClientSettings settings, ISourceKeys keys)
+    public static SignatureResult Check(CrintJob package, ClientSettings settings, ISourceKeys keys)
     {
         bool allowUnsigned = settings.AllowUnsigned;
-        SignatureBlock? signature = package.Signature();
+        var signature = package.Signature();
 
         // An unsigned file can only be accepted when the setting allows it, and then it is marked
         // as not verified.
@@ -33,12 +33,12 @@ public static class SignatureChecker
 
         // A retry copy signed by this PC is looked up even when it names no tenant or
         // environment; every other signed file must name both.
-        if (!string.Equals(signature.KeyId(), "local-retry", StringComparison.Ordinal)
-            && (signature.TenantId().Length == 0 || signature.Environment().Length == 0))
+        if (!string.Equals(signature.KeyId, "local-retry", StringComparison.Ordinal)
+            && (signature.TenantId.Length == 0 || signature.Environment.Length == 0))
             return new SignatureResult(SignatureStatus.Rejected,
                 "The file is signed but does not name its tenant and environment, so the key cannot be selected.");
 
-        byte[]? sourceKey = keys.Find(signature.TenantId(), signature.Environment(), signature.KeyId());
+        byte[]? sourceKey = keys.Find(signature.TenantId, signature.Environment, signature.KeyId);
         // KeepFile is set only on this refusal, since the source may be connected later and the
         // file printed then.
         if (sourceKey is null)
@@ -47,17 +47,17 @@ public static class SignatureChecker
             // documents are allowed, in which case it is accepted unverified.
             return allowUnsigned
                 ? new SignatureResult(SignatureStatus.UnsignedAllowed,
-                    "Signed with key '" + signature.KeyId() + "', which is not a trusted source; accepted unverified because 'allow unsigned documents' is on.")
+                    "Signed with key '" + signature.KeyId + "', which is not a trusted source; accepted unverified because 'allow unsigned documents' is on.")
                 : new SignatureResult(SignatureStatus.Rejected, NotConnectedMessage,
                     KeepFile: true,
-                    Detail: "Not from a trusted source: no key '" + signature.KeyId() + "' is registered for tenant " + signature.TenantId() + ", environment '" + signature.Environment() + "'.");
+                    Detail: "Not from a trusted source: no key '" + signature.KeyId + "' is registered for tenant " + signature.TenantId + ", environment '" + signature.Environment + "'.");
         }
 
         // The MAC covers only the body, so it is checked with the source's key; any mismatch is
         // reported as modified or signed with a different key.
-        return !MessageAuthentication.Matches(sourceKey, package.Body().Span, signature.Mac())
+        return !MessageAuthentication.Matches(sourceKey, package.Body().Span, signature.Value)
             ? new SignatureResult(SignatureStatus.Rejected,
                 "The signature is invalid: the file was modified after Business Central signed it, or it was signed with a different key.")
-            : new SignatureResult(SignatureStatus.Verified, "Signature verified (key '" + signature.KeyId() + "').");
+            : new SignatureResult(SignatureStatus.Verified, "Signature verified (key '" + signature.KeyId + "').");
     }
 }

@@ -30,11 +30,14 @@ public sealed record SourceDecision(ImportKind Kind, Provisioning? File, bool Al
 
     public IReadOnlyList<string> StoredTenantIds { get; init; } = Array.Empty<string>();
 
+    /// <summary>The store's change counter when the decision was made.</summary>
+    public long StoreChanges { get; init; }
+
     /// <summary>
-    /// DocumentFile and Invalid can never be trusted; every other kind can, subject to
+    /// DocumentFile, Expired and Invalid can never be trusted; every other kind can, subject to
     /// confirmation.
     /// </summary>
-    public bool CanTrust => Kind is not (ImportKind.DocumentFile or ImportKind.Invalid);
+    public bool CanTrust => Kind is not (ImportKind.DocumentFile or ImportKind.Expired or ImportKind.Invalid);
     /// <summary>
     /// Both kinds need the environment name as an acknowledgement before the store changes.
     /// </summary>

@@ -16,7 +16,7 @@ public static class ClientQuit
 	/// <param name="waitForOtherProcesses">
 	/// Whether to wait for other client processes in the same session to exit.
 	/// </param>
-	public static bool Run(string scope, TimeSpan timeout, bool waitForOtherProcesses = true)
+	public static bool Run(string? scope, TimeSpan timeout, bool waitForOtherProcesses = true)
 	{
 		var clock = Stopwatch.StartNew();
 		using var single = new SingleInstance(scope);

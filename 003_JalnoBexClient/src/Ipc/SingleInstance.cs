@@ -1,4 +1,5 @@
 using System.IO.Pipes;
+using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text;
 
@@ -17,6 +18,7 @@ public sealed class SingleInstance : IDisposable
 	private readonly string _pipeName;
 	private bool _owner;
 	private NamedPipeServerStream? _first;
+	private FileStream? _lockFile;
 	private readonly CancellationTokenSource _cts = new();
 
 	/// <param name="scope">
@@ -26,7 +28,7 @@ public sealed class SingleInstance : IDisposable
 	{
 		// The same scope gives the same mutex and pipe name; without one the user's SID is used,
 		// falling back to the user name.
-		var name = scope ?? WindowsIdentity.GetCurrent().User?.Value ?? Environment.UserName;
+		var name = scope ?? (OperatingSystem.IsWindows() ? WindowsIdentity.GetCurrent().User?.Value : null) ?? Environment.UserName;
 		_mutex = new Mutex(initiallyOwned: false, name: $@"Local\JalnoBex.Client.{name}");
 		_pipeName = $"JalnoBex.Client.{name}";
 	}
@@ -48,6 +50,14 @@ public sealed class SingleInstance : IDisposable
 			_owner = true;
 		}
 
+		// Named mutexes are per process under Mono, so off Windows a locked file holds the name
+		// between processes; the lock goes when the process ends.
+		if (_owner && !OperatingSystem.IsWindows() && !LockFile(wait))
+		{
+			_mutex.ReleaseMutex();
+			_owner = false;
+		}
+
 		// Only one initial pipe server is created, even when ownership is tested more than once.
 		if (_owner && _first is null)
 		{
@@ -57,9 +67,39 @@ public sealed class SingleInstance : IDisposable
 		return _owner;
 	}
 
+	private bool LockFile(TimeSpan wait)
+	{
+		var deadline = DateTime.UtcNow + wait;
+		_lockFile ??= new FileStream(Path.Combine(Path.GetTempPath(), _pipeName + ".lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+		while (true)
+		{
+			try
+			{
+				_lockFile.Lock(0, 1);
+				return true;
+			}
+			catch (IOException) when (DateTime.UtcNow < deadline)
+			{
+				Thread.Sleep(50);
+			}
+			catch (IOException)
+			{
+				return false;
+			}
+		}
+	}
+
+	// On Windows only the current user may connect; elsewhere the pipe has no such guard.
 	private NamedPipeServerStream CreateServer() =>
 		new(_pipeName, PipeDirection.In, MaxServerInstances,
-			PipeTransmissionMode.Byte, PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
+			PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, OperatingSystem.IsWindows() ? CurrentUserOnly() : null);
+
+	private static PipeSecurity CurrentUserOnly()
+	{
+		var security = new PipeSecurity();
+		security.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User!, PipeAccessRights.ReadWrite | PipeAccessRights.CreateNewInstance, AccessControlType.Allow));
+		return security;
+	}
 
 	/// <summary>
 	/// Delivers a message to the owning instance. Returns false when there is no owner to reach.
@@ -68,7 +108,7 @@ public sealed class SingleInstance : IDisposable
 	{
 		try
 		{
-			using var client = new NamedPipeClientStream(".", _pipeName, PipeDirection.Out, PipeOptions.CurrentUserOnly);
+			using var client = new NamedPipeClientStream(".", _pipeName, PipeDirection.Out, PipeOptions.None);
 			client.Connect(timeoutMs);
 			var bytes = Encoding.UTF8.GetBytes(message);
 			// Messages are cut at 4096 bytes, the size the reader accepts in a single read.
@@ -125,7 +165,7 @@ public sealed class SingleInstance : IDisposable
 	/// </summary>
 	private async Task ReadMessageAsync(NamedPipeServerStream server, Action<string> onMessage)
 	{
-		await using (server)
+		using (server)
 		{
 			try
 			{
@@ -149,6 +189,7 @@ public sealed class SingleInstance : IDisposable
 	public void Dispose()
 	{
 		_cts.Cancel();
+		_lockFile?.Dispose();
 		if (_owner)
 		{
 			try

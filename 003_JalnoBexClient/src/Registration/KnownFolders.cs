@@ -49,11 +49,11 @@ public static partial class KnownFolders
         return Fallback();
     }
 
-    [LibraryImport("shell32.dll")]
-    private static partial int SHGetKnownFolderPath(ref Guid rfid, uint dwFlags, IntPtr hToken, out IntPtr ppszPath);
+    [DllImport("shell32.dll")]
+    private static extern int SHGetKnownFolderPath(ref Guid rfid, uint dwFlags, IntPtr hToken, out IntPtr ppszPath);
 
-    [LibraryImport("ole32.dll")]
-    private static partial void CoTaskMemFree(IntPtr pv);
+    [DllImport("ole32.dll")]
+    private static extern void CoTaskMemFree(IntPtr pv);
 
     internal static string Fallback()
     {

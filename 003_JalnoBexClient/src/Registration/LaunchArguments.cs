@@ -154,7 +154,8 @@ public static class LaunchArguments
         // Only a drive-absolute path ("C:\..." or "C:/...") is accepted; a UNC path ("\\host\share")
         // or anything else is refused, since resolving a remote host is not a thing a print launch
         // should do.
-        if (!(path.Length >= 4 && char.IsAsciiLetter(path[0]) && path[1] == ':'
+        // Off Windows a rooted path counts as local.
+        if (OperatingSystem.IsWindows() && !(path.Length >= 4 && char.IsAsciiLetter(path[0]) && path[1] == ':'
             && (path[2] is '/' or '\\')))
         {
             return false;

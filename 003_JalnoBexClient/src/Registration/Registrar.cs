@@ -226,7 +226,7 @@ public static partial class UriCommand
                 name = Uri.UnescapeDataString(kv[1]);
             }
         }
-        if (name == null || !SafeName().IsMatch(name))
+        if (name == null || !SafeName.IsMatch(name))
         {
             return null;
         }
@@ -246,6 +246,5 @@ public static partial class UriCommand
     /// Letters, digits and a deliberately small set of punctuation, with the required .cprint
     /// suffix. Spaces are kept: real job names contain them.
     /// </summary>
-    [GeneratedRegex(@"^[A-Za-z0-9][A-Za-z0-9 _\-\.\(\)]{0,150}\.cprint$", RegexOptions.CultureInvariant)]
-    private static partial Regex SafeName();
+    private static readonly Regex SafeName = new(@"^[A-Za-z0-9][A-Za-z0-9 _\-\.\(\)]{0,150}\.cprint$", RegexOptions.CultureInvariant);
 }

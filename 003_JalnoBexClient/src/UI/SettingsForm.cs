@@ -158,5 +158,5 @@ public sealed class SettingsForm : Form
     /// example "a\r\n\r\nb " gives [a, b].
     /// </summary>
     private static List<string> Lines(string text) =>
-        text.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
+        text.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries).Select(line => line.Trim()).Where(line => line.Length > 0).ToList();
 }

@@ -75,7 +75,7 @@ public sealed class TrayApp : ApplicationContext
             // Returning false tells the watcher the file was not taken, so it can offer it again
             // later instead of forgetting it.
             return outcome != EnqueueResult.Busy; // a busy dispatcher did not take the file
-        }, _history, TimeProvider.System, vanished: _dispatcher.NoteVanished);
+        }, _history, TimeProvider.System, onGone: _dispatcher.NoteVanished);
 
         // Anything on the command line that was not accepted is written to the history rather than dropped silently.
         foreach (string refused in refusedArguments ?? Array.Empty<string>())

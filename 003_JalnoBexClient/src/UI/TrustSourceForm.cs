@@ -187,9 +187,9 @@ public static class SourceImportFlow
         using var form = new TrustSourceForm(decision);
         if (form.ShowDialog() == DialogResult.OK)
         {
-            // Confirm checks the store again; anything other than Installed means the store
+            // Confirm checks the store again; anything other than Added means the store
             // changed after Decide.
-            if (SourceImport.Confirm(decision, store, DateTimeOffset.UtcNow, form.TypedEnvironment, decision.Kind == ImportKind.Conflict) == ImportResult.Installed)
+            if (SourceImport.Confirm(decision, store, DateTimeOffset.UtcNow, form.TypedEnvironment, decision.Kind == ImportKind.Conflict) == ImportResult.Added)
             {
                 // An installed file is deleted so that a second double-click does not offer it
                 // again.

@@ -7,7 +7,7 @@ namespace JalnoBex.Core
     /// </summary>
     public interface ISourceKeys
     {
-        byte[] Find(string tenantId, string environment, string keyId);
+        byte[]? Find(string tenantId, string environment, string keyId);
     }
 }
 

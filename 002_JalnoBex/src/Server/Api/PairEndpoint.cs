@@ -25,7 +25,7 @@ internal static class PairEndpoint
     private const string Invalid = "The pairing code is not valid or has expired.";
 
     public static void Map(WebApplication app)
-        => app.MapPost(Route, Pair);
+        => app.MapPost(Route, (Delegate)Pair);
 
     private static async Task<IResult> Pair(HttpContext http)
     {

@@ -1,7 +1,9 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using JalnoBex.Core;
 using JalnoBex.Pdf;
+using JalnoBex.Protocol;
 using JalnoBex.Server.Config;
 using JalnoBex.Server.Printing;
 using JalnoBex.Server.Security;
@@ -59,21 +61,21 @@ public static class PrintEndpoints
             return Problem(413, "Request body too large.");
         }
 
-        var extractLimits = new ParseLimits(
+        var extractLimits = new JobLimits(
             limits.MaxPdfBytes,
             256,
             limits.MaxDocumentsPerRequest,
             limits.MaxBodyBytes);
 
-        CprintJob job;
+        JobView job;
         try
         {
-            var archive = CprintArchive.Open(blob, extractLimits);
-            job = JobFactory.Parse(
+            var archive = CrintJob.Parse(blob, extractLimits);
+            job = JobView.FromCrint(
                 archive, extractLimits, TimeProvider.System.GetUtcNow(), limits.MaxJobAge,
-                null, ServerReader);
+                ServerReader);
         }
-        catch (CprintParseException ex)
+        catch (JobRejectedException ex)
         {
             return Problem(400, "The .cprint file was rejected.", ex.Message);
         }
@@ -82,7 +84,7 @@ public static class PrintEndpoints
         var headerQueue = http.Request.Headers[QueueHeader].ToString();
 
         // Keyed by key + job + routing: the same file from two keys, or sent to two queues, is two distinct print requests.
-        var jobId = job.JobId;
+        var jobId = job.Id;
         // The hex SHA-256 of the body plus the header queue forms the fingerprint, so a changed
         // body, or the same body sent with a different header queue, is not treated as a replay of
         // the first request.
@@ -116,7 +118,7 @@ public static class PrintEndpoints
         IServiceProvider sp,
         LocalPrintOptions options,
         ApiKeyOptions key,
-        CprintJob job,
+        JobView job,
         string headerQueue,
         CancellationToken ct)
     {
@@ -133,7 +135,7 @@ public static class PrintEndpoints
             // A non-empty header overrides every document's own printer. An empty header falls
             // back to the document's target, and a null target becomes "" and is rejected just
             // below.
-            var queue = headerQueue.Length > 0 ? headerQueue : doc.Target.Printer ?? "";
+            var queue = headerQueue.Length > 0 ? headerQueue : doc.Printing.Printer() ?? "";
             if (queue.Length == 0 || queue.Length > 256)
                 return Failure(400, "No printer queue: send X-Printer-Queue or set the printer name in the file.");
 
@@ -150,7 +152,7 @@ public static class PrintEndpoints
 
             // Only the three listed outcomes reject the document. Any other result falls through
             // to the page-count check.
-            switch (PdfValidator.Validate(doc.Bytes, out var pages))
+            switch (PdfValidator.Validate(doc.Pdf, out var pages))
             {
                 case PdfCheck.NotPdf: return Failure(400, "Content is not a PDF.");
                 case PdfCheck.Truncated: return Failure(400, "PDF is truncated.");
@@ -170,13 +172,13 @@ public static class PrintEndpoints
         // by this server's config, never by anything the sender wrote into its file.
         var output = options.Output;
         var saved = new List<string>();
-        if (output.Mode != OutputMode.PrintOnly)
+        if (output.Mode != OutputMode.Print)
         {
             var sink = sp.GetRequiredService<SaveToFolderSink>();
             foreach (var p in plan)
             {
                 var id = SpoolStore.NewJobId();
-                try { await sink.SaveAsync(id, p.SafeName, p.Document.Bytes, ct); }
+                try { await sink.SaveAsync(id, p.SafeName, p.Document.Pdf, ct); }
                 catch (OutputFullException) { return Failure(507, "The output folder is full."); }
                 saved.Add(id);
             }
@@ -189,7 +191,7 @@ public static class PrintEndpoints
         // Keep one batch from turning into an unbounded wait: count what will be queued
         // per printer and refuse the whole batch before spooling anything.
         var perPrinter = plan.GroupBy(p => p.Printer.SystemName, StringComparer.OrdinalIgnoreCase)
-                             .Max(g => g.Sum(d => d.Document.Target.Copies));
+                             .Max(g => g.Sum(d => d.Document.Printing.Copies));
         if (perPrinter > limits.MaxQueuePerPrinter)
             return Failure(422,
                 $"The request needs {perPrinter} print jobs on one printer; the limit is {limits.MaxQueuePerPrinter}. " +
@@ -200,12 +202,12 @@ public static class PrintEndpoints
         var jobIds = new List<string>();
         foreach (var p in plan)
         {
-            for (var copy = 0; copy < p.Document.Target.Copies; copy++)
+            for (var copy = 0; copy < p.Document.Printing.Copies; copy++)
             {
                 var id = SpoolStore.NewJobId();
                 try
                 {
-                    var meta = await spool.SaveAsync(id, p.SafeName, p.Printer.Queue, key.Id, p.Document.Bytes, ct, job.Origin);
+                    var meta = await spool.SaveAsync(id, p.SafeName, p.Printer.Queue, key.Id, p.Document.Pdf, ct, job.Intent);
                     printJobs.Add(new PrintJob(meta, p.Printer));
                     jobIds.Add(id);
                 }
@@ -240,7 +242,7 @@ public static class PrintEndpoints
         }
 
         log.LogInformation("Job {JobId} accepted: {Documents} document(s), {Prints} print job(s) (key {KeyId})",
-            job.JobId, plan.Count, jobIds.Count, key.Id);
+            job.Id, plan.Count, jobIds.Count, key.Id);
 
         // Return as soon as the files are spooled; the worker prints them.
         if (options.Printing.Mode == PrintMode.Async)
@@ -266,20 +268,20 @@ public static class PrintEndpoints
                 default:
                     // Only unrecognized failures are logged with the exception. The mapped cases
                     // above return a fixed message.
-                    log.LogError(cause, "Job {JobId} failed unexpectedly", job.JobId);
+                    log.LogError(cause, "Job {JobId} failed unexpectedly", job.Id);
                     return Failure(502, "Printing failed.");
             }
         }
     }
 
-    private static LedgerResult Success(int status, CprintJob job, List<Planned> plan,
+    private static LedgerResult Success(int status, JobView job, List<Planned> plan,
         string state, string[] jobIds)
     {
         var body = JsonSerializer.Serialize(new
         {
-            jobId = job.JobId,
+            jobId = job.Id,
             state,
-            documents = plan.Select(p => new { name = p.SafeName, queue = p.Queue, pages = p.Pages, copies = p.Document.Target.Copies }),
+            documents = plan.Select(p => new { name = p.SafeName, queue = p.Queue, pages = p.Pages, copies = p.Document.Printing.Copies }),
             jobs = jobIds,
         }, ResultJson);
         return new LedgerResult(status, "application/json", body);
@@ -323,7 +325,7 @@ public static class PrintEndpoints
         app.MapGet("/api/jobs/{id}", GetJob);
         PairEndpoint.Map(app);
 
-        app.MapPost(CprintRoute, PrintCprint);
+        app.MapPost(CprintRoute, (Delegate)PrintCprint);
     }
 
     /// <summary>Shared API-key gate for the endpoints above, with the same failed-attempt throttling as /api/print/cprint.</summary>

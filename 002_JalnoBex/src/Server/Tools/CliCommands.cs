@@ -26,14 +26,21 @@ public static class CliCommands
                 || IsInstallCommand(args));
     }
 
-    private static bool IsInstallCommand(string[] args) => InstallCommands.IsCommand(args);
+    /// <summary>Both forms on every platform, so a command word never starts the server; RunAsync routes by platform.</summary>
+    private static bool IsInstallCommand(string[] args) => InstallCommands.IsCommand(args) || LinuxInstallCommands.IsCommand(args);
 
     /// <summary>Runs a command line option and returns the process exit code.</summary>
     public static async Task<int> RunAsync(string[] args, LocalPrintOptions options, string? dataDir = null)
     {
-        if (InstallCommands.IsCommand(args))
+        if (OperatingSystem.IsWindows() && InstallCommands.IsCommand(args))
         {
             return InstallCommands.Run(args);
+        }
+        // --init-data means the Linux form off Windows; a command of the other platform falls
+        // through to the usage text below.
+        if (!OperatingSystem.IsWindows() && LinuxInstallCommands.IsCommand(args))
+        {
+            return LinuxInstallCommands.Run(args, Console.Out, Console.Error);
         }
 
         // Install commands were routed above; every name left here is checked against the list in
@@ -79,10 +86,16 @@ public static class CliCommands
                                                 created, last used (up to about 30 seconds old) and whether the key is enabled.
               --list-printers                   List printers visible to this account and the configured queues.
               --test-print <queue|name> [pdf]   Print a test page (a configured Queue, or an installed printer name).
+            Windows:
               --init-data --path <dir> --account <acct> [--port n] [--cert-subject s] [--printers "q=Printer;q2=Printer2"]
                                                 Create the data folders with restricted rights and a first appsettings.json (no API key).
               --grant-cert-access --cert-subject <s> [--account <acct>]
                                                 Give the service account read access to the certificate's private key (after a renewal).
+            Linux:
+              --init-data --path <dir> [--port n] [--printers "q=cupsqueue;q2=cupsqueue2"]
+                          [--cert-file f --key-file f | --pfx-file f [--pfx-password-file f]]
+                                                Create the data folders (owner only) and a first appsettings.json (no API key).
+              --check-data [--path <dir>]       Check the data folders, appsettings.json and the certificate files; exit 1 on a problem.
             """);
 
         // Exit codes: 0 for --help, 2 for any usage error, so scripts can tell a bad call from a
@@ -359,7 +372,7 @@ public static class CliCommands
         {
             // The submit timeout cancels the print so a stuck printer does not hang the command.
             using var cts = new CancellationTokenSource(options.Printing.SubmitTimeout);
-            var sent = await PrinterBackends.Printer(() => null).PrintAsync(path, "JalnoBexServer test", printer, options.Limits.MaxPages, cts.Token);
+            var sent = await PrinterBackends.Printer(() => null, () => options.Printing.SubmitTimeout).PrintAsync(path, "JalnoBexServer test", printer, options.Limits.MaxPages, cts.Token);
             Console.WriteLine($"Sent {sent} page(s) to '{printer.SystemName}'.");
             return 0;
         }

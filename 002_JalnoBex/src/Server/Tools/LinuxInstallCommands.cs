@@ -33,7 +33,13 @@ public static class LinuxInstallCommands
             // --init-data is --check-data.
             return args[0] == InitData ? RunInitData(named, output) : RunCheckData(named, output, error);
         }
-        catch (Exception e) when (e is ArgumentException or InvalidOperationException or UnauthorizedAccessException or IOException)
+        catch (ArgumentException e)
+        {
+            // A bad call (unknown, missing or unusable arguments) exits 2, like the other commands.
+            error.WriteLine($"{args[0]}: {e.Message}");
+            return 2;
+        }
+        catch (Exception e) when (e is InvalidOperationException or UnauthorizedAccessException or IOException)
         {
             error.WriteLine($"{args[0]} failed: {e.Message}");
             return 1;

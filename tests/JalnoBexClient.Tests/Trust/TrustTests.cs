@@ -1,0 +1,225 @@
+using System.Text;
+using JalnoBex.Client.Core;
+using JalnoBex.Core;
+
+namespace JalnoBex.Client.Tests.Trust;
+
+/// <summary>Trusted sources: the --add/--list/--remove-source commands, the import decision and the store.</summary>
+public class TrustTests
+{
+    private const string Tenant = "11111111-2222-3333-4444-555555555555";
+    private const string OtherTenant = "99999999-8888-7777-6666-555555555555";
+    private static readonly DateTimeOffset Now = DateTimeOffset.UtcNow;
+
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), "jalnobex-trust-" + Guid.NewGuid().ToString("N"));
+    private readonly TrustedSourceStore _store;
+
+    public TrustTests()
+    {
+        Directory.CreateDirectory(_dir);
+        _store = new TrustedSourceStore(_dir, new DpapiProtector());
+    }
+
+    private static Provisioning Source(string keyId = "k1", byte fill = 1, string tenant = Tenant, string user = "alice", int version = 2, double days = 7) => new()
+    {
+        Version = version,
+        TenantId = tenant,
+        TenantName = "Contoso",
+        Environment = "Production",
+        UserName = user,
+        UserId = user + "-id",
+        KeyId = keyId,
+        Secret = Enumerable.Repeat(fill, 32).ToArray(),
+        Expires = Now.AddDays(days),
+    };
+
+    private (int Code, string Out, string Error) Run(params string[] args)
+    {
+        var output = new StringWriter();
+        var error = new StringWriter();
+        return (SourceCommands.Run(args, _store, output, error, Now), output.ToString(), error.ToString());
+    }
+
+    private string FileWith(string name, byte[] contents)
+    {
+        var path = Path.Combine(_dir, name);
+        File.WriteAllBytes(path, contents);
+        return path;
+    }
+
+    [Fact]
+    public void AddedStringIsListedFoundAndRemoved()
+    {
+        var source = Source();
+        Assert.Equal(0, Run("--add-source", source.ToText()).Code);
+        Assert.Contains($"{Tenant}  Production  key k1", Run("--list-sources").Out);
+        Assert.Equal(source.Secret, _store.Find(Tenant, "production", "k1"));
+
+        var removed = Run("--remove-source", "k1");
+        Assert.Equal((0, "Removed 1 trusted source(s)."), (removed.Code, removed.Out.Trim()));
+        Assert.Null(_store.Find(Tenant, "Production", "k1"));
+        Assert.Equal(1, Run("--remove-source", "k1").Code);
+    }
+
+    [Fact]
+    public void AddedFileIsTrusted()
+    {
+        var path = FileWith("contoso.cpsource", Encoding.UTF8.GetBytes(Source().ToText() + "\r\n"));
+        Assert.Equal(0, Run("--add-source", path).Code);
+        Assert.NotNull(_store.Find(Tenant, "Production", "k1"));
+    }
+
+    [Theory]
+    [InlineData("v1", 0, "old format (version 1)")]
+    [InlineData("expired", 1, "expired")]
+    [InlineData("cprint", 1, "print document (.cprint)")]
+    [InlineData("too large", 1, "too large")]
+    [InlineData("garbage", 1, "neither a provisioning string nor an existing file")]
+    [InlineData("damaged", 1, "damaged")]
+    [InlineData("none", 2, "Usage: --add-source")]
+    public void AddSourceAnswers(string input, int code, string message)
+    {
+        var args = input switch
+        {
+            "v1" => new[] { "--add-source", Source(version: 1).ToText() },
+            "expired" => new[] { "--add-source", Source(days: -1).ToText() },
+            "cprint" => new[] { "--add-source", FileWith("job.cprint", Encoding.ASCII.GetBytes("PK\u0003\u0004" + new string('x', 20000))) },
+            "too large" => new[] { "--add-source", FileWith("big.cpsource", Encoding.UTF8.GetBytes(Source().ToText() + new string(' ', 9000))) },
+            "garbage" => new[] { "--add-source", "no such thing" },
+            "damaged" => new[] { "--add-source", "CPSRC1:bm90IGpzb24=" },
+            _ => new[] { "--add-source" },
+        };
+        var result = Run(args);
+        Assert.Equal(code, result.Code);
+        Assert.Contains(message, result.Error);
+        Assert.Equal(code == 0 ? 1 : 0, _store.List().Count);
+    }
+
+    [Fact]
+    public void SameSourceAgainIsRefreshed()
+    {
+        Run("--add-source", Source().ToText());
+        var again = Run("--add-source", Source().ToText());
+        Assert.Equal(0, again.Code);
+        Assert.Contains("already trusted, refreshed", again.Out);
+        Assert.Single(_store.List());
+    }
+
+    [Fact]
+    public void RotationNeedsReplaceAndTheOldKeyGoesAfterTheFirstPrintWithTheNewOne()
+    {
+        Run("--add-source", Source("k1", 1).ToText());
+        var rotated = Source("k2", 2).ToText();
+        var asked = Run("--add-source", rotated);
+        Assert.Equal(1, asked.Code);
+        Assert.Contains("--replace", asked.Error);
+        Assert.Single(_store.List());
+
+        Assert.Equal(0, Run("--add-source", "--replace", rotated).Code);
+        Assert.Equal(new[] { "k1", "k2" }, _store.List().Select(s => s.KeyId));
+
+        _store.KeyVerified(Signer.Identity(Tenant, "Production", "k2"), null, "source");
+        Assert.Equal(new[] { "k2" }, _store.List().Select(s => s.KeyId));
+        Assert.Empty(_store.List()[0].Supersedes);
+    }
+
+    [Fact]
+    public void AnotherSecretUnderTheSameKeyIdNeedsReplace()
+    {
+        Run("--add-source", Source("k1", 1).ToText());
+        var changed = Source("k1", 2).ToText();
+        var asked = Run("--add-source", changed);
+        Assert.Equal(1, asked.Code);
+        Assert.Contains("with a different secret", asked.Error);
+        Assert.Equal(Enumerable.Repeat((byte)1, 32), _store.Find(Tenant, "Production", "k1"));
+
+        Assert.Equal(0, Run("--add-source", changed, "--replace").Code);
+        Assert.Equal(Enumerable.Repeat((byte)2, 32), _store.Find(Tenant, "Production", "k1"));
+    }
+
+    [Fact]
+    public void SecondTenantNeedsTheTypedEnvironmentName()
+    {
+        Run("--add-source", Source().ToText());
+        var second = Source("k9", 9, OtherTenant, "bob").ToText();
+        Assert.Contains("--confirm-environment \"Production\"", Run("--add-source", second).Error);
+        Assert.Equal(1, Run("--add-source", second, "--confirm-environment", "Test").Code);
+        Assert.Equal(0, Run("--add-source", second, "--confirm-environment", "production").Code);
+        Assert.Equal(2, _store.List().Count);
+    }
+
+    [Fact]
+    public void RetryKeyIsFoundWithoutAnySource()
+    {
+        Assert.Null(_store.Find("", "", Signer.LocalRetry));
+        var key = _store.LocalKey(true);
+        Assert.Equal(key, _store.Find(Tenant, "Production", Signer.LocalRetry));
+        Assert.Empty(_store.List());
+    }
+
+    [Fact]
+    public void SecretsAreNotInClearOnDisk()
+    {
+        var source = Source(fill: 0x5A);
+        Run("--add-source", source.ToText());
+        var local = _store.LocalKey(true)!;
+        var disk = File.ReadAllBytes(_store.FilePath);
+        foreach (var secret in new[] { source.Secret, local })
+        {
+            Assert.DoesNotContain(Convert.ToBase64String(secret), Encoding.UTF8.GetString(disk));
+            Assert.False(disk.AsSpan().IndexOf(secret) >= 0);
+        }
+    }
+
+    [Theory]
+    [InlineData(ImportKind.New)]
+    [InlineData(ImportKind.Refresh)]
+    [InlineData(ImportKind.Rotation)]
+    [InlineData(ImportKind.Conflict)]
+    [InlineData(ImportKind.OtherTenant)]
+    [InlineData(ImportKind.Expired)]
+    [InlineData(ImportKind.DocumentFile)]
+    [InlineData(ImportKind.Invalid)]
+    public void DecideNamesEachKind(ImportKind kind)
+    {
+        Run("--add-source", Source("k1", 1).ToText());
+        var text = kind switch
+        {
+            ImportKind.New => Source("k5", 5, user: "carol").ToText(),
+            ImportKind.Refresh => Source("k1", 1).ToText(),
+            ImportKind.Rotation => Source("k2", 2).ToText(),
+            ImportKind.Conflict => Source("k1", 2).ToText(),
+            ImportKind.OtherTenant => Source("k9", 9, OtherTenant).ToText(),
+            ImportKind.Expired => Source("k5", 5, days: -1).ToText(),
+            ImportKind.DocumentFile => "PK\u0003\u0004rest of a zip",
+            _ => Source(version: 1).ToText(),
+        };
+        var decision = SourceImport.Decide(text, _store, null, Now);
+        Assert.Equal(kind, decision.Kind);
+        Assert.Equal(kind is not (ImportKind.Expired or ImportKind.DocumentFile or ImportKind.Invalid), decision.CanTrust);
+        Assert.Equal(kind is ImportKind.Refresh or ImportKind.Conflict, decision.ExistingFingerprint is not null);
+        Assert.Equal(kind == ImportKind.Rotation ? "k1" : null, decision.OldKeyId);
+    }
+
+    [Fact]
+    public void ConfirmRefusesAfterTheStoreChangedAndWritesNothing()
+    {
+        var decision = SourceImport.Decide(Source().ToText(), _store, null, Now);
+        _store.LocalKey(true);
+        Run("--add-source", Source("k7", 7, OtherTenant, "bob").ToText());
+        Assert.Equal(ImportResult.NeedsReconfirm, SourceImport.Confirm(decision, _store, Now, null, false));
+        Assert.Null(_store.Find(Tenant, "Production", "k1"));
+    }
+
+    [Theory]
+    [InlineData(null, false, false, null)]
+    [InlineData("[ZoneTransfer]\r\nZoneId=3\r\nHostUrl=https://businesscentral.dynamics.com/" + Tenant + "/Production/file.cpsource", false, false, "https://businesscentral.dynamics.com/" + Tenant + "/Production/file.cpsource")]
+    [InlineData("[ZoneTransfer]\r\nZoneId=3\r\nHostUrl=https://businesscentral.dynamics.com/" + Tenant + "/Sandbox/", false, true, "https://businesscentral.dynamics.com/" + Tenant + "/Sandbox/")]
+    [InlineData("[ZoneTransfer]\r\nZoneId=3\r\nReferrerUrl=https://example.com/" + OtherTenant, true, true, "https://example.com/" + OtherTenant)]
+    [InlineData("[ZoneTransfer]\r\nZoneId=3", true, false, null)]
+    public void ZoneGivesTheOrigin(string? zone, bool foreign, bool mismatch, string? from)
+    {
+        var decision = SourceImport.Decide(Source().ToText(), _store, zone, Now);
+        Assert.Equal((foreign, mismatch, from), (decision.ForeignOrigin, decision.OriginMismatch, decision.DownloadedFrom));
+    }
+}
