@@ -20,8 +20,8 @@ public sealed record TrustedSource(string TenantId, string Environment, string K
 
 /// <summary>
 /// The trusted sources of this PC, in trusted-sources.json in the data folder, together with this
-/// PC's own key for retry copies (key id "local-retry"). Every change to the sources counts up
-/// <see cref="Changes"/>, so a decision made earlier can tell the store has changed since.
+/// PC's own key for retry copies (key id "local-retry"). Every change to the sources counts up a
+/// counter, so a decision made earlier can tell the store has changed since.
 /// </summary>
 public sealed class TrustedSourceStore(string directory, DpapiProtector protector) : ISourceKeys, IVerifiedKeySink
 {
@@ -29,9 +29,7 @@ public sealed class TrustedSourceStore(string directory, DpapiProtector protecto
     // One gate for every instance: they may share the file.
     private static readonly Lock Gate = new();
 
-    public string FilePath => Path.Combine(directory, "trusted-sources.json");
-
-    public long Changes => Load().Changes;
+    internal string FilePath => Path.Combine(directory, "trusted-sources.json");
 
     public IReadOnlyList<TrustedSource> List() => Load().Sources;
 

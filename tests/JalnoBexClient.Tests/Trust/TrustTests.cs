@@ -1,11 +1,15 @@
 using System.Text;
+using System.Windows.Forms;
 using JalnoBex.Client.Core;
+using JalnoBex.Client.UI;
 using JalnoBex.Core;
+using JalnoBex.Protocol;
+using JalnoBex.Server.Tools;
 
 namespace JalnoBex.Client.Tests.Trust;
 
 /// <summary>Trusted sources: the --add/--list/--remove-source commands, the import decision and the store.</summary>
-public class TrustTests
+public sealed class TrustTests : IDisposable
 {
     private const string Tenant = "11111111-2222-3333-4444-555555555555";
     private const string OtherTenant = "99999999-8888-7777-6666-555555555555";
@@ -33,6 +37,19 @@ public class TrustTests
         Expires = Now.AddDays(days),
     };
 
+    public void Dispose()
+    {
+        try { Directory.Delete(_dir, true); } catch (IOException) { }
+    }
+
+    /// <summary>A one-page package signed with the key, read as JobProcessor reads it.</summary>
+    private static CrintJob Package(string keyId, byte[] key) => CrintJob.Parse(
+        DocumentWriter.Write(keyId, key, Guid.NewGuid().ToString(), Now, Tenant, "Production", "Office", "Invoices",
+            [new CprintDocument("Invoice.pdf", new PrintHints(null, 1, false), TestPdf.Create(1, "Invoice"))], null, JobView.FormatVersion),
+        new ClientSettings().Limits);
+
+    private SignatureStatus Check(CrintJob package) => SignatureChecker.Check(package, new ClientSettings(), _store).Status;
+
     private (int Code, string Out, string Error) Run(params string[] args)
     {
         var output = new StringWriter();
@@ -48,16 +65,18 @@ public class TrustTests
     }
 
     [Fact]
-    public void AddedStringIsListedFoundAndRemoved()
+    public void AddedStringVerifiesPackagesUntilRemoved()
     {
         var source = Source();
+        var package = Package("k1", source.Secret);
+        Assert.Equal(SignatureStatus.Rejected, Check(package));
         Assert.Equal(0, Run("--add-source", source.ToText()).Code);
         Assert.Contains($"{Tenant}  Production  key k1", Run("--list-sources").Out);
-        Assert.Equal(source.Secret, _store.Find(Tenant, "production", "k1"));
+        Assert.Equal(SignatureStatus.Verified, Check(package));
 
         var removed = Run("--remove-source", "k1");
         Assert.Equal((0, "Removed 1 trusted source(s)."), (removed.Code, removed.Out.Trim()));
-        Assert.Null(_store.Find(Tenant, "Production", "k1"));
+        Assert.Equal(SignatureStatus.Rejected, Check(package));
         Assert.Equal(1, Run("--remove-source", "k1").Code);
     }
 
@@ -118,7 +137,9 @@ public class TrustTests
         Assert.Equal(0, Run("--add-source", "--replace", rotated).Code);
         Assert.Equal(new[] { "k1", "k2" }, _store.List().Select(s => s.KeyId));
 
-        _store.KeyVerified(Signer.Identity(Tenant, "Production", "k2"), null, "source");
+        // What JobProcessor hands on after the first print verified with the new key.
+        var signer = Package("k2", Source("k2", 2).Secret).Signer!;
+        _store.KeyVerified(signer.SourceIdentity, signer.MachinePin, signer.Kind);
         Assert.Equal(new[] { "k2" }, _store.List().Select(s => s.KeyId));
         Assert.Empty(_store.List()[0].Supersedes);
     }
@@ -149,12 +170,13 @@ public class TrustTests
     }
 
     [Fact]
-    public void RetryKeyIsFoundWithoutAnySource()
+    public void RetryCopyVerifiesWithoutAnySource()
     {
-        Assert.Null(_store.Find("", "", Signer.LocalRetry));
-        var key = _store.LocalKey(true);
-        Assert.Equal(key, _store.Find(Tenant, "Production", Signer.LocalRetry));
+        var raw = Package("k1", Source().Secret);
+        var job = JobView.FromCrint(raw, new ClientSettings().Limits, Now, TimeSpan.Zero);
+        var path = new RetryStore(_dir, _store).Save(job, [0], Now)!;
         Assert.Empty(_store.List());
+        Assert.Equal(SignatureStatus.Verified, Check(CrintJob.Parse(File.ReadAllBytes(path), new ClientSettings().Limits)));
     }
 
     [Fact]
@@ -169,6 +191,28 @@ public class TrustTests
             Assert.DoesNotContain(Convert.ToBase64String(secret), Encoding.UTF8.GetString(disk));
             Assert.False(disk.AsSpan().IndexOf(secret) >= 0);
         }
+    }
+
+    [Fact]
+    public void TrustWindowAddsTheSourceAndDeletesTheFile()
+    {
+        var path = FileWith("contoso.cpsource", Encoding.UTF8.GetBytes(Source().ToText()));
+        using var timer = new System.Windows.Forms.Timer { Interval = 100 };
+        timer.Tick += (_, _) =>
+        {
+            foreach (var form in Application.OpenForms.Cast<Form>().ToList())
+            {
+                // Trust in the trust window; any other window (a message) is closed.
+                if (form is TrustSourceForm trust)
+                    trust.TrustButton.PerformClick();
+                else
+                    form.Close();
+            }
+        };
+        timer.Start();
+        SourceImportFlow.Run(path, _store);
+        Assert.False(File.Exists(path));
+        Assert.NotNull(_store.Find(Tenant, "Production", "k1"));
     }
 
     [Theory]

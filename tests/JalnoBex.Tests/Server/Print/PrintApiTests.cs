@@ -127,7 +127,7 @@ public class PrintApiTests
         {
             dir = first.Dir;
             await first.Client().PostAsync("/api/print/cprint", PrintServer.Body(PrintServer.Package()));
-            while (lp.Calls.IsEmpty) await Task.Delay(20);
+            for (var i = 0; i < 200 && lp.Calls.IsEmpty; i++) await Task.Delay(20);
         }
 
         using var second = new PrintServer(dir: dir);

@@ -15,7 +15,7 @@ internal sealed class CupsPrinter(ICupsRunner runner, Func<PdfProbe?> probe, Fun
 
     /// <summary>lp's messages (run with LC_ALL=C) for a queue that is missing, paused or unreachable now but may come back.</summary>
     private static readonly string[] Transient =
-        ["does not exist", "not accepting", "paused", "offline", "Unable to connect", "Bad file descriptor"];
+        ["does not exist", "not accepting", "paused", "offline", "Unable to connect"];
 
     public Task<int> PrintAsync(string pdfPath, string jobName, PrinterOptions printer,
         int maxPages, CancellationToken ct, string? watermark = null)
