@@ -1,3 +1,5 @@
+using System.Globalization;
+
 namespace JalnoBex.Client.Core;
 
 /// <summary>
@@ -39,8 +41,8 @@ public sealed class HistoryLog(string directory, Func<bool> enabled) : IHistoryL
             return;
         string line = string.Join("\t", new[]
         {
-            entry.At.UtcDateTime.ToString("yyyy-MM-dd HH:mm:ss'Z'"), entry.Outcome, entry.Document, entry.Printer ?? "",
-            entry.Pages.ToString(), entry.JobId.ToString("D"), entry.Tenant ?? "", entry.Environment ?? "", entry.Company ?? "",
+            entry.At.UtcDateTime.ToString("yyyy-MM-dd HH:mm:ss'Z'", CultureInfo.InvariantCulture), entry.Outcome, entry.Document, entry.Printer ?? "",
+            entry.Pages.ToString(CultureInfo.InvariantCulture), entry.JobId.ToString("D"), entry.Tenant ?? "", entry.Environment ?? "", entry.Company ?? "",
             entry.Message,
         }.Select(Clean));
         try

@@ -260,11 +260,11 @@ public sealed class PrintTests : IDisposable
     public void DocumentsPrintedBefore_AreSkipped_WhenTheFileIsOpenedAgain()
     {
         _settings.DeleteFileAfterPrint = false;
-        _catalog.Installed_ = ["Office"];
+        _catalog.Printers = ["Office"];
         string path = Package("per-document.cprint", printers: ["Office", "Lab"]);
         Print(path);
 
-        _catalog.Installed_ = ["Office", "Lab"];
+        _catalog.Printers = ["Office", "Lab"];
         Start();
         Print(path);
 
@@ -310,9 +310,9 @@ public sealed class PrintTests : IDisposable
     /// <summary>What WindowsPrinterCatalog answers on a machine with two queues.</summary>
     private sealed class Catalog : IPrinterCatalog
     {
-        public IReadOnlyList<string> Installed_ = ["Office", "Lab"];
-        public IReadOnlyList<string> Installed() => Installed_;
-        public string? WindowsDefault() => Installed_[0];
+        public IReadOnlyList<string> Printers = ["Office", "Lab"];
+        public IReadOnlyList<string> Installed() => Printers;
+        public string? WindowsDefault() => Printers[0];
     }
 
     /// <summary>Opens each PDF with PDFium as PdfiumPrinter does and "prints" its pages.</summary>

@@ -2,6 +2,7 @@ using JalnoBex.Client.Core;
 using JalnoBex.Client.Ipc;
 using JalnoBex.Client.Printing.Pdf;
 using JalnoBex.Client.Registration;
+using JalnoBex.Client.UI;
 using JalnoBex.Isolation;
 using JalnoBex.Server.Tools;
 using Microsoft.Win32;
@@ -82,6 +83,40 @@ public class StartTests
         finally
         {
             Registry.CurrentUser.DeleteSubKeyTree(root, throwOnMissingSubKey: false);
+        }
+    }
+
+    [Fact]
+    public void The_tray_starts_and_processes_a_file_a_second_launch_forwards()
+    {
+        string data = TempDir();
+        var store = new SettingsStore(data);
+        store.Save(new ClientSettings { WatchDownloads = false });
+        string scope = "test-" + Guid.NewGuid().ToString("N");
+        string job = Path.Combine(data, "forwarded.cprint");
+        File.WriteAllText(job, "not a package");
+        var instance = new SingleInstance(scope);
+        Assert.True(instance.TryBecomeOwner());
+        var app = new TrayApp(instance, store, [], ["--bogus"], []);
+        try
+        {
+            // The second launch runs on another thread: the owner's name is held by this one.
+            bool forwarded = false;
+            var launch = new Thread(() =>
+            {
+                using var second = new SingleInstance(scope);
+                forwarded = !second.TryBecomeOwner() && second.Forward(job);
+            });
+            launch.Start();
+            launch.Join();
+            Assert.True(forwarded);
+            string history = Path.Combine(data, "history.log");
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(history) && File.ReadAllLines(history).Length == 2, 15000));
+            Assert.Contains("(command line)", File.ReadAllLines(history)[0]);
+        }
+        finally
+        {
+            app.ExitThread();
         }
     }
 
