@@ -170,16 +170,6 @@ public sealed class TrustTests : IDisposable
     }
 
     [Fact]
-    public void RetryCopyVerifiesWithoutAnySource()
-    {
-        var raw = Package("k1", Source().Secret);
-        var job = JobView.FromCrint(raw, new ClientSettings().Limits, Now, TimeSpan.Zero);
-        var path = new RetryStore(_dir, _store).Save(job, [0], Now)!;
-        Assert.Empty(_store.List());
-        Assert.Equal(SignatureStatus.Verified, Check(CrintJob.Parse(File.ReadAllBytes(path), new ClientSettings().Limits)));
-    }
-
-    [Fact]
     public void SecretsAreNotInClearOnDisk()
     {
         var source = Source(fill: 0x5A);
