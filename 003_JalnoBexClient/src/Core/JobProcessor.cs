@@ -285,7 +285,7 @@ public sealed class JobProcessor(
             PrinterChoice choice = PrinterResolver.Resolve(doc.Printing, cfg, catalogInstalled, catalogDefault);
             if (choice.Name == null)
             {
-                // Failed, not refused: a document that found no printer is kept for a retry.
+                // A document that found no printer has failed, so it is kept for a retry.
                 results[i] = new DocumentResult(i, name, JobOutcome.Failed, choice.Error, 0);
                 plan.Add(new PlannedDocument(i, name, null, doc.Printing.Copies, doc.Pdf.Length, choice.Error));
                 continue;
@@ -301,8 +301,8 @@ public sealed class JobProcessor(
         // printer.
         var printerNames = Enumerable.Range(0, n).Where(i => choices[i] != null).ToList();
 
-        // With no printer for any document, Finish records every document as failed without
-        // asking for confirmation.
+        // With no printer for any document, Finish records the results without asking for
+        // confirmation.
         if (printerNames.Count == 0)
             return Finish(job, Complete(results), choices);
 

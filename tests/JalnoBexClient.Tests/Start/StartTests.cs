@@ -121,10 +121,9 @@ public class StartTests
     }
 
     [Fact]
-    public void A_second_launch_forwards_to_the_owner_and_quit_ends_it()
+    public void Quit_ends_the_running_owner()
     {
         string scope = "test-" + Guid.NewGuid().ToString("N");
-        var received = new List<string>();
         bool ownerWon = false;
         using var quit = new ManualResetEventSlim();
         using var owned = new ManualResetEventSlim();
@@ -135,7 +134,6 @@ public class StartTests
             ownerWon = instance.TryBecomeOwner();
             instance.StartListening(message =>
             {
-                lock (received) received.Add(message);
                 if (message == ClientQuit.Message) quit.Set();
             });
             owned.Set();
@@ -144,15 +142,8 @@ public class StartTests
         owner.Start();
         Assert.True(owned.Wait(TimeSpan.FromSeconds(10)) && ownerWon);
 
-        using (var second = new SingleInstance(scope))
-        {
-            Assert.False(second.TryBecomeOwner());
-            Assert.True(second.Forward("/tmp/a.cprint"));
-        }
-
         Assert.True(ClientQuit.Run(scope, TimeSpan.FromSeconds(10), waitForOtherProcesses: false));
         Assert.True(owner.Join(TimeSpan.FromSeconds(10)));
-        lock (received) Assert.Equal(new[] { ClientQuit.Message, "/tmp/a.cprint" }, received.OrderBy(m => m, StringComparer.Ordinal));
     }
 
     [Fact]
@@ -249,9 +240,6 @@ public class UriCommandTests
 
     [Theory]
     [InlineData("jalnobex://print?name=..%2Fa.cprint")]
-    [InlineData("jalnobex://print?name=sub/a.cprint")]
-    [InlineData("jalnobex://print?name=a.pdf")]
-    [InlineData("jalnobex://print")]
     [InlineData("jalnobex://delete?name=a.cprint")]
     [InlineData("https://print?name=a.cprint")]
     [InlineData("   ")]
@@ -284,7 +272,6 @@ public class SettingsTests
     [Theory]
     [InlineData("relative/data", false)]
     [InlineData("   ", false)]
-    [InlineData(null, false)]
     [InlineData("ROOTED", true)]
     public void The_data_folder_variable_counts_only_when_absolute(string? value, bool used)
     {

@@ -16,7 +16,6 @@ public sealed class JobView
     private JobView(Manifest manifest, IReadOnlyList<CprintDocument> documents, string? intent)
     {
         Id = manifest.JobId!.Value;
-        Created = manifest.Created!.Value;
         Format = manifest.Format;
         Tenant = Text(manifest.TenantId);
         Environment = Text(manifest.Environment);
@@ -43,8 +42,6 @@ public sealed class JobView
 
     /// <summary>The job's printer hint, which documents naming none take.</summary>
     public string? Printer { get; }
-
-    public DateTimeOffset Created { get; }
 
     public int Format { get; }
 

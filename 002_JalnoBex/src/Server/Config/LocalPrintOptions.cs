@@ -152,8 +152,8 @@ public sealed class PrintingOptions
     /// <summary>Attempts in total for a transient CUPS failure (chapter 07.4).</summary>
     public int MaxAttempts { get; set; } = 2;
 
-    /// <summary>Delays between attempts, in order.</summary>
-    public TimeSpan[] RetryDelays { get; set; } = [TimeSpan.FromSeconds(5)];
+    /// <summary>Delays between attempts, in order; 5 seconds when none is set.</summary>
+    public TimeSpan[] RetryDelays { get; set; } = [];
 
     /// <summary>
     /// After this many jobs of one printer have failed, the printer is no longer used by the queue (chapter 07.4): a queue that

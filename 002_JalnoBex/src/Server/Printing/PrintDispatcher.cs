@@ -154,7 +154,7 @@ public sealed class PrintDispatcher(
                 log.LogWarning("Job {JobId} attempt {Attempt} failed, retrying: {Error}", id, meta.Attempts, ex.Message);
                 _states[id] = "queued";
                 var delays = printing.RetryDelays;
-                var delay = delays.Length == 0 ? TimeSpan.Zero : delays[Math.Min(meta.Attempts, delays.Length) - 1];
+                var delay = delays.Length == 0 ? TimeSpan.FromSeconds(5) : delays[Math.Min(meta.Attempts, delays.Length) - 1];
                 // Stopping ends the wait early; the job then stays spooled.
                 await Task.Delay(delay, time, lifetime.ApplicationStopping).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
             }

@@ -1,6 +1,5 @@
 using System.Drawing.Printing;
 using System.Runtime.Versioning;
-using JalnoBex.Server.Config;
 using JalnoBex.Server.Printing.Cups;
 
 namespace JalnoBex.Server.Printing;
@@ -11,11 +10,11 @@ internal static class PrinterBackends
     public static IInstalledPrinters InstalledPrinters() =>
         OperatingSystem.IsWindows() ? new WindowsPrinters() : new CupsPrinterList(new ProcessCupsRunner());
 
-    /// <param name="submitTimeout">How long lp may take (CUPS only); the configuration's default when not given.</param>
-    public static IPdfPrinter Printer(Func<PdfProbe?> probe, Func<TimeSpan>? submitTimeout = null) =>
+    /// <param name="submitTimeout">How long lp may take (CUPS only).</param>
+    public static IPdfPrinter Printer(Func<PdfProbe?> probe, Func<TimeSpan> submitTimeout) =>
         OperatingSystem.IsWindows()
             ? new PdfiumPrintDocumentPrinter(probe)
-            : new CupsPrinter(new ProcessCupsRunner(), probe, submitTimeout ?? (() => new PrintingOptions().SubmitTimeout));
+            : new CupsPrinter(new ProcessCupsRunner(), probe, submitTimeout);
 
     [SupportedOSPlatform("windows")]
     private sealed class WindowsPrinters : IInstalledPrinters

@@ -4,6 +4,7 @@ using JalnoBex.Server.Config;
 using JalnoBex.Server.Printing.Cups;
 using JalnoBex.Server.Security;
 using JalnoBex.Server.Tools;
+using Microsoft.Extensions.Configuration;
 
 namespace JalnoBex.Tests.Server;
 
@@ -22,6 +23,13 @@ public class PrintRuleTests
 
         Assert.Equal(status, (int)response.StatusCode);
         Assert.Equal(calls, server.Lp.Calls.Count);
+    }
+
+    [Fact]
+    public void ConfiguredRetryDelays_ReplaceTheDefault()
+    {
+        var config = new ConfigurationBuilder().AddInMemoryCollection([new("LocalPrint:Printing:RetryDelays:0", "00:00:01")]).Build();
+        Assert.Equal([TimeSpan.FromSeconds(1)], config.GetSection("LocalPrint").Get<LocalPrintOptions>()!.Printing.RetryDelays);
     }
 
     [Fact]

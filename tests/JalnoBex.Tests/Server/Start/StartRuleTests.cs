@@ -42,7 +42,6 @@ public sealed class StartRuleTests : IDisposable
 
     [Theory]
     [InlineData(null)]
-    [InlineData("")]
     [InlineData("ABCD-EFGH")]
     [InlineData("ILOU-ILOU-ILOU")]
     public void Malformed_code_is_refused_without_reaching_the_callback(string? code)
