@@ -40,16 +40,16 @@ public sealed class ServerStartTests(StartServer server) : IClassFixture<StartSe
     public async Task Ping_takes_the_key_and_throttles_failures_by_the_forwarded_address()
     {
         var client = server.CreateClient();
-        var ok = await client.SendAsync(Ping(StartServer.Key, "10.0.0.1"));
+        var ok = await client.SendAsync(Ping(StartServer.Key, "192.0.2.11"));
         Assert.Equal("ok", (await ok.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("status").GetString());
 
         // Limits:AuthFailuresPerMinute is 3: three 401s, then 429 with Retry-After for that address only.
         for (var i = 0; i < 3; i++)
-            Assert.Equal(HttpStatusCode.Unauthorized, (await client.SendAsync(Ping("wrong", "10.0.0.1"))).StatusCode);
-        var throttled = await client.SendAsync(Ping("wrong", "10.0.0.1"));
+            Assert.Equal(HttpStatusCode.Unauthorized, (await client.SendAsync(Ping("wrong", "192.0.2.11"))).StatusCode);
+        var throttled = await client.SendAsync(Ping("wrong", "192.0.2.11"));
         Assert.Equal(HttpStatusCode.TooManyRequests, throttled.StatusCode);
         Assert.True(throttled.Headers.RetryAfter?.Delta > TimeSpan.Zero);
-        Assert.Equal(HttpStatusCode.Unauthorized, (await client.SendAsync(Ping("wrong", "10.0.0.2"))).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.SendAsync(Ping("wrong", "192.0.2.12"))).StatusCode);
     }
 
     [Fact]
@@ -85,9 +85,9 @@ public sealed class ServerStartTests(StartServer server) : IClassFixture<StartSe
 
         Assert.Equal(0, CliCommands.RevokeKey([keyId], server.Paths, new StringWriter(), new StringWriter()));
         var refusedAt = DateTime.UtcNow.AddSeconds(10);
-        while ((await client.SendAsync(Ping(key, "10.0.0.7"))).StatusCode == HttpStatusCode.OK && DateTime.UtcNow < refusedAt)
+        while ((await client.SendAsync(Ping(key, "192.0.2.17"))).StatusCode == HttpStatusCode.OK && DateTime.UtcNow < refusedAt)
             await Task.Delay(200);
-        Assert.Equal(HttpStatusCode.Unauthorized, (await client.SendAsync(Ping(key, "10.0.0.8"))).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.SendAsync(Ping(key, "192.0.2.18"))).StatusCode);
 
         Assert.Equal(1, CliCommands.RevokeKey(["no-such-key"], server.Paths, new StringWriter(), new StringWriter()));
     }
