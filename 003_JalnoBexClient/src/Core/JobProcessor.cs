@@ -285,8 +285,7 @@ public sealed class JobProcessor(
             PrinterChoice choice = PrinterResolver.Resolve(doc.Printing, cfg, catalogInstalled, catalogDefault);
             if (choice.Name == null)
             {
-                // A document that found no printer has failed, so it is kept for a retry.
-                results[i] = new DocumentResult(i, name, JobOutcome.Failed, choice.Error, 0);
+                results[i] = new DocumentResult(i, name, JobOutcome.Refused, choice.Error, 0);
                 plan.Add(new PlannedDocument(i, name, null, doc.Printing.Copies, doc.Pdf.Length, choice.Error));
                 continue;
             }
@@ -301,8 +300,8 @@ public sealed class JobProcessor(
         // printer.
         var printerNames = Enumerable.Range(0, n).Where(i => choices[i] != null).ToList();
 
-        // With no printer for any document, Finish records the results without asking for
-        // confirmation.
+        // With no printer for any document, Finish records every document as refused without
+        // asking for confirmation.
         if (printerNames.Count == 0)
             return Finish(job, Complete(results), choices);
 

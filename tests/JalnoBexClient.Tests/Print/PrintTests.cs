@@ -209,23 +209,26 @@ public sealed class PrintTests : IDisposable
     }
 
     [Fact]
-    public void PartialPrint_SavesASignedRetryCopy_ThatPrintsOnceThePrinterIsAllowed()
+    public void PartialPrint_SavesASignedRetryCopy_ThatPrintsOnceThePrinterWorks()
     {
-        _settings.AllowedPrinters = ["Office"];
-        string path = Package("two.cprint", printers: ["Office", "Lab"]);
+        _catalog.Printers = ["Office", "Lab", "Attic"];
+        _settings.AllowedPrinters = ["Office", "Lab"];
+        _printer.FailOn = "Lab";
+        string path = Package("three.cprint", printers: ["Office", "Lab", "Attic"]);
 
         Print(path);
 
-        Assert.Equal(["Printed", "Failed"], History().Select(h => h[0]));
-        Assert.Contains("not in the list of allowed printers", History()[1][3]);
+        Assert.Equal(["Printed", "Failed", "Refused"], History().Select(h => h[0]));
+        Assert.Equal("Printing failed: The printer is not available.", History()[1][3]);
+        Assert.Contains("not in the list of allowed printers", History()[2][3]);
         string retry = Assert.Single(_retries.Pending());
         Assert.False(File.Exists(path));
 
-        _settings.AllowedPrinters = ["Office", "Lab"];
+        _printer.FailOn = null;
         Print(retry);
 
         Assert.Equal(["Office|1|COPY|Invoice 1.pdf|1", "Lab|1|COPY|Invoice 2.pdf|2"], _printer.Jobs);
-        Assert.Equal("Printed", History().Last()[0]);
+        Assert.Equal(["Printed"], History().Skip(3).Select(h => h[0]));
         Assert.Empty(_retries.Pending());
     }
 
@@ -240,31 +243,28 @@ public sealed class PrintTests : IDisposable
         Assert.False(File.Exists(Path.Combine(_dir, "history.log")));
     }
 
-    [Theory]
-    [InlineData("unknown source")]
-    [InlineData("no printer")]
-    public void FileThatMayPrintLater_IsKept_AndOneWithoutAPrinterIsOfferedForRetry(string reason)
+    [Fact]
+    public void FileFromAnUnknownSource_IsKept_AndNotOfferedForRetry()
     {
-        string path = Package("later.cprint", printers: reason == "no printer" ? "Basement" : "Office");
-        if (reason == "unknown source")
-            _sources.Remove("bc-key-1");
+        string path = Package("later.cprint");
+        _sources.Remove("bc-key-1");
 
         Print(path);
 
         Assert.Empty(_printer.Jobs);
         Assert.True(File.Exists(path));
-        Assert.Equal(reason == "no printer", _retries.Pending().Contains(path));
+        Assert.DoesNotContain(path, _retries.Pending());
     }
 
     [Fact]
     public void DocumentsPrintedBefore_AreSkipped_WhenTheFileIsOpenedAgain()
     {
         _settings.DeleteFileAfterPrint = false;
-        _catalog.Printers = ["Office"];
+        _printer.FailOn = "Lab";
         string path = Package("per-document.cprint", printers: ["Office", "Lab"]);
         Print(path);
 
-        _catalog.Printers = ["Office", "Lab"];
+        _printer.FailOn = null;
         Start();
         Print(path);
 
@@ -320,10 +320,13 @@ public sealed class PrintTests : IDisposable
     {
         public readonly List<string> Jobs = [];
         public readonly ManualResetEventSlim Hold = new(true);
+        public string? FailOn;
 
         public int Print(byte[] pdf, string jobName, PrintRequest request, CancellationToken ct)
         {
             Hold.Wait(ct);
+            if (request.PrinterName == FailOn)
+                throw new InvalidOperationException("The printer is not available.");
             using var doc = new PdfiumRenderer().Open(pdf);
             lock (Jobs)
                 Jobs.Add($"{request.PrinterName}|{request.Copies}|{request.Watermark}|{jobName}|{doc.PageCount}");

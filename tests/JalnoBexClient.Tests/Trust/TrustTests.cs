@@ -95,6 +95,7 @@ public sealed class TrustTests : IDisposable
     [InlineData("too large", 1, "too large")]
     [InlineData("garbage", 1, "neither a provisioning string nor an existing file")]
     [InlineData("damaged", 1, "damaged")]
+    [InlineData("null tenant", 1, "lacks its tenant, environment, key id or key")]
     [InlineData("none", 2, "Usage: --add-source")]
     public void AddSourceAnswers(string input, int code, string message)
     {
@@ -106,6 +107,8 @@ public sealed class TrustTests : IDisposable
             "too large" => new[] { "--add-source", FileWith("big.cpsource", Encoding.UTF8.GetBytes(Source().ToText() + new string(' ', 9000))) },
             "garbage" => new[] { "--add-source", "no such thing" },
             "damaged" => new[] { "--add-source", "CPSRC1:bm90IGpzb24=" },
+            "null tenant" => new[] { "--add-source", "CPSRC1:" + Convert.ToBase64String(Encoding.UTF8.GetBytes(
+                "{\"version\":2,\"tenantId\":null,\"environment\":\"Production\",\"keyId\":\"k1\",\"secret\":\"" + Convert.ToBase64String(new byte[32]) + "\"}")) },
             _ => new[] { "--add-source" },
         };
         var result = Run(args);
