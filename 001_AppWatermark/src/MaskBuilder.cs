@@ -519,8 +519,10 @@ namespace App.Watermark
         {
             int startX = (offsetX + cellX) * scale - originX;
             int startY = (offsetY + cellY) * scale - originY;
-            int length = (horizontal ? blockWidth : blockHeight) * scale;
-            int across = (horizontal ? blockHeight : blockWidth) * scale;
+            // A block that touches the last, partial cell row or column is cut at the strip's edge.
+            int rows = pixels.Length / stripWidth;
+            int length = Math.Min((horizontal ? blockWidth : blockHeight) * scale, horizontal ? stripWidth - startX : rows - startY);
+            int across = Math.Min((horizontal ? blockHeight : blockWidth) * scale, horizontal ? rows - startY : stripWidth - startX);
             int regularLines = 0;
             var runs = new List<int>(32);
             double[] fractions = { 0.25, 0.5, 0.75 };

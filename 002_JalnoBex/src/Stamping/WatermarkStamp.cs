@@ -246,13 +246,18 @@ internal static class WatermarkStamp
         // The ink area is the baseline for judging whether enough of the stamp shows after
         // stamping.
         var ink = StampPainter.CountInk(coverage);
+        // Kept so that a stamp that stays invisible leaves no ink behind for the next candidate.
+        var before = span.ToArray();
         var verdict = StampPainter.DrawOnWhite(span, buffer.Width, buffer.Height, buffer.Stride, plan, coverage);
         if (!StampPainter.IsCoverageAdequate(verdict, ink))
         {
             // The low-tone pass writes over the same pixels as the first pass.
             verdict = StampPainter.DrawAnywhere(span, buffer.Width, buffer.Height, buffer.Stride, plan, coverage);
             if (!StampPainter.IsCoverageAdequate(verdict, ink))
+            {
+                before.CopyTo(span);
                 return StampPlan.Failure("the stamp stayed invisible");
+            }
         }
 
         return plan with { Changed = verdict };

@@ -38,6 +38,21 @@ public class WatermarkStampTests
     }
 
     [Fact]
+    public void ApplyRequired_StampsTheDiagonal_WhenStripesReachThePartCellAtTheEdge()
+    {
+        using var page = Render(595, 842);
+        Assert.NotEqual(0, page.Height % 3); // 3 px cells at this dpi
+        // Ruled lines, two pixels dark and two light, over the bottom 10 mm.
+        var pixels = page.AsSpan();
+        for (var y = page.Height - 60; y < page.Height; y++)
+            if (y % 4 < 2) pixels.Slice(y * page.Stride, page.Width * 4).Fill(20);
+
+        var plan = WatermarkStamp.ApplyRequired(page, Dpi, "CONFIDENTIAL COPY");
+
+        Assert.InRange(plan.AngleDeg, 50f, 60f);
+    }
+
+    [Fact]
     public void ApplyRequired_RefusesAPageTooSmallForAnyStamp()
     {
         using var page = Render(20, 20);

@@ -54,7 +54,7 @@ public sealed class JobLedger
         // both create an entry for the same job.
         lock (gate)
         {
-            Trim(now, keyId);
+            Trim(now, keyId, key);
             if (entries.TryGetValue(key, out var existing))
             {
                 // Same job id with a different body is a conflict, never a replay of the other
@@ -114,14 +114,15 @@ public sealed class JobLedger
 
     /// <summary>
     /// Drops expired entries for all keys, then oldest entries of this key until one slot is free,
-    /// for example capacity 3 with 3 held removes the oldest one.
+    /// for example capacity 3 with 3 held removes the oldest one. A job id still held needs no
+    /// slot, so nothing is dropped for it.
     /// </summary>
-    private void Trim(DateTimeOffset now, string keyId)
+    private void Trim(DateTimeOffset now, string keyId, string heldKey)
     {
         foreach (var (key, entry) in entries)
             if (now - entry.At > ttl) entries.TryRemove(key, out _);
         var mine = entries.Where(e => e.Value.KeyId == keyId).ToList();
-        if (mine.Count < capacityPerKey) return;
+        if (mine.Count < capacityPerKey || entries.ContainsKey(heldKey)) return;
         foreach (var (key, _) in mine.OrderBy(e => e.Value.At).Take(mine.Count - capacityPerKey + 1))
             entries.TryRemove(key, out _);
     }

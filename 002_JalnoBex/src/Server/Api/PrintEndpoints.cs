@@ -168,6 +168,16 @@ public static class PrintEndpoints
         // leaves no output or spool files behind.
         if (dispatcher.IsDraining) return Failure(503, "Server is shutting down.");
 
+        // Keep one batch from turning into an unbounded wait: count what will be queued
+        // per printer and refuse the whole batch before saving or spooling anything. A job that
+        // is only saved is never queued.
+        var perPrinter = plan.GroupBy(p => p.Printer.SystemName, StringComparer.OrdinalIgnoreCase)
+                             .Max(g => g.Sum(d => d.Document.Printing.Copies));
+        if (options.Output.Mode != OutputMode.SaveToFolder && perPrinter > limits.MaxQueuePerPrinter)
+            return Failure(422,
+                $"The request needs {perPrinter} print jobs on one printer; the limit is {limits.MaxQueuePerPrinter}. " +
+                "Send fewer documents or copies per request.");
+
         // SaveToFolder mode (or dual mode): write the files. Whether the job also prints is decided
         // by this server's config, never by anything the sender wrote into its file.
         var output = options.Output;
@@ -182,20 +192,10 @@ public static class PrintEndpoints
                 catch (OutputFullException) { return Failure(507, "The output folder is full."); }
                 saved.Add(id);
             }
-            // In SaveToFolder mode the job ends here with 200, and the queue-size check and
-            // spooling below never run.
+            // In SaveToFolder mode the job ends here with 200, and the spooling below never runs.
             if (output.Mode == OutputMode.SaveToFolder)
                 return Success(StatusCodes.Status200OK, job, plan, "saved", [.. saved]);
         }
-
-        // Keep one batch from turning into an unbounded wait: count what will be queued
-        // per printer and refuse the whole batch before spooling anything.
-        var perPrinter = plan.GroupBy(p => p.Printer.SystemName, StringComparer.OrdinalIgnoreCase)
-                             .Max(g => g.Sum(d => d.Document.Printing.Copies));
-        if (perPrinter > limits.MaxQueuePerPrinter)
-            return Failure(422,
-                $"The request needs {perPrinter} print jobs on one printer; the limit is {limits.MaxQueuePerPrinter}. " +
-                "Send fewer documents or copies per request.");
 
         var spool = sp.GetRequiredService<SpoolStore>();
         var printJobs = new List<PrintJob>();

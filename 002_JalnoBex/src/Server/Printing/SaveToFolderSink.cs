@@ -15,19 +15,20 @@ public sealed class SaveToFolderSink(IOptionsMonitor<LocalPrintOptions> options)
 
     /// <summary>Saved as "{jobId}_{safeName}", so two documents of the same name never overwrite each other.</summary>
     /// <exception cref="OutputFullException">The folder would grow past OutputMaxBytes.</exception>
-    public async Task SaveAsync(string jobId, string safeName, byte[] pdf, CancellationToken ct)
+    public Task SaveAsync(string jobId, string safeName, byte[] pdf, CancellationToken ct)
     {
         var current = options.CurrentValue;
         var folder = current.Output.Folder;
         UnixSecurity.CreateDirectory(folder);
         var path = FileNameSanitizer.ResolveInside(folder, jobId + "_" + safeName);
-        // As in the spool, the lock covers only the size check.
+        // As in the spool, the file is written under the lock of the size check, so the next save counts it.
         lock (_gate)
         {
             var used = new DirectoryInfo(folder).EnumerateFiles().Sum(f => f.Length);
             if (used + pdf.Length > current.Limits.OutputMaxBytes) throw new OutputFullException();
+            File.WriteAllBytes(path, pdf);
         }
-        await File.WriteAllBytesAsync(path, pdf, ct);
+        return Task.CompletedTask;
     }
 
     /// <summary>Deletes files last written more than RetentionDays ago; returns how many.</summary>

@@ -36,9 +36,10 @@ public static partial class PdfValidator
         if (tail.LastIndexOf(Eof) < 0)
             return PdfCheck.Truncated;
 
-        // Encryption is looked for only in the tail, where the trailer sits; names are decoded
-        // first so escaped spellings match too.
-        if (EncryptRegex().IsMatch(DecodeNames(Encoding.Latin1.GetString(tail))))
+        // Encryption is looked for in the whole file: a linearized file or a large xref stream puts
+        // the trailer far from the end. Names are decoded first so escaped spellings match too.
+        var text = DecodeNames(Encoding.Latin1.GetString(pdf));
+        if (EncryptRegex().IsMatch(text))
             return PdfCheck.Encrypted;
 
         // Rough page estimate from the /Type /Page object count — good enough
@@ -46,7 +47,7 @@ public static partial class PdfValidator
         // (/Page#73) are names too and must count the same as the literal
         // form the driver writes.
         estimatedPages = Math.Max(1,
-            PageRegex().Count(DecodeNames(Encoding.Latin1.GetString(pdf))));
+            PageRegex().Count(text));
         // Zero page matches still yields 1, so the estimate is never below one.
         return PdfCheck.Ok;
     }

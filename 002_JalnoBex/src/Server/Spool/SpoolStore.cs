@@ -38,8 +38,8 @@ public sealed partial class SpoolStore(IOptionsMonitor<LocalPrintOptions> option
     public async Task<SpoolMeta> SaveAsync(
         string jobId, string name, string queue, string keyId, byte[] pdf, CancellationToken ct, string? watermark = null)
     {
-        // The lock covers only the size check, so concurrent saves can each pass it and together
-        // exceed SpoolMaxBytes.
+        // The PDF is written under the same lock as the size check, so the next save counts it and
+        // concurrent saves together never exceed SpoolMaxBytes.
         lock (this.gate)
         {
             // Only .pdf files count toward the limit; sidecars and .tmp files do not, and an
@@ -49,11 +49,11 @@ public sealed partial class SpoolStore(IOptionsMonitor<LocalPrintOptions> option
             {
                 throw new SpoolFullException();
             }
+            File.WriteAllBytes(this.PdfPath(jobId), pdf);
         }
         SpoolMeta meta = new() { JobId = jobId, Name = name, Queue = queue, KeyId = keyId, CreatedUtc = time.GetUtcNow(), Status = SpoolStatus.Pending, Watermark = watermark };
         // The PDF is written before its sidecar, so a crash between them leaves a PDF that ReadAll
         // never returns.
-        await File.WriteAllBytesAsync(this.PdfPath(jobId), pdf, ct);
         UnixSecurity.HardenFile(this.PdfPath(jobId));
         await this.WriteMetaAsync(meta);
         return meta;

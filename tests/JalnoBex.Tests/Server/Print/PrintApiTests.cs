@@ -29,7 +29,8 @@ public class PrintApiTests
     [Fact]
     public async Task Sync_PrintsEveryPageStampedThroughLp_AndAReplayGivesTheSameAnswer()
     {
-        using var server = new PrintServer();
+        // A key at its capacity still replays the job id it holds.
+        using var server = new PrintServer(o => o.Limits.IdempotencyCapacity = 1);
         var client = server.Client();
         var package = PrintServer.Package(TestPdf.Create(2, "Invoice"), watermark: "COPY");
 
