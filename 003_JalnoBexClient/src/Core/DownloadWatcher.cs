@@ -125,10 +125,10 @@ public sealed class DownloadWatcher : IDownloadWatcher, IDisposable
             _thread.Start();
         }
         TryAttach();
-        // On a network share change notifications are not delivered reliably, so the folder
-        // is safety-rescanned on a timer there, watcher or not.
-        if (IsUnc(_folder) || _fsw is null)
-            _rescanTimer = new Timer(_ => { _rescan = true; Wake(); }, null, _rescanInterval, _rescanInterval);
+        // Change notifications are not delivered reliably on a network share, and a watcher stops
+        // for good when its folder is removed, so the folder is safety-rescanned on a timer,
+        // watcher or not.
+        _rescanTimer = new Timer(_ => { _rescan = true; Wake(); }, null, _rescanInterval, _rescanInterval);
         Wake(); // pick up the files already waiting
     }
 
@@ -330,8 +330,9 @@ public sealed class DownloadWatcher : IDownloadWatcher, IDisposable
             if (_rescan)
             {
                 _rescan = false;
-                // After a watcher error or a missing folder, a watcher is attached here once the
-                // folder is reachable again. TryAttach does nothing if a watcher already exists.
+                // After a watcher error or a removed folder, a new watcher is attached here once the
+                // folder is reachable again, in place of the old one.
+                Detach();
                 TryAttach(); // the watcher object rearms nothing itself once it errors or loses the queue
                 if (_recoverClaims)
                 {

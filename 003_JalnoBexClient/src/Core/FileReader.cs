@@ -20,10 +20,10 @@ public static class FileReader
         {
             try
             {
-                // Sharing write and delete access lets the file be opened while its writer or a
-                // cleaner still holds it.
+                // Sharing delete access lets the file be opened while a cleaner holds it; a writer
+                // still copying it in makes the open fail, and it is tried again.
                 using var stream = new FileStream(path, FileMode.Open, FileAccess.Read,
-                    FileShare.Read | FileShare.Write | FileShare.Delete);
+                    FileShare.Read | FileShare.Delete);
                 // The size is checked before allocating, so a file over the limit is never read
                 // into memory.
                 if (stream.Length > maxBytes)

@@ -468,13 +468,17 @@ public sealed class JobProcessor(
             Abandon(run, own);
             lock (run)
                 // The driver may have answered in the instant between the
-                // deadline and the bookkeeping above.
-                if (run.Completed) finished = true;
+                // deadline and the bookkeeping above. Once the run is marked
+                // abandoned, the worker records a late print itself.
+                if (run.Completed && !run.Abandoned) finished = true;
         }
         if (!finished)
             throw new TimeoutException(
                 "The printer did not finish within " + Describe(PrintTimeLimit) +
                 ". A Save as dialog may be waiting for an answer. The file was kept; use 'Retry failed prints' in the tray menu.");
+
+        // The driver call is over, so its token source is released from the caller's token.
+        own.Dispose();
 
         // The driver's exception is rethrown with its original stack, so the catch blocks in Run
         // classify it as usual.

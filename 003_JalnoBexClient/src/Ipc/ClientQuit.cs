@@ -13,13 +13,17 @@ public static class ClientQuit
 {
 	public const string Message = "--quit";
 
+	// The name claimed by Run, held until the process ends.
+	private static SingleInstance? _claim;
+
 	/// <param name="waitForOtherProcesses">
 	/// Whether to wait for other client processes in the same session to exit.
 	/// </param>
 	public static bool Run(string? scope, TimeSpan timeout, bool waitForOtherProcesses = true)
 	{
 		var clock = Stopwatch.StartNew();
-		using var single = new SingleInstance(scope);
+		// Not disposed: a claim won here must outlast Run while the installer replaces files.
+		var single = _claim = new SingleInstance(scope);
 
 		// If nothing is running, there is no race and no work: the installer may copy files freely.
 		if (single.TryBecomeOwner())

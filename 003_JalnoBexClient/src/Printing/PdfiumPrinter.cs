@@ -198,8 +198,8 @@ public sealed class PdfiumPrinter : IPdfPrinter
 		}
 
 		// Reached only when the job stopped early with no failure recorded and no cancellation
-		// requested; the partial page count is returned.
-		return page;
+		// requested, such as a page with no graphics surface.
+		throw new OperationCanceledException($"The print job stopped after {page} of {pageCount} page(s).");
 	}
 
 	/// <summary>Opens the PDF and refuses, before any page is printed, one that breaks the limits.</summary>

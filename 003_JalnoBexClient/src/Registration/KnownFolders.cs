@@ -23,13 +23,13 @@ public static partial class KnownFolders
             // Flags 0 and a null token ask for the current user's folder as it is now, following
             // any redirection.
             int result = SHGetKnownFolderPath(ref id, 0, IntPtr.Zero, out IntPtr pointer);
-            if (result == 0 && pointer != IntPtr.Zero)
+            if (pointer != IntPtr.Zero)
             {
                 try
                 {
                     string? path = Marshal.PtrToStringUni(pointer);
-                    // An empty or whitespace path counts as a failure and goes to the fallback.
-                    if (!string.IsNullOrWhiteSpace(path))
+                    // A failure code, or an empty or whitespace path, goes to the fallback.
+                    if (result == 0 && !string.IsNullOrWhiteSpace(path))
                     {
                         return path;
                     }

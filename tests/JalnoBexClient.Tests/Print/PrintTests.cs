@@ -158,7 +158,7 @@ public sealed class PrintTests : IDisposable
     public void Watcher_PrintsACompletedDownload_AndFollowsTheSwitch()
     {
         using var watcher = new DownloadWatcher(_downloads, p => _dispatcher.Enqueue(p, JobOrigin.Watched) != EnqueueResult.Busy,
-            new HistoryLog(_dir, () => true), TimeProvider.System, onGone: _dispatcher.NoteVanished);
+            new HistoryLog(_dir, () => true), TimeProvider.System, onGone: _dispatcher.NoteVanished, rescanInterval: TimeSpan.FromMilliseconds(500));
         watcher.Start();
 
         // A download in progress is not touched; once renamed it is printed and deleted.
@@ -178,6 +178,12 @@ public sealed class PrintTests : IDisposable
         string later = Package("after on.cprint");
         WaitFor(() => _printer.Jobs.Count == 2 && !File.Exists(later) && _dispatcher.IsIdle);
         Assert.True(File.Exists(ignored));
+
+        // A Downloads folder that is removed and made again is still watched.
+        Directory.Delete(_downloads, true);
+        Directory.CreateDirectory(_downloads);
+        string remade = Package("after remake.cprint");
+        WaitFor(() => _printer.Jobs.Count == 3 && !File.Exists(remade) && _dispatcher.IsIdle);
     }
 
     [Fact]

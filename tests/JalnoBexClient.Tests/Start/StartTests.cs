@@ -144,6 +144,17 @@ public class StartTests
 
         Assert.True(ClientQuit.Run(scope, TimeSpan.FromSeconds(10), waitForOtherProcesses: false));
         Assert.True(owner.Join(TimeSpan.FromSeconds(10)));
+
+        // The name stays claimed after Run, so no client starts while the installer replaces files.
+        bool started = true;
+        var launch = new Thread(() =>
+        {
+            using var instance = new SingleInstance(scope);
+            started = instance.TryBecomeOwner();
+        });
+        launch.Start();
+        launch.Join();
+        Assert.False(started);
     }
 
     [Fact]
