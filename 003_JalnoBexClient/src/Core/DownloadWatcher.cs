@@ -180,8 +180,6 @@ public sealed class DownloadWatcher : IDownloadWatcher, IDisposable
         try { _wake.Set(); } catch (ObjectDisposedException) { }
     }
 
-    private static bool IsUnc(string folder) => folder.StartsWith(@"\\", StringComparison.Ordinal);
-
     private void TryAttach()
     {
         lock (_gate)
