@@ -101,7 +101,7 @@ namespace App.Watermark
                     for (int x = 0; x < StripWidth; x++)
                     {
                         byte max = DilatedMaxima[aboveCells + x / CellScale];
-                        previous[x] = max >= 96 && above[x] < MaskBuilder.DarkRatio * max;
+                        previous[x] = max >= MinBrightness && above[x] < DarkRatio * max;
                     }
                 }
 
@@ -113,7 +113,7 @@ namespace App.Watermark
                     {
                         int cell = rowCells + x / CellScale;
                         byte max = DilatedMaxima[cell];
-                        bool dark = max >= 96 && line[x] < MaskBuilder.DarkRatio * max;
+                        bool dark = max >= MinBrightness && line[x] < DarkRatio * max;
                         current[x] = dark;
                         if (dark)
                         {
@@ -174,8 +174,8 @@ namespace App.Watermark
                     return;
                 }
 
-                double pixelWidth = (double)blockWidth * (double)CellScale;
-                double pixelHeight = (double)blockHeight * (double)CellScale;
+                double pixelWidth = (double)blockWidth * CellScale;
+                double pixelHeight = (double)blockHeight * CellScale;
                 double pixelArea = pixelWidth * pixelHeight;
                 double widthMm = blockWidth * MmPerCell;
                 double heightMm = blockHeight * MmPerCell;
@@ -188,7 +188,7 @@ namespace App.Watermark
                         // Fill is the dark fraction of block pixels, 0..1; blocks that are nearly
                         // empty or nearly solid are skipped.
                         double fill = RegionSum(DarkIntegral, x, y, blockWidth, blockHeight) / pixelArea;
-                        if (fill < MaskBuilder.LowFillRatio || fill > MaskBuilder.HighFillRatio)
+                        if (fill < LowFillRatio || fill > HighFillRatio)
                         {
                             continue;
                         }
@@ -202,20 +202,20 @@ namespace App.Watermark
                         {
                             // Stripes need many transitions in one direction and at most
                             // LowerBoundRatio as many in the other.
-                            if (horizontalDensity >= MaskBuilder.DarkRatio && verticalDensity <= MaskBuilder.LowerBoundRatio * horizontalDensity)
+                            if (horizontalDensity >= DarkRatio && verticalDensity <= LowerBoundRatio * horizontalDensity)
                             {
-                                hit = MaskBuilder.HasRegularStripes(PixelBuffer, StripWidth, DilatedMaxima, CellColumns, OffsetCellsX, OffsetCellsY, OriginX, OriginY, CellScale, x, y, blockWidth, blockHeight, true);
+                                hit = HasRegularStripes(PixelBuffer, StripWidth, DilatedMaxima, CellColumns, OffsetCellsX, OffsetCellsY, OriginX, OriginY, CellScale, x, y, blockWidth, blockHeight, true);
                             }
-                            else if (verticalDensity >= MaskBuilder.DarkRatio && horizontalDensity <= MaskBuilder.LowerBoundRatio * verticalDensity)
+                            else if (verticalDensity >= DarkRatio && horizontalDensity <= LowerBoundRatio * verticalDensity)
                             {
-                                hit = MaskBuilder.HasRegularStripes(PixelBuffer, StripWidth, DilatedMaxima, CellColumns, OffsetCellsX, OffsetCellsY, OriginX, OriginY, CellScale, x, y, blockWidth, blockHeight, false);
+                                hit = HasRegularStripes(PixelBuffer, StripWidth, DilatedMaxima, CellColumns, OffsetCellsX, OffsetCellsY, OriginX, OriginY, CellScale, x, y, blockWidth, blockHeight, false);
                             }
                         }
 
                         // A zero edgeThreshold turns off the hatch test for that pass.
-                        if (!hit && edgeThreshold > 0 && fill <= MaskBuilder.FillCutoff && horizontalDensity >= edgeThreshold && verticalDensity >= edgeThreshold)
+                        if (!hit && edgeThreshold > 0 && fill <= FillCutoff && horizontalDensity >= edgeThreshold && verticalDensity >= edgeThreshold)
                         {
-                            hit = MaskBuilder.IsEvenlyFilled(DarkIntegral, IntegralStride, x, y, blockWidth, blockHeight, CellScale, true) && MaskBuilder.IsEvenlyFilled(DarkIntegral, IntegralStride, x, y, blockWidth, blockHeight, CellScale, false);
+                            hit = IsEvenlyFilled(DarkIntegral, IntegralStride, x, y, blockWidth, blockHeight, CellScale, true) && IsEvenlyFilled(DarkIntegral, IntegralStride, x, y, blockWidth, blockHeight, CellScale, false);
                         }
 
                         if (hit)
@@ -268,7 +268,7 @@ namespace App.Watermark
                                 int regionX, int regionY, int regionWidth, int regionHeight)
         {
             var state = new MaskState();
-            byte[] mask = new byte[(long)regionWidth * (long)regionHeight];
+            byte[] mask = new byte[(long)regionWidth * regionHeight];
             Array.Fill(mask, (byte)255);
             // Cell side is about HalfScale mm; e.g. 300 dpi gives round(5.9) = 6 px and MmPerCell
             // = 0.508.
@@ -296,12 +296,12 @@ namespace App.Watermark
             state.CellRows = (bottom + state.CellScale - 1) / state.CellScale - state.OffsetCellsY;
             // Fewer than 5 cells either way cannot hold the smallest block, so the all-255 mask is
             // returned unchanged.
-            if (state.CellColumns < 5 || state.CellRows < 5)
+            if (state.CellColumns < MinGridSize || state.CellRows < MinGridSize)
             {
                 return mask;
             }
 
-            state.PixelBuffer = new byte[(long)state.StripWidth * (long)state.PixelRows];
+            state.PixelBuffer = new byte[(long)state.StripWidth * state.PixelRows];
             for (int row = 0; row < state.PixelRows; row++)
             {
                 // Source is 4 bytes per pixel; only the first three channels feed the luma.
@@ -314,14 +314,14 @@ namespace App.Watermark
             }
 
             state.CellMaxima = new byte[state.CellColumns * state.CellRows];
-            Parallel.For(0, state.CellRows, new Action<int>(state.ComputeCellMaxima));
+            Parallel.For(0, state.CellRows, state.ComputeCellMaxima);
             // Dilating the maxima by 8 cells gives each pixel a local paper brightness reference
             // to judge darkness against.
             state.DilatedMaxima = DilateMax(state.CellMaxima, state.CellColumns, state.CellRows, 8);
             state.CellDarkCounts = new int[state.CellColumns * state.CellRows];
             state.CellHorizontalEdges = new int[state.CellColumns * state.CellRows];
             state.CellVerticalEdges = new int[state.CellColumns * state.CellRows];
-            Parallel.For(0, state.CellRows, new Action<int>(state.CountCellStatistics));
+            Parallel.For(0, state.CellRows, state.CountCellStatistics);
             state.DarkIntegral = BuildIntegral(state.CellDarkCounts, state.CellColumns, state.CellRows);
             state.HorizontalEdgeIntegral = BuildIntegral(state.CellHorizontalEdges, state.CellColumns, state.CellRows);
             state.VerticalEdgeIntegral = BuildIntegral(state.CellVerticalEdges, state.CellColumns, state.CellRows);
@@ -433,7 +433,7 @@ namespace App.Watermark
             {
                 // Alpha is 0 within reach cells of a detection and reaches 1 after ramp more
                 // cells.
-                alpha[i] = Math.Clamp((float)(distance[i] - reach) / (float)ramp, 0f, 1f);
+                alpha[i] = Math.Clamp((float)(distance[i] - reach) / ramp, 0f, 1f);
             }
 
             int[] columnCells = new int[regionWidth];
@@ -483,7 +483,7 @@ namespace App.Watermark
                     float weightX = columnWeights[x];
                     float upper = alpha[top * state.CellColumns + left] * (1f - weightX) + alpha[top * state.CellColumns + nextCell] * weightX;
                     float lower = alpha[below * state.CellColumns + left] * (1f - weightX) + alpha[below * state.CellColumns + nextCell] * weightX;
-                    line[x] = (byte)Math.Round((double)((upper * (1f - weightY) + lower * weightY) * 255f));
+                    line[x] = (byte)Math.Round((upper * (1f - weightY) + lower * weightY) * 255f);
                 }
             }
 
@@ -570,7 +570,7 @@ namespace App.Watermark
                 int lowRun = sorted[sorted.Count / 5];
                 // The longest run must not exceed 4.6 times the 20th-percentile run plus 2; e.g. a
                 // low run of 3 allows up to 15.8.
-                if (lowRun >= 1 && !(sorted[sorted.Count - 1] > 4.6 * lowRun + 2.0))
+                if (lowRun >= 1 && sorted[sorted.Count - 1] <= 4.6 * lowRun + 2.0)
                 {
                     regularLines++;
                 }

@@ -17,7 +17,7 @@ public sealed class PackageArchive
     public const string SignatureFileName = "signature.json";
 
     /// <summary>
-    /// Accepts documents/1.pdf to documents/9999.pdf with no leading zeros, so each page number has
+    /// Accepts documents/1.pdf to documents/9999.pdf with no leading zeros, so each document number has
     /// exactly one spelling.
     /// </summary>
     private static readonly Regex DocumentName = new("^documents/[1-9][0-9]{0,3}\\.pdf$", RegexOptions.CultureInvariant);
@@ -43,8 +43,8 @@ public sealed class PackageArchive
     /// <summary>Whether the name is a well-formed package document name.</summary>
     public static bool IsDocumentPath(string name) => DocumentName.IsMatch(name);
 
-    /// <summary>The package name for a page of the document.</summary>
-    public static string DocumentPath(int page) => $"documents/{page}.pdf";
+    /// <summary>The package name for the document with that number.</summary>
+    public static string DocumentPath(int number) => $"documents/{number}.pdf";
 
     private static WatermarkException Corrupt(string detail) =>
         new($"The file is not a valid .cprint container: {detail}", null);
@@ -212,7 +212,7 @@ public sealed class PackageArchive
             // A member over 1 MiB must be at most 100 times its compressed size. For 2,097,152
             // bytes, csize 20,971 gives 2,097,100 and is refused, while 20,972 gives 2,097,200 and
             // passes.
-            if (usize > 1024 * 1024 && csize * 100 < usize)
+            if (usize > ArchiveLimits.RatioCheckThreshold && csize * ArchiveLimits.MaxCompressionRatio < usize)
             {
                 throw Corrupt($"entry '{name}' has a suspicious compression ratio.");
             }

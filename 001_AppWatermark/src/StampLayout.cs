@@ -27,18 +27,18 @@ public static class StampLayout
 
     private static readonly float[] FallbackSizes = [5f, 4.5f, 4f];
 
-    public static int Luma(byte r, byte g, byte b)
+    public static int Luma(byte b, byte g, byte r)
     {
         // Weights sum to 256, so the shift by 8 divides the sum back out; an all-255 pixel gives
         // 255. The first weight multiplies the first byte of each pixel.
-        return r * 29 + g * 150 + b * 77 >> 8;
+        return b * 29 + g * 150 + r * 77 >> 8;
     }
 
-    public static StampPlan FindStampPlan(ReadOnlySpan<byte> pixels, int widthPx, int heightPx, int stride, int dpi, float diagonalDegrees)
+    public static StampPlan FindStampPlan(ReadOnlySpan<byte> pixels, int widthPx, int heightPx, int stride, int dpi, float textWidthEm)
     {
-        // Pixels are 4 bytes each. The diagonalDegrees parameter is used as a width-per-font-pixel
+        // Pixels are 4 bytes each. The textWidthEm parameter is used as a width-per-font-pixel
         // factor, and the negated comparison also rejects NaN.
-        if (widthPx < 1 || heightPx < 1 || dpi < 1 || !(diagonalDegrees > 0f) || stride < widthPx * 4)
+        if (widthPx < 1 || heightPx < 1 || dpi < 1 || !(textWidthEm > 0f) || stride < widthPx * 4)
         {
             return StampPlan.Failure("invalid input");
         }
@@ -50,72 +50,63 @@ public static class StampLayout
         }
         // First pass: larger sizes are tried first, and only a strip with no ink, including its
         // padding, is accepted.
-        float[] array = PreferredSizes;
-        foreach (float diagonalLength in array)
+        foreach (float fontSizePt in PreferredSizes)
         {
-            if (TryMeasure(diagonalLength, dpi, diagonalDegrees, widthPx, out var metrics))
+            if (TryMeasure(fontSizePt, dpi, textWidthEm, widthPx, out var metrics))
             {
-                ScanMode[] obj = [ScanMode.Fast, ScanMode.Precise];
-                foreach (ScanMode preferredAnchor in obj)
+                foreach (ScanMode preferredAnchor in new[] { ScanMode.Fast, ScanMode.Precise })
                 {
-                    StampPlan? stampPlan = FindInZone(pixels, widthPx, heightPx, stride, dpi, metrics, preferredAnchor, requireClean: true);
-                    if (stampPlan.HasValue)
+                    StampPlan? candidate = FindInZone(pixels, widthPx, heightPx, stride, dpi, metrics, preferredAnchor, requireClean: true);
+                    if (candidate.HasValue)
                     {
-                        return stampPlan.Value;
+                        return candidate.Value;
                     }
                 }
             }
         }
         // Second pass: smaller sizes accept overlap, and the zone with the least overlapping ink
         // wins. Such a plan is marked faint and not clean.
-        float[] array2 = FallbackSizes;
-        foreach (float diagonalLength2 in array2)
+        foreach (float fontSizePt in FallbackSizes)
         {
-            if (!TryMeasure(diagonalLength2, dpi, diagonalDegrees, widthPx, out var metrics2))
+            if (!TryMeasure(fontSizePt, dpi, textWidthEm, widthPx, out var metrics))
             {
                 continue;
             }
-            StampPlan? stampPlan2 = null;
-            long num = long.MaxValue;
-            ScanMode[] obj2 = [ScanMode.Fast, ScanMode.Precise];
-            foreach (ScanMode preferredAnchor2 in obj2)
+            StampPlan? best = null;
+            long leastOverlap = long.MaxValue;
+            foreach (ScanMode preferredAnchor in new[] { ScanMode.Fast, ScanMode.Precise })
             {
-                long overlap;
-                StampPlan? stampPlan3 = FindInZone(pixels, widthPx, heightPx, stride, dpi, metrics2, preferredAnchor2, requireClean: false, out overlap);
+                StampPlan? candidate = FindInZone(pixels, widthPx, heightPx, stride, dpi, metrics, preferredAnchor, requireClean: false, out long overlap);
                 // On equal overlap the strict comparison keeps the Fast zone result.
-                if (stampPlan3.HasValue && overlap < num)
+                if (candidate.HasValue && overlap < leastOverlap)
                 {
-                    stampPlan2 = stampPlan3.Value with { Faint = true, Clean = false };
-                    num = overlap;
+                    best = candidate.Value with { Faint = true, Clean = false };
+                    leastOverlap = overlap;
                 }
             }
-            if (stampPlan2.HasValue)
+            if (best.HasValue)
             {
-                return stampPlan2.Value;
+                return best.Value;
             }
         }
         return StampPlan.Failure("page too small for the stamp");
     }
 
-    private static bool TryMeasure(float diagonalLength, int dpi, float diagonalDegrees, int widthPx, out TextMetrics metrics)
+    private static bool TryMeasure(float fontSizePt, int dpi, float textWidthEm, int widthPx, out TextMetrics metrics)
     {
         // Points to pixels. For example, 8 pt at 300 dpi gives 33.33 px font, a line height of 42,
         // QuietX 17 and PadY 5.
-        float num = diagonalLength * dpi / 72f;
-        int num2 = (int)Math.Ceiling(num * 1.25);
-        int val = (int)Math.Ceiling((double)(diagonalDegrees * num));
-        metrics = new TextMetrics(num, num2, val, (int)Math.Ceiling(num * 0.5), (int)Math.Ceiling(num * 0.15), 0);
+        float fontPx = fontSizePt * dpi / 72f;
+        int lineHeight = (int)Math.Ceiling(fontPx * LineHeightFactor);
+        int textWidth = (int)Math.Ceiling(textWidthEm * fontPx);
+        metrics = new TextMetrics(fontPx, lineHeight, textWidth, (int)Math.Ceiling(fontPx * 0.5), (int)Math.Ceiling(fontPx * 0.15), 0);
         // The text must fit within 95% of the page width. A width of zero or less is rejected.
-        if ((double)val <= (double)widthPx * 0.95 && val >= 1)
-        {
-            return true;
-        }
-        return false;
+        return textWidth <= widthPx * MaxFillRatio && textWidth >= 1;
     }
 
     private static StampPlan? FindInZone(ReadOnlySpan<byte> pixels, int widthPx, int heightPx, int stride, int dpi, TextMetrics metrics, ScanMode preferredAnchor, bool requireClean)
     {
-        return FindInZone(pixels, widthPx, heightPx, stride, dpi, metrics, preferredAnchor, requireClean, out var overlap);
+        return FindInZone(pixels, widthPx, heightPx, stride, dpi, metrics, preferredAnchor, requireClean, out _);
     }
 
     private static StampPlan? FindInZone(ReadOnlySpan<byte> pixels, int widthPx, int heightPx, int stride, int dpi, TextMetrics metrics, ScanMode preferredAnchor, bool requireClean, out long overlap)
@@ -137,92 +128,92 @@ public static class StampLayout
         // Largest row offset to scan: the zone is about a quarter page, at least one line and at
         // most three lines, minus one line. For example, a line height of 42 on a 3300 px page
         // gives an offset range of 0..84.
-        int num = Math.Min(Math.Max(context.pageHeight / 4, context.metrics.LineHeight), Math.Min(context.metrics.LineHeight * 3, context.pageHeight - context.edgeInset)) - context.metrics.LineHeight;
-        int val = Math.Min(context.ToPageRow(0), context.ToPageRow(num));
-        int val2 = Math.Max(context.ToPageRow(0), context.ToPageRow(num));
+        int maxOffset = Math.Min(Math.Max(context.pageHeight / 4, context.metrics.LineHeight), Math.Min(context.metrics.LineHeight * 3, context.pageHeight - context.edgeInset)) - context.metrics.LineHeight;
+        int firstRow = Math.Min(context.ToPageRow(0), context.ToPageRow(maxOffset));
+        int lastRow = Math.Max(context.ToPageRow(0), context.ToPageRow(maxOffset));
         // The ink table covers only this window, plus vertical padding, so CountInk clamps to it.
-        context.windowTop = Math.Max(0, val - context.metrics.PadY);
-        context.windowBottom = Math.Min(context.pageHeight, val2 + context.metrics.LineHeight + context.metrics.PadY);
+        context.windowTop = Math.Max(0, firstRow - context.metrics.PadY);
+        context.windowBottom = Math.Min(context.pageHeight, lastRow + context.metrics.LineHeight + context.metrics.PadY);
         context.inkPrefix = BuildInkPrefix(pixels, context.pageWidth, stride, context.windowTop, context.windowBottom);
-        int num2 = context.pageWidth - context.metrics.TextWidth;
+        int maxX = context.pageWidth - context.metrics.TextWidth;
         // Horizontal step is about 1/128 of the width. The right-most position is always added so
         // the full range is covered.
-        int val3 = Math.Max(1, context.pageWidth / 128);
-        List<int> list = new List<int>();
-        for (int i = 0; i <= num2; i += val3)
+        int step = Math.Max(1, context.pageWidth / 128);
+        List<int> positions = new List<int>();
+        for (int i = 0; i <= maxX; i += step)
         {
-            list.Add(i);
+            positions.Add(i);
         }
-        if (list.Count == 0 || list[list.Count - 1] != num2)
+        if (positions.Count == 0 || positions[positions.Count - 1] != maxX)
         {
-            list.Add(num2);
+            positions.Add(maxX);
         }
-        context.center = (double)num2 / 2.0;
+        context.center = maxX / 2.0;
         // Positions nearest the centre are tried first, so ties favour a centred stamp.
-        list.Sort(context.CompareByCenter);
-        long num3 = long.MaxValue;
+        positions.Sort(context.CompareByCenter);
+        long leastInk = long.MaxValue;
         StampPlan? result = null;
         // Rows are scanned from offset 0 (nearest the edge) inward, and the first row with a
         // zero-ink position ends the search.
-        for (int j = 0; j <= num; j++)
+        for (int j = 0; j <= maxOffset; j++)
         {
-            int num4 = context.ToPageRow(j);
-            foreach (int item in list)
+            int top = context.ToPageRow(j);
+            foreach (int x in positions)
             {
-                long num5;
+                long ink;
                 if (requireClean)
                 {
-                    num5 = context.CountInk(item - context.metrics.QuietX, num4 - context.metrics.PadY, item + context.metrics.TextWidth + context.metrics.QuietX, num4 + context.metrics.LineHeight + context.metrics.PadY);
-                    if (num5 != 0)
+                    ink = context.CountInk(x - context.metrics.QuietX, top - context.metrics.PadY, x + context.metrics.TextWidth + context.metrics.QuietX, top + context.metrics.LineHeight + context.metrics.PadY);
+                    if (ink != 0)
                     {
                         continue;
                     }
                 }
                 else
                 {
-                    num5 = context.CountInk(item, num4, item + context.metrics.TextWidth, num4 + context.metrics.LineHeight);
+                    ink = context.CountInk(x, top, x + context.metrics.TextWidth, top + context.metrics.LineHeight);
                 }
-                if (num5 < num3)
+                if (ink < leastInk)
                 {
-                    num3 = num5;
-                    result = new StampPlan(Draw: true, item, num4, context.metrics.TextWidth, context.metrics.LineHeight, context.metrics.FontPx, Faint: false, context.anchor, num5 == 0, "ok");
+                    leastInk = ink;
+                    result = new StampPlan(Draw: true, x, top, context.metrics.TextWidth, context.metrics.LineHeight, context.metrics.FontPx, Faint: false, context.anchor, ink == 0, "ok");
                     // In clean mode any hit has zero ink. In overlap mode, only a zero count ends
                     // the search early; otherwise the best found so far is kept.
-                    if (requireClean || num5 == 0)
+                    if (requireClean || ink == 0)
                     {
-                        overlap = num5;
+                        overlap = ink;
                         return result;
                     }
                 }
             }
         }
-        overlap = num3;
+        overlap = leastInk;
         return result;
     }
 
     private static int[] BuildInkPrefix(ReadOnlySpan<byte> pixels, int widthPx, int stride, int top, int bottom)
     {
-        int num = bottom - top;
-        int num2 = widthPx + 1;
+        int rows = bottom - top;
+        int rowLength = widthPx + 1;
         // 2-D prefix sum with an extra zero row and column, so any rectangle sum needs four
         // lookups.
-        int[] array = new int[(num + 1) * num2];
-        for (int i = 0; i < num; i++)
+        int[] prefix = new int[(rows + 1) * rowLength];
+        for (int i = 0; i < rows; i++)
         {
-            ReadOnlySpan<byte> readOnlySpan = pixels.Slice((top + i) * stride, widthPx * 4);
-            int num3 = 0;
+            ReadOnlySpan<byte> line = pixels.Slice((top + i) * stride, widthPx * 4);
+            int rowInk = 0;
             for (int j = 0; j < widthPx; j++)
             {
-                if (Luma(readOnlySpan[j * 4], readOnlySpan[j * 4 + 1], readOnlySpan[j * 4 + 2]) < 240)
+                if (Luma(line[j * 4], line[j * 4 + 1], line[j * 4 + 2]) < WhiteThreshold)
                 {
-                    num3++;
+                    rowInk++;
                 }
                 // Each cell equals the cell above plus this row's running count, giving the ink
                 // count of the rectangle ending at that cell.
-                array[(i + 1) * num2 + j + 1] = array[i * num2 + j + 1] + num3;
+                prefix[(i + 1) * rowLength + j + 1] = prefix[i * rowLength + j + 1] + rowInk;
             }
         }
-        return array;
+        return prefix;
     }
 
     private readonly record struct TextMetrics(float FontPx, int LineHeight, int TextWidth, int QuietX, int PadY, int Inset);

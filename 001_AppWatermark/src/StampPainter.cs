@@ -11,24 +11,24 @@ public static class StampPainter
 
     public static int CountInk(ReadOnlySpan<byte> coverage)
     {
-        int num = 0;
+        int count = 0;
         foreach (byte b in coverage)
         {
             if (b != 0)
             {
-                num++;
+                count++;
             }
         }
-        return num;
+        return count;
     }
 
-    public static bool IsCoverageAdequate(int changed, int boxPixels)
+    public static bool IsCoverageAdequate(int changed, int inkPixels)
     {
-        if (boxPixels > 0)
+        if (inkPixels > 0)
         {
-            // Adequate means at least a tenth of the box, and never fewer than 8 pixels. For
-            // example, a 340x42 box needs 1428 pixels.
-            return changed >= Math.Max(8, boxPixels / 10);
+            // Adequate means at least a tenth of the inked pixels, and never fewer than 8 pixels. For
+            // example, 14280 inked pixels need 1428.
+            return changed >= Math.Max(8, inkPixels / 10);
         }
         return false;
     }
@@ -45,71 +45,71 @@ public static class StampPainter
         {
             return 0;
         }
-        int num = (plan.Faint ? 150 : 90);
+        int ink = plan.Faint ? StampLayout.FaintInkValue : StampLayout.InkValue;
         if (!whiteOnly)
         {
             // Anywhere mode draws dark ink (40) on light areas and white on dark ones, using the
             // box's average luma as the test.
-            num = ((AverageLuma(pixels, widthPx, heightPx, stride, plan) >= 128) ? 40 : 255);
+            ink = AverageLuma(pixels, widthPx, heightPx, stride, plan) >= 128 ? 40 : 255;
         }
-        int num2 = 0;
+        int changed = 0;
         for (int i = 0; i < plan.Height; i++)
         {
-            int num3 = plan.Y + i;
+            int y = plan.Y + i;
             // The unsigned cast also skips negative rows and columns.
-            if ((uint)num3 >= (uint)heightPx)
+            if ((uint)y >= (uint)heightPx)
             {
                 continue;
             }
             for (int j = 0; j < plan.Width; j++)
             {
-                int num4 = plan.X + j;
-                if ((uint)num4 >= (uint)widthPx)
+                int x = plan.X + j;
+                if ((uint)x >= (uint)widthPx)
                 {
                     continue;
                 }
-                int num5 = coverage[i * plan.Width + j];
-                if (num5 == 0)
+                int alpha = coverage[i * plan.Width + j];
+                if (alpha == 0)
                 {
                     continue;
                 }
-                int num6 = num3 * stride + num4 * 4;
+                int offset = y * stride + x * 4;
                 // White-only mode leaves any pixel that already has ink, using the same threshold
                 // as the layout scan.
-                if (whiteOnly && StampLayout.Luma(pixels[num6], pixels[num6 + 1], pixels[num6 + 2]) < 240)
+                if (whiteOnly && StampLayout.Luma(pixels[offset], pixels[offset + 1], pixels[offset + 2]) < StampLayout.WhiteThreshold)
                 {
                     continue;
                 }
                 // Linear blend: coverage 255 gives the ink value; with ink 90, coverage 128 on
                 // white gives (255*127+90*128)/255 = 172. The fourth byte is left as it is.
-                int num7 = (pixels[num6] * (255 - num5) + num * num5) / 255;
-                int num8 = (pixels[num6 + 1] * (255 - num5) + num * num5) / 255;
-                int num9 = (pixels[num6 + 2] * (255 - num5) + num * num5) / 255;
-                pixels[num6] = (byte)num7;
-                pixels[num6 + 1] = (byte)num8;
-                pixels[num6 + 2] = (byte)num9;
-                num2++;
+                int blue = (pixels[offset] * (255 - alpha) + ink * alpha) / 255;
+                int green = (pixels[offset + 1] * (255 - alpha) + ink * alpha) / 255;
+                int red = (pixels[offset + 2] * (255 - alpha) + ink * alpha) / 255;
+                pixels[offset] = (byte)blue;
+                pixels[offset + 1] = (byte)green;
+                pixels[offset + 2] = (byte)red;
+                changed++;
             }
         }
-        return num2;
+        return changed;
     }
 
     private static int AverageLuma(ReadOnlySpan<byte> pixels, int widthPx, int heightPx, int stride, StampPlan plan)
     {
-        long num = 0L;
-        long num2 = 0L;
+        long sum = 0L;
+        long count = 0L;
         for (int i = Math.Max(0, plan.Y); i < Math.Min(heightPx, plan.Y + plan.Height); i++)
         {
             for (int j = Math.Max(0, plan.X); j < Math.Min(widthPx, plan.X + plan.Width); j++)
             {
-                int num3 = i * stride + j * 4;
-                num += StampLayout.Luma(pixels[num3], pixels[num3 + 1], pixels[num3 + 2]);
-                num2++;
+                int offset = i * stride + j * 4;
+                sum += StampLayout.Luma(pixels[offset], pixels[offset + 1], pixels[offset + 2]);
+                count++;
             }
         }
-        if (num2 != 0L)
+        if (count != 0L)
         {
-            return (int)(num / num2);
+            return (int)(sum / count);
         }
         // An empty box is treated as white.
         return 255;

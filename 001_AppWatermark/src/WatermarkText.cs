@@ -15,17 +15,17 @@ public static class WatermarkText
             return null;
         }
         // The length check counts UTF-16 units before trimming.
-        if (watermark.Length > 64)
+        if (watermark.Length > MaxLength)
         {
             throw new WatermarkException("'watermark' is too long.", null);
         }
-        bool flag = false;
+        bool hasVisibleCharacter = false;
         foreach (Rune rune in watermark.EnumerateRunes())
         {
             UnicodeCategory unicodeCategory = Rune.GetUnicodeCategory(rune);
             // Quote, ampersand, apostrophe, angle brackets and backslash are rejected along with
             // invisible and unassigned characters.
-            if (unicodeCategory is UnicodeCategory.LineSeparator or UnicodeCategory.ParagraphSeparator or UnicodeCategory.Control or UnicodeCategory.Format or UnicodeCategory.Surrogate or UnicodeCategory.PrivateUse or UnicodeCategory.OtherNotAssigned || rune.Value is 34 or 38 or 39 or 60 or 62 or 92)
+            if (unicodeCategory is UnicodeCategory.LineSeparator or UnicodeCategory.ParagraphSeparator or UnicodeCategory.Control or UnicodeCategory.Format or UnicodeCategory.Surrogate or UnicodeCategory.PrivateUse or UnicodeCategory.OtherNotAssigned || rune.Value is '"' or '&' or '\'' or '<' or '>' or '\\')
             {
                 throw new WatermarkException("'watermark' contains characters that are not allowed.", null);
             }
@@ -52,21 +52,21 @@ public static class WatermarkText
                 case UnicodeCategory.OtherSymbol:
                     // Records that at least one character would show. Spaces and separators do not
                     // count.
-                    flag = true;
+                    hasVisibleCharacter = true;
                     break;
             }
         }
-        string text = watermark.Trim();
+        string trimmed = watermark.Trim();
         // Whitespace-only text means no watermark (null) rather than an error.
-        if (text.Length == 0)
+        if (trimmed.Length == 0)
         {
             return null;
         }
         // This can only be reached by text made of non-space marks alone, such as combining marks.
-        if (!flag)
+        if (!hasVisibleCharacter)
         {
             throw new WatermarkException("'watermark' has no visible characters.", null);
         }
-        return text;
+        return trimmed;
     }
 }
