@@ -1,16 +1,5 @@
 using System;
 
-namespace JalnoBex.Core
-{
-    /// <summary>
-    /// Looks up key bytes by tenant, environment and key id.
-    /// </summary>
-    public interface ISourceKeys
-    {
-        byte[]? Find(string tenantId, string environment, string keyId);
-    }
-}
-
 namespace App.Watermark
 {
     public static class ImageRotator
@@ -23,7 +12,7 @@ namespace App.Watermark
                                double sourceCenterX, double sourceCenterY, double targetCenterX, double targetCenterY, double angleDeg,
                                int originX, int originY, int outputWidth, int outputHeight)
         {
-            double radians = angleDeg * 3.14159265358979323846 / 180.0;
+            double radians = angleDeg * Math.PI / 180.0;
             double cos = Math.Cos(radians);
             double sin = Math.Sin(radians);
             byte[] output = new byte[(long)outputWidth * outputHeight];
@@ -68,10 +57,9 @@ namespace App.Watermark
         {
             // The unsigned comparison rejects negative and too-large coordinates in one test;
             // out-of-range taps read as 0.
-            byte value = (unchecked((uint)x >= (uint)width || (uint)y >= (uint)height))
-                ? (byte)0
+            return (uint)x >= (uint)width || (uint)y >= (uint)height
+                ? 0
                 : source[y * width + x];
-            return value;
         }
     }
 }
