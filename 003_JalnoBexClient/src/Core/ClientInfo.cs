@@ -8,7 +8,7 @@ namespace JalnoBex.Client.Core;
 public static class ClientInfo
 {
     /// <summary>Normalisation of versions onto the one scale the client compares and reports in.</summary>
-    public static Version Normalize(Version v) => v.WithoutBuildRevision();
+    public static Version Normalize(Version v) => v.WithoutRevision();
 
     /// <summary>
     /// The fallback is 1.0.0 when the assembly carries no version.

@@ -198,10 +198,10 @@ public sealed class JobProcessor(
             return Refuse("The file could not be read: " + ex.Message, null, origin: origin);
         }
 
-        CrintJob raw;
+        CprintJob raw;
         try
         {
-            raw = CrintJob.Parse(bytes, cfg.Limits);
+            raw = CprintJob.Parse(bytes, cfg.Limits);
         }
         catch (JobRejectedException ex)
         {
@@ -236,7 +236,7 @@ public sealed class JobProcessor(
         JobView job;
         try
         {
-            job = JobView.FromCrint(raw, cfg.Limits, time.GetUtcNow(), maxAge);
+            job = JobView.FromCprint(raw, cfg.Limits, time.GetUtcNow(), maxAge);
         }
         catch (JobRejectedException ex)
         {
@@ -360,7 +360,7 @@ public sealed class JobProcessor(
             try
             {
                 var request = new PrintRequest(
-                    choices[i], requestCopies[i], cfg.FitToPage, cfg.MaxPages, cfg.MaxDpi, job.Intent);
+                    choices[i], requestCopies[i], cfg.FitToPage, cfg.MaxPages, cfg.MaxDpi, job.Watermark);
                 int pages = PrintWithinLimit(job, i, name, choices[i], multi, request, ct);
                 // A multi-document file is marked per DOCUMENT here; the job id
                 // is added once every document is done.

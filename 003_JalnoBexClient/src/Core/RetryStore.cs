@@ -44,7 +44,7 @@ public sealed class RetryStore : IRetryStore
             byte[] package = DocumentWriter.Write(
                 "local-retry", key, name, now,
                 job.Tenant ?? "", job.Environment ?? "",
-                job.Printer ?? "", job.Name, retained, job.Intent, job.Format, job.Company);
+                job.Printer ?? "", job.Name, retained, job.Watermark, job.Format, job.Company);
 
             Directory.CreateDirectory(RetryDirectory);
             // Only the first 8 characters of the GUID are used, so two copies could share a name

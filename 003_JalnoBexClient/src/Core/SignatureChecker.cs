@@ -18,7 +18,7 @@ public static class SignatureChecker
         "This file was not sent by a Business Central you have connected to this PC. In Business Central, choose Connect This PC (Anslut den "
         + "här datorn) on the Cloud Printers page (Molnskrivare).";
 
-    public static SignatureResult Check(CrintJob package, ClientSettings settings, ISourceKeys keys)
+    public static SignatureResult Check(CprintJob package, ClientSettings settings, ISourceKeys keys)
     {
         bool allowUnsigned = settings.AllowUnsigned;
         var signature = package.Signature();

@@ -6,13 +6,13 @@ using JalnoBex.Protocol;
 
 namespace JalnoBex.Tests.Model;
 
-/// <summary>The shared .cprint model as the server reads it (CrintJob.Parse, then JobView.FromCrint).</summary>
+/// <summary>The shared .cprint model as the server reads it (CprintJob.Parse, then JobView.FromCprint).</summary>
 public class CprintModelTests
 {
     private static readonly byte[] Key = Encoding.ASCII.GetBytes("0123456789abcdef0123456789abcdef");
     private static readonly DateTimeOffset Now = new(2025, 3, 1, 12, 0, 0, TimeSpan.Zero);
     private static readonly JobLimits Limits = new(1024 * 1024, 256, 5, 4 * 1024 * 1024);
-    private static readonly CliCommand Server = new("server", new Version(1, 2, 0), "Update the JalnoBex Server.", "Update the server to that version.");
+    private static readonly ReaderProgram Server = new("server", new Version(1, 2, 0), "Update the JalnoBex Server.", "Update the server to that version.");
 
     private static byte[] Pdf(int n) => Encoding.ASCII.GetBytes($"%PDF-1.4\n% document {n}\n%%EOF\n");
 
@@ -25,7 +25,7 @@ public class CprintModelTests
             "tenant-1", "PROD", "", "Invoices", documents.Length == 0 ? [Doc(1), Doc(2, "Lab", 3)] : documents, watermark, format, "CRONUS", requires);
 
     private static JobView Read(byte[] package, TimeSpan? maxAge = null) =>
-        JobView.FromCrint(CrintJob.Parse(package, Limits), Limits, Now, maxAge ?? TimeSpan.FromHours(24), Server);
+        JobView.FromCprint(CprintJob.Parse(package, Limits), Limits, Now, maxAge ?? TimeSpan.FromHours(24), Server);
 
     /// <summary>Replaces one member of a package, leaving the rest (and the signature) as written.</summary>
     private static byte[] Replace(byte[] package, string name, byte[] content)
@@ -44,12 +44,12 @@ public class CprintModelTests
     [Fact]
     public void SignedTwoDocumentPackage_ReadsBackWhatWasWritten()
     {
-        var raw = CrintJob.Parse(Write(), Limits);
+        var raw = CprintJob.Parse(Write(), Limits);
         Assert.Equal(new Signer("source", "tenant-1/PROD/bc-key-1", null), raw.Signer);
 
-        var job = JobView.FromCrint(raw, Limits, Now, TimeSpan.FromHours(24), Server);
+        var job = JobView.FromCprint(raw, Limits, Now, TimeSpan.FromHours(24), Server);
         Assert.Equal(Guid.Parse("6f9619ff-8b86-d011-b42d-00c04fc964ff"), job.Id);
-        Assert.Equal(("Invoices", "tenant-1", "PROD", "CRONUS", "COPY"), (job.Name, job.Tenant, job.Environment, job.Company, job.Intent));
+        Assert.Equal(("Invoices", "tenant-1", "PROD", "CRONUS", "COPY"), (job.Name, job.Tenant, job.Environment, job.Company, job.Watermark));
         Assert.Equal(["Invoice 1.pdf", "Invoice 2.pdf"], job.Documents.Select(d => d.Name));
         Assert.Equal(["Office", "Lab"], job.Documents.Select(d => d.Printing.Printer()));
         Assert.Equal([1, 3], job.Documents.Select(d => d.Printing.Copies));
@@ -60,9 +60,9 @@ public class CprintModelTests
     public void ChangedManifest_FailsTheMac()
     {
         byte[] package = Write();
-        var raw = CrintJob.Parse(package, Limits);
+        var raw = CprintJob.Parse(package, Limits);
         string manifest = Encoding.UTF8.GetString(raw.Body().Span).Replace("\"copies\":3", "\"copies\":9");
-        var tampered = CrintJob.Parse(Replace(package, PackageArchive.ManifestFileName, Encoding.UTF8.GetBytes(manifest)), Limits);
+        var tampered = CprintJob.Parse(Replace(package, PackageArchive.ManifestFileName, Encoding.UTF8.GetBytes(manifest)), Limits);
 
         Assert.False(MessageAuthentication.Matches(Key, tampered.Body().Span, tampered.Signature()!.Value));
     }

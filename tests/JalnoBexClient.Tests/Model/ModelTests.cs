@@ -5,7 +5,7 @@ using JalnoBex.Server.Tools;
 
 namespace JalnoBex.Client.Tests.Model;
 
-/// <summary>The client's path through the shared .cprint model: CrintJob.Parse → SignatureChecker.Check → JobView.FromCrint.</summary>
+/// <summary>The client's path through the shared .cprint model: CprintJob.Parse → SignatureChecker.Check → JobView.FromCprint.</summary>
 public class ModelTests
 {
     private const string Tenant = "11111111-2222-3333-4444-555555555555";
@@ -38,11 +38,11 @@ public class ModelTests
     public void SignedTwoDocumentPackage_VerifiesAndReads()
     {
         Trust();
-        var raw = CrintJob.Parse(Package(Secret), Settings.Limits);
+        var raw = CprintJob.Parse(Package(Secret), Settings.Limits);
         Assert.Equal(SignatureStatus.Verified, SignatureChecker.Check(raw, Settings, _store).Status);
 
-        var job = JobView.FromCrint(raw, Settings.Limits, Now, TimeSpan.FromHours(24));
-        Assert.Equal((Guid.Parse("6f9619ff-8b86-d011-b42d-00c04fc964ff"), "Invoices", Tenant, "CRONUS", "COPY"), (job.Id, job.Name, job.Tenant, job.Company, job.Intent));
+        var job = JobView.FromCprint(raw, Settings.Limits, Now, TimeSpan.FromHours(24));
+        Assert.Equal((Guid.Parse("6f9619ff-8b86-d011-b42d-00c04fc964ff"), "Invoices", Tenant, "CRONUS", "COPY"), (job.Id, job.Name, job.Tenant, job.Company, job.Watermark));
         Assert.Equal(["Office|1|False", "Lab|2|True"], job.Documents.Select(d => $"{d.Printing.Printer()}|{d.Printing.Copies}|{d.Printing.RequiresConfirmation}"));
         Assert.Equal(TestPdf.Create(2, "Invoice 2"), job.Documents[1].Pdf);
     }
@@ -51,7 +51,7 @@ public class ModelTests
     public void PackageSignedWithAnotherKey_IsRejectedAsInvalid()
     {
         Trust();
-        var raw = CrintJob.Parse(Package(Enumerable.Repeat((byte)8, 32).ToArray()), Settings.Limits);
+        var raw = CprintJob.Parse(Package(Enumerable.Repeat((byte)8, 32).ToArray()), Settings.Limits);
         var result = SignatureChecker.Check(raw, Settings, _store);
         Assert.Equal(SignatureStatus.Rejected, result.Status);
         Assert.StartsWith("The signature is invalid", result.Message);
@@ -60,22 +60,22 @@ public class ModelTests
     [Fact]
     public void UnsignedPackage_ReportsNoSignature()
     {
-        var raw = CrintJob.Parse(Package(null), Settings.Limits);
+        var raw = CprintJob.Parse(Package(null), Settings.Limits);
         Assert.Null(raw.Signer);
         Assert.Equal(SignatureStatus.UnsignedAllowed, SignatureChecker.Check(raw, new ClientSettings { AllowUnsigned = true }, _store).Status);
-        Assert.Equal(2, JobView.FromCrint(raw, Settings.Limits, Now, TimeSpan.FromHours(24)).Documents.Count);
+        Assert.Equal(2, JobView.FromCprint(raw, Settings.Limits, Now, TimeSpan.FromHours(24)).Documents.Count);
     }
 
     [Fact]
     public void RetryCopy_ReadsBackAndVerifies()
     {
-        var job = JobView.FromCrint(CrintJob.Parse(Package(null), Settings.Limits), Settings.Limits, Now, TimeSpan.Zero);
+        var job = JobView.FromCprint(CprintJob.Parse(Package(null), Settings.Limits), Settings.Limits, Now, TimeSpan.Zero);
         string path = new RetryStore(Path.GetDirectoryName(_store.FilePath)!, _store).Save(job, [1], Now)!;
 
-        var raw = CrintJob.Parse(File.ReadAllBytes(path), Settings.Limits);
+        var raw = CprintJob.Parse(File.ReadAllBytes(path), Settings.Limits);
         Assert.Equal(Signer.LocalRetry, raw.Signer!.Kind);
         Assert.Equal(SignatureStatus.Verified, SignatureChecker.Check(raw, Settings, _store).Status);
-        var copy = JobView.FromCrint(raw, Settings.Limits, Now, TimeSpan.Zero);
-        Assert.Equal(("Invoice 2.pdf", "Lab", 2, "COPY"), (copy.Documents.Single().Name, copy.Documents[0].Printing.Printer(), copy.Documents[0].Printing.Copies, copy.Intent));
+        var copy = JobView.FromCprint(raw, Settings.Limits, Now, TimeSpan.Zero);
+        Assert.Equal(("Invoice 2.pdf", "Lab", 2, "COPY"), (copy.Documents.Single().Name, copy.Documents[0].Printing.Printer(), copy.Documents[0].Printing.Copies, copy.Watermark));
     }
 }

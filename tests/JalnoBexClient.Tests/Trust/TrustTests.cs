@@ -43,12 +43,12 @@ public sealed class TrustTests : IDisposable
     }
 
     /// <summary>A one-page package signed with the key, read as JobProcessor reads it.</summary>
-    private static CrintJob Package(string keyId, byte[] key) => CrintJob.Parse(
+    private static CprintJob Package(string keyId, byte[] key) => CprintJob.Parse(
         DocumentWriter.Write(keyId, key, Guid.NewGuid().ToString(), Now, Tenant, "Production", "Office", "Invoices",
             [new CprintDocument("Invoice.pdf", new PrintHints(null, 1, false), TestPdf.Create(1, "Invoice"))], null, JobView.FormatVersion),
         new ClientSettings().Limits);
 
-    private SignatureStatus Check(CrintJob package) => SignatureChecker.Check(package, new ClientSettings(), _store).Status;
+    private SignatureStatus Check(CprintJob package) => SignatureChecker.Check(package, new ClientSettings(), _store).Status;
 
     private (int Code, string Out, string Error) Run(params string[] args)
     {

@@ -13,7 +13,7 @@ public sealed class JobView
     /// <summary>The newest manifest format this code reads and writes.</summary>
     public const int FormatVersion = 1;
 
-    private JobView(Manifest manifest, IReadOnlyList<CprintDocument> documents, string? intent)
+    private JobView(Manifest manifest, IReadOnlyList<CprintDocument> documents, string? watermark)
     {
         Id = manifest.JobId!.Value;
         Format = manifest.Format;
@@ -21,7 +21,7 @@ public sealed class JobView
         Environment = Text(manifest.Environment);
         Company = Text(manifest.Company);
         Printer = Text(manifest.Printer);
-        Intent = intent;
+        Watermark = watermark;
         Documents = documents;
         Name = Text(manifest.Title) ?? documents[0].Name;
     }
@@ -38,7 +38,7 @@ public sealed class JobView
     public string? Company { get; }
 
     /// <summary>The watermark, normalised by WatermarkText; null for none.</summary>
-    public string? Intent { get; }
+    public string? Watermark { get; }
 
     /// <summary>The job's printer hint, which documents naming none take.</summary>
     public string? Printer { get; }
@@ -51,9 +51,9 @@ public sealed class JobView
     /// Reads and checks the manifest of an opened package. A zero <paramref name="maxAge"/> turns
     /// the age check off. Refusals throw <see cref="JobRejectedException"/>.
     /// </summary>
-    public static JobView FromCrint(CrintJob raw, JobLimits limits, DateTimeOffset now, TimeSpan maxAge, CliCommand? reader = null)
+    public static JobView FromCprint(CprintJob raw, JobLimits limits, DateTimeOffset now, TimeSpan maxAge, ReaderProgram? reader = null)
     {
-        reader ??= CliCommand.Client;
+        reader ??= ReaderProgram.Client;
         try
         {
             var manifest = JsonSerializer.Deserialize<Manifest>(raw.Body().Span, Manifest.Json) ?? throw Bad("it is empty");
@@ -101,17 +101,17 @@ public sealed class JobView
                 documents.Add(new CprintDocument(name, new PrintHints(Text(entry.Printer) ?? Text(manifest.Printer), copies, entry.RequiresConfirmation), pdf));
             }
 
-            string? intent;
+            string? watermark;
             try
             {
-                intent = manifest.Watermark is null ? null : WatermarkText.NormalizeText(manifest.Watermark);
+                watermark = manifest.Watermark is null ? null : WatermarkText.NormalizeText(manifest.Watermark);
             }
             catch (WatermarkException ex)
             {
                 throw new JobRejectedException("The file's watermark is not accepted: " + ex.Message, ex);
             }
 
-            return new JobView(manifest, documents, intent);
+            return new JobView(manifest, documents, watermark);
         }
         catch (JsonException ex)
         {

@@ -12,14 +12,14 @@ public static class DocumentWriter
     /// The package bytes. With <paramref name="key"/> null the package is unsigned; otherwise
     /// signature.json holds the HMAC-SHA256 of manifest.json under <paramref name="keyId"/>.
     /// </summary>
-    public static byte[] Write(string? keyId, byte[]? key, string id, DateTimeOffset created, string tenantId, string environment,
+    public static byte[] Write(string? keyId, byte[]? key, string jobId, DateTimeOffset created, string tenantId, string environment,
         string printer, string title, IReadOnlyList<CprintDocument> documents, string? watermark, int format,
         string? company = null, IReadOnlyDictionary<string, string>? requires = null)
     {
         var manifest = new Manifest
         {
             Format = format,
-            JobId = Guid.Parse(id),
+            JobId = Guid.Parse(jobId),
             Created = created.ToUniversalTime(),
             TenantId = tenantId,
             Environment = environment,

@@ -70,8 +70,8 @@ public static class PrintEndpoints
         JobView job;
         try
         {
-            var archive = CrintJob.Parse(blob, extractLimits);
-            job = JobView.FromCrint(
+            var archive = CprintJob.Parse(blob, extractLimits);
+            job = JobView.FromCprint(
                 archive, extractLimits, TimeProvider.System.GetUtcNow(), limits.MaxJobAge,
                 ServerReader);
         }
@@ -207,7 +207,7 @@ public static class PrintEndpoints
                 var id = SpoolStore.NewJobId();
                 try
                 {
-                    var meta = await spool.SaveAsync(id, p.SafeName, p.Printer.Queue, key.Id, p.Document.Pdf, ct, job.Intent);
+                    var meta = await spool.SaveAsync(id, p.SafeName, p.Printer.Queue, key.Id, p.Document.Pdf, ct, job.Watermark);
                     printJobs.Add(new PrintJob(meta, p.Printer));
                     jobIds.Add(id);
                 }
@@ -303,7 +303,7 @@ public static class PrintEndpoints
             RetryAfterSeconds = 30
         };
 
-    private static CliCommand ServerReader { get; } =
+    private static ReaderProgram ServerReader { get; } =
         new("server", AppVersion.Current(),
             "Update the JalnoBex Server.",
             "Update the JalnoBex Server.");

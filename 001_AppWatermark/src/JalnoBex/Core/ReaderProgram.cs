@@ -8,9 +8,9 @@ namespace JalnoBex.Core;
 /// <param name="Version">This program's version.</param>
 /// <param name="FormatHint">What to do about a newer format.</param>
 /// <param name="VersionHint">What to do about a package that needs a newer version.</param>
-public sealed record CliCommand(string Name, Version Version, string FormatHint, string VersionHint)
+public sealed record ReaderProgram(string Name, Version Version, string FormatHint, string VersionHint)
 {
     /// <summary>The client as a reader.</summary>
-    public static CliCommand Client { get; } =
+    public static ReaderProgram Client { get; } =
         new("client", AppVersion.Current(), "Update JalnoBex on this PC.", "Update JalnoBex on this PC.");
 }

@@ -6,14 +6,14 @@ namespace JalnoBex.Core;
 
 /// <summary>
 /// An opened .cprint package: the checked container, its manifest bytes and its signature, before
-/// the manifest is read (<see cref="JobView.FromCrint"/> reads it, after the signature check).
+/// the manifest is read (<see cref="JobView.FromCprint"/> reads it, after the signature check).
 /// </summary>
-public sealed class CrintJob
+public sealed class CprintJob
 {
     private readonly byte[] _manifest;
     private readonly PackageSignature? _signature;
 
-    private CrintJob(PackageArchive archive, byte[] manifest, PackageSignature? signature)
+    private CprintJob(PackageArchive archive, byte[] manifest, PackageSignature? signature)
     {
         Archive = archive;
         _manifest = manifest;
@@ -35,21 +35,21 @@ public sealed class CrintJob
     public ReadOnlyMemory<byte> Body() => _manifest;
 
     /// <summary>Opens the container and reads manifest.json and signature.json; refusals throw <see cref="JobRejectedException"/>.</summary>
-    public static CrintJob Parse(byte[] bytes, JobLimits limits)
+    public static CprintJob Parse(byte[] bytes, JobLimits limits)
     {
         try
         {
             var archive = PackageArchive.Open(bytes, limits.Archive);
             byte[] manifest = archive.ReadEntry(PackageArchive.ManifestFileName);
             if (!archive.ContainsEntry(PackageArchive.SignatureFileName))
-                return new CrintJob(archive, manifest, null);
+                return new CprintJob(archive, manifest, null);
 
             var signature = JsonSerializer.Deserialize<PackageSignature>(archive.ReadEntry(PackageArchive.SignatureFileName), Manifest.Json);
             if (signature?.KeyId is not { Length: > 0 } || signature.Value is not { Length: > 0 })
                 throw new JobRejectedException("The file's signature (signature.json) is incomplete.", null);
             if (signature.Algorithm != MessageAuthentication.Algorithm)
                 throw new JobRejectedException("The file is signed with '" + signature.Algorithm + "', which this version of JalnoBex does not know. Update JalnoBex.", null, keepFile: true);
-            return new CrintJob(archive, manifest, signature with { TenantId = signature.TenantId ?? "", Environment = signature.Environment ?? "" });
+            return new CprintJob(archive, manifest, signature with { TenantId = signature.TenantId ?? "", Environment = signature.Environment ?? "" });
         }
         catch (JsonException ex)
         {
