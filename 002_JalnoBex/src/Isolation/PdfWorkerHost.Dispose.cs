@@ -16,7 +16,7 @@ internal sealed partial class PdfWorkerHost
 
         _disposed = true;
         Kill();
-        _job?.Dispose();
+        _limits?.Dispose();
         _toWorker.Dispose();
         _fromWorker.Dispose();
         _process.Dispose();

@@ -37,7 +37,7 @@ internal sealed partial class PdfWorkerHost : IDisposable
 
     private readonly WorkerBudget _budget;
     private readonly Process _process;
-    private readonly IWorkerLimits? _job;
+    private readonly IWorkerLimits? _limits;
     private readonly Stream _toWorker;
     private readonly Stream _fromWorker;
     private readonly object _gate = new();
@@ -95,8 +95,8 @@ internal sealed partial class PdfWorkerHost : IDisposable
 
         // The limits are applied only after Start, so the worker runs briefly without them;
         // TryAssign returning false just leaves LimitsApplied false.
-        _job = limitsFactory(_budget.MemoryLimitBytes);
-        LimitsApplied = _job?.TryAssign(_process) ?? false;
+        _limits = limitsFactory(_budget.MemoryLimitBytes);
+        LimitsApplied = _limits?.TryAssign(_process) ?? false;
 
         // The raw streams are used because the protocol is binary; the text readers and writers
         // would change the bytes.

@@ -79,7 +79,7 @@ internal sealed class PdfiumTextRasterizer : IWatermarkRasterizer
                         throw new InvalidOperationException("The PDF engine could not build the scratch page.");
 
                     var bitmap = PdfiumNative.FPDFBitmap_CreateEx(
-                        width, height, 4, canvas.Scan0, canvas.Stride);
+                        width, height, PdfiumNative.FPDFBitmap_BGRA, canvas.Scan0, canvas.Stride);
                     if (bitmap == IntPtr.Zero)
                         throw new InvalidOperationException("The PDF engine could not create the stamp bitmap.");
                     try
@@ -98,22 +98,22 @@ internal sealed class PdfiumTextRasterizer : IWatermarkRasterizer
 
         // Black text on white: invert so the coverage convention matches the GDI
         // rasteriser (zero background, bright ink).
-        var argb = canvas.AsSpan();
+        var pixels = canvas.AsSpan();
         var coverage = new byte[width * height];
         for (var i = 0; i < coverage.Length; i++)
-            coverage[i] = (byte)(255 - argb[i * 4 + 1]);
+            coverage[i] = (byte)(255 - pixels[i * 4 + 1]);
         return coverage;
     }
 
     private static IntPtr NewText(IntPtr doc, string text, float size)
     {
-        var text1 = PdfiumNative.FPDFPageObj_NewTextObj(doc, Font, size);
-        if (text1 == IntPtr.Zero)
+        var textObject = PdfiumNative.FPDFPageObj_NewTextObj(doc, Font, size);
+        if (textObject == IntPtr.Zero)
             throw new InvalidOperationException("The PDF engine could not create the stamp text.");
-        if (PdfiumNative.FPDFText_SetText(text1, text) == 0)
+        if (PdfiumNative.FPDFText_SetText(textObject, text) == 0)
             throw new InvalidOperationException("The PDF engine could not set the stamp text.");
         // Filled opaque black, which the inversion above relies on.
-        PdfiumNative.FPDFPageObj_SetFillColor(text1, 0, 0, 0, 255);
-        return text1;
+        PdfiumNative.FPDFPageObj_SetFillColor(textObject, 0, 0, 0, 255);
+        return textObject;
     }
 }

@@ -10,7 +10,7 @@ namespace JalnoBex.Stamping;
 /// Thrown when the stamp cannot be placed on a page that otherwise rendered: the caller
 /// refuses the page rather than storing one the printer might run without its stamp.
 /// </summary>
-internal sealed class StampFailedException : System.Exception
+internal sealed class StampFailedException : Exception
 {
     public StampFailedException(string message) : base(message) { }
 }
@@ -41,7 +41,7 @@ internal static class WatermarkStamp
     /// forms. Returns the failed attempt when nothing fits.
     /// </summary>
     public static StampPlan Apply(
-        JalnoBex.Pdf.PixelBuffer buffer, int dpi, string text,
+        PixelBuffer buffer, int dpi, string text,
         IWatermarkRasterizer? rasterizer = null)
     {
         // Blank text has no candidate, so the failure comes back at once without calling the
@@ -66,7 +66,7 @@ internal static class WatermarkStamp
     /// lands, and refuses the page instead of printing it when no stamp can be placed.
     /// </summary>
     public static StampPlan ApplyRequired(
-        JalnoBex.Pdf.PixelBuffer buffer, int dpi, string text,
+        PixelBuffer buffer, int dpi, string text,
         IWatermarkRasterizer? rasterizer = null)
     {
         // Measures the diagonal without writing it, so the straight stamp can still be chosen when
@@ -94,11 +94,11 @@ internal static class WatermarkStamp
     /// no diagonal landed.
     /// </summary>
     internal static StampPlan ApplyDiagonal(
-        JalnoBex.Pdf.PixelBuffer buffer, int dpi, string text,
+        PixelBuffer buffer, int dpi, string text,
         IWatermarkRasterizer? rasterizer = null)
     {
-        if (PrepareDiagonal(buffer, dpi, text, rasterizer, out var earlyout) is not { } done)
-            return earlyout;
+        if (PrepareDiagonal(buffer, dpi, text, rasterizer, out var failure) is not { } done)
+            return failure;
         if (!CellAnalyzer.HasMajorityCoverage(done.Glyph, done.Drawable))
             return StampPlan.Failure("no room for the diagonal");
         return done.Commit(buffer);
@@ -112,19 +112,19 @@ internal static class WatermarkStamp
     {
         /// <summary>
         /// Writes only the glyph pixels that the allow mask lets through and records the number of
-        /// bands written.
+        /// pixels changed.
         /// </summary>
-        public StampPlan Commit(JalnoBex.Pdf.PixelBuffer buffer)
+        public StampPlan Commit(PixelBuffer buffer)
         {
-            var tiles = CellAnalyzer.DarkenCells(
+            var changed = CellAnalyzer.DarkenCells(
                 buffer.AsSpan(), buffer.Width, buffer.Height, buffer.Stride, Plan,
                 Coverage, Allow);
-            return Plan with { Changed = tiles };
+            return Plan with { Changed = changed };
         }
     }
 
     private static DiagonalAttempt? PrepareDiagonal(
-        JalnoBex.Pdf.PixelBuffer buffer, int dpi, string text,
+        PixelBuffer buffer, int dpi, string text,
         IWatermarkRasterizer? rasterizer, out StampPlan failure)
     {
         // Stays the blank-text reason unless a later step records a more specific failure.
@@ -152,7 +152,7 @@ internal static class WatermarkStamp
             // afterwards.
             var coverage = rasterizer.RenderCoverage(text, flat);
             // An empty coverage means the font drew nothing, so no diagonal is attempted.
-            if (!GlyphBounds(coverage, renderWidth, renderHeight, out var centreX, out var centreY))
+            if (!GlyphCentre(coverage, renderWidth, renderHeight, out var centreX, out var centreY))
             {
                 failure = StampPlan.Failure("the engine drew no text");
                 return null;
@@ -181,7 +181,7 @@ internal static class WatermarkStamp
     /// <summary>
     /// The centre of the inked area of a coverage mask; false when nothing was inked.
     /// </summary>
-    private static bool GlyphBounds(byte[] mask, int width, int height, out double centreX, out double centreY)
+    private static bool GlyphCentre(byte[] mask, int width, int height, out double centreX, out double centreY)
     {
         var left = width;
         var right = -1;
@@ -233,7 +233,7 @@ internal static class WatermarkStamp
     /// page, trying the low-tone stamp when the first pass stays invisible.
     /// </summary>
     private static StampPlan ApplyOne(
-        JalnoBex.Pdf.PixelBuffer buffer, int dpi, string text,
+        PixelBuffer buffer, int dpi, string text,
         IWatermarkRasterizer rasterizer)
     {
         var em = rasterizer.MeasureEm(text) * WidthSafety;
@@ -248,18 +248,18 @@ internal static class WatermarkStamp
         var ink = StampPainter.CountInk(coverage);
         // Kept so that a stamp that stays invisible leaves no ink behind for the next candidate.
         var before = span.ToArray();
-        var verdict = StampPainter.DrawOnWhite(span, buffer.Width, buffer.Height, buffer.Stride, plan, coverage);
-        if (!StampPainter.IsCoverageAdequate(verdict, ink))
+        var changed = StampPainter.DrawOnWhite(span, buffer.Width, buffer.Height, buffer.Stride, plan, coverage);
+        if (!StampPainter.IsCoverageAdequate(changed, ink))
         {
             // The low-tone pass writes over the same pixels as the first pass.
-            verdict = StampPainter.DrawAnywhere(span, buffer.Width, buffer.Height, buffer.Stride, plan, coverage);
-            if (!StampPainter.IsCoverageAdequate(verdict, ink))
+            changed = StampPainter.DrawAnywhere(span, buffer.Width, buffer.Height, buffer.Stride, plan, coverage);
+            if (!StampPainter.IsCoverageAdequate(changed, ink))
             {
                 before.CopyTo(span);
                 return StampPlan.Failure("the stamp stayed invisible");
             }
         }
 
-        return plan with { Changed = verdict };
+        return plan with { Changed = changed };
     }
 }

@@ -91,10 +91,10 @@ public sealed class PixelBuffer : IDisposable
     {
         // The pointer is cleared before freeing, so a second Dispose or the finalizer returns
         // early instead of freeing twice.
-        var tmp = _pixels;
-        if (tmp == null) return;
+        var pixels = _pixels;
+        if (pixels == null) return;
         _pixels = null;
-        NativeMemory.Free(tmp);
+        NativeMemory.Free(pixels);
         GC.RemoveMemoryPressure(Length);
     }
 }
