@@ -21,7 +21,7 @@ using Serilog;
 if (args is ["--pdf-worker"])
     return PdfiumWorkerEngine.RunWorker();
 
-// Owner-only files from here on: set before the commands and the host write anything (chapter 09.3).
+// Owner-only files from here on: set before the commands and the host write anything.
 UnixSecurity.TrySetUmask();
 var dataDir = HostPlatform.DefaultDataDir();
 var asService = WindowsServiceHelpers.IsWindowsService();

@@ -4,7 +4,7 @@ namespace JalnoBex.Server.Api;
 
 /// <summary>
 /// Decides which request <c>Host</c> values the pairing endpoint answers to.
-/// The port is enrollment material, so it must not respond to a name the
+/// The endpoint hands out enrollment material, so it must not respond to a name the
 /// certificate does not cover.
 ///
 /// The expected names are the configured hosts, or else the common name of

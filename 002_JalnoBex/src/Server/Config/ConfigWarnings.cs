@@ -3,12 +3,10 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Microsoft.Extensions.Primitives;
 
-using JalnoBex.Server.Config;
-
 namespace JalnoBex.Server.Config;
 
 /// <summary>
-/// The warnings the start-up reports once (chapter 09.4): a setting a previous version supported and that does nothing now, so the
+/// The warnings the start-up reports once: a setting a previous version supported and that does nothing now, so the
 /// person reading the log knows it has no effect.
 /// </summary>
 public static class ConfigWarnings

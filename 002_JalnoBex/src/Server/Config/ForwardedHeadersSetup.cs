@@ -6,7 +6,7 @@ using Microsoft.Extensions.Options;
 
 namespace JalnoBex.Server.Config;
 
-/// <summary>Which proxy addresses the forwarded headers are believed from (chapter 09.8).</summary>
+/// <summary>Which proxy addresses the forwarded headers are believed from.</summary>
 public static class ForwardedHeadersSetup
 {
     /// <summary>
@@ -35,7 +35,7 @@ public static class ForwardedHeadersSetup
 }
 
 /// <summary>
-/// Keeps the last configuration that validated when a changed file is broken (chapter 09.4): the server keeps serving with the
+/// Keeps the last configuration that validated when a changed file is broken: the server keeps serving with the
 /// configuration it had, and the log records the error instead of the process stopping. A valid change takes over at once.
 /// </summary>
 public sealed class LastGoodOptionsMonitor<T> : IOptionsMonitor<T> where T : class

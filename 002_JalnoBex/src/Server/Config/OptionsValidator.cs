@@ -42,20 +42,20 @@ public sealed class OptionsValidator : IValidateOptions<LocalPrintOptions>
         foreach (var p in o.Proxy.KnownProxies)
             if (!IPAddress.TryParse(p, out _)) errors.Add($"Proxy:KnownProxies contains an invalid address '{p}'.");
 
-        var l = o.Limits;
+        var limits = o.Limits;
         // The body carries the PDF plus the rest of the request, so it may never be smaller than
         // the PDF limit, for example 10 MB body with 8 MB PDF passes but 8 MB body with 10 MB PDF
         // fails.
-        if (l.MaxPdfBytes <= 0 || l.MaxBodyBytes < l.MaxPdfBytes)
+        if (limits.MaxPdfBytes <= 0 || limits.MaxBodyBytes < limits.MaxPdfBytes)
             errors.Add("Limits: MaxBodyBytes must be >= MaxPdfBytes > 0.");
-        if (l.MaxPages < 1) errors.Add("Limits:MaxPages must be positive.");
-        if (l.MaxDocumentsPerRequest is < 1 or > 200) errors.Add("Limits:MaxDocumentsPerRequest must be between 1 and 200.");
-        if (l.MaxJobAge <= TimeSpan.Zero || l.IdempotencyTtl <= TimeSpan.Zero) errors.Add("Limits:MaxJobAge and Limits:IdempotencyTtl must be positive.");
-        if (l.IdempotencyCapacity < 1) errors.Add("Limits:IdempotencyCapacity must be positive.");
+        if (limits.MaxPages < 1) errors.Add("Limits:MaxPages must be positive.");
+        if (limits.MaxDocumentsPerRequest is < 1 or > 200) errors.Add("Limits:MaxDocumentsPerRequest must be between 1 and 200.");
+        if (limits.MaxJobAge <= TimeSpan.Zero || limits.IdempotencyTtl <= TimeSpan.Zero) errors.Add("Limits:MaxJobAge and Limits:IdempotencyTtl must be positive.");
+        if (limits.IdempotencyCapacity < 1) errors.Add("Limits:IdempotencyCapacity must be positive.");
         // Zero is allowed here, unlike the other limits.
-        if (l.MaxConnectionsPerIp < 0) errors.Add("Limits:MaxConnectionsPerIp must not be negative.");
-        if (l.OutputMaxBytes < 1) errors.Add("Limits:OutputMaxBytes must be positive.");
-        if (l.MaxQueuePerPrinter < 1) errors.Add("Limits:MaxQueuePerPrinter must be positive.");
+        if (limits.MaxConnectionsPerIp < 0) errors.Add("Limits:MaxConnectionsPerIp must not be negative.");
+        if (limits.OutputMaxBytes < 1) errors.Add("Limits:OutputMaxBytes must be positive.");
+        if (limits.MaxQueuePerPrinter < 1) errors.Add("Limits:MaxQueuePerPrinter must be positive.");
         if (o.Printing.MaxAttempts < 1) errors.Add("Printing:MaxAttempts must be at least 1.");
         if (o.Printing.SubmitTimeout <= TimeSpan.Zero) errors.Add("Printing:SubmitTimeout must be positive.");
         if (o.Printing.PdfCheckPageTimeout <= TimeSpan.Zero) errors.Add("Printing:PdfCheckPageTimeout must be positive.");

@@ -2,13 +2,13 @@ using System.Runtime.InteropServices;
 
 namespace JalnoBex.Server.Platform;
 
-/// <summary>Where the server keeps its state, by platform. The file layout is the same either way (chapter 06.2).</summary>
+/// <summary>Where the server keeps its state, by platform. The file layout is the same either way.</summary>
 public static class HostPlatform
 {
-    /// <summary>The folder the installation, a backup or an external editor may point the server at (chapter 09.4 and 08.10).</summary>
+    /// <summary>The folder the installation, a backup or an external editor may point the server at.</summary>
     public const string DataEnvironmentVariable = "JALNOBEX_SERVER_DATA";
 
-    /// <summary>The fixed place the server keeps its state on Linux, without a user account (chapter 08.10).</summary>
+    /// <summary>The fixed place the server keeps its state on Linux, without a user account.</summary>
     public const string LinuxDataFolder = "/var/lib/jalnobex-server";
 
     public static string DefaultDataDir()
@@ -36,8 +36,8 @@ public static class HostPlatform
 }
 
 /// <summary>
-/// Keeps the configuration and the key files readable by this server only (chapter 09.3), so an API key is not readable by another
-/// local user (chapter 08.10). On Windows the protection is the administrator-only access rule on the folder instead (chapter 09.6).
+/// Keeps the configuration and the key files readable by this server only, so an API key is not readable by another
+/// local user. On Windows the protection is the administrator-only access rule on the folder instead.
 /// </summary>
 public static class UnixSecurity
 {
@@ -52,14 +52,14 @@ public static class UnixSecurity
         UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute;
 
     /// <summary>
-    /// Calls <c>umask(077)</c> in the C library the process already loads, instead of taking a dependency on another NuGet package
-    /// (chapter 09.3). This is glibc's symbol; on Windows there is no process mask to set.
+    /// Calls <c>umask(077)</c> in the C library the process already loads, instead of taking a dependency on another NuGet package.
+    /// This is glibc's symbol; on Windows there is no process mask to set.
     /// </summary>
     [DllImport("libc.so.6", EntryPoint = "umask")]
     private static extern uint UmaskGlibc(uint mask);
 
     /// <summary>
-    /// Tightens one file a previous version of the server may have left too open (chapter 09.3). The folder already restricts it on a
+    /// Tightens one file a previous version of the server may have left too open. The folder already restricts it on a
     /// new installation; this protects an upgraded one. Windows keeps the ACL set at the folder instead and is left alone.
     /// </summary>
     public static void HardenFile(string path)
@@ -72,7 +72,7 @@ public static class UnixSecurity
         {
             // Applied even when the file already has this mode, so a wider mode left by an earlier
             // setup is narrowed.
-            File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+            File.SetUnixFileMode(path, FileMode);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or PlatformNotSupportedException)
         {
@@ -80,7 +80,7 @@ public static class UnixSecurity
         }
     }
 
-    /// <summary>Creates the folder to the given mode: nobody belongs to it but the service account itself (chapter 09.3).</summary>
+    /// <summary>Creates the folder to the given mode: nobody belongs to it but the service account itself.</summary>
     public static void CreateDirectory(string path)
     {
         if (OperatingSystem.IsWindows())
@@ -101,17 +101,17 @@ public static class UnixSecurity
     [DllImport("libc.so.6", EntryPoint = "geteuid")]
     private static extern uint GeteuidGlibc();
 
-    /// <summary>The folder status information to request: the basic status, which holds the type of the entry and its owner (chapter 09.3).</summary>
+    /// <summary>The folder status information to request: the basic status, which holds the type of the entry and its owner.</summary>
     private const uint StatxRequestedInfo = 0x7FF; // STATX_BASIC_STATS
 
-    /// <summary>The kernel's mode bits for the type of the entry (chapter 09.3).</summary>
+    /// <summary>The kernel's mode bits for the type of the entry.</summary>
     private const int S_IFMT = 0xF000;
     private const int S_IFDIR = 0x4000;
 
-    /// <summary>The kernel call's numbers for the architecture the server runs on: one per architecture (chapter 09.3).</summary>
+    /// <summary>The kernel call's numbers for the architecture the server runs on: one per architecture.</summary>
     private static long StatxNumber => RuntimeInformation.ProcessArchitecture == Architecture.Arm64 ? 291 : 332;
 
-    /// <summary>Switches the process umask on Linux, and does nothing on Windows (chapter 09.3).</summary>
+    /// <summary>Switches the process umask on Linux, and does nothing on Windows.</summary>
     /// <returns>False where no umask could be set (a platform whose C library has no such call).</returns>
     public static bool TrySetUmask()
     {
@@ -136,7 +136,7 @@ public static class UnixSecurity
 
     /// <summary>
     /// Ends the start-up if an existing folder is not something the service may trust: a link, a file, a folder another user owns, or
-    /// one the group or others can write to (chapter 09.3). Returns the reason instead of raising an exception so the tests do not
+    /// one the group or others can write to. Returns the reason instead of raising an exception so the tests do not
     /// raise one for every case.
     /// </summary>
     public static string? FolderProblem(string path, uint ownerUid, uint mode, uint effectiveUid)

@@ -44,11 +44,11 @@ public static class PaperSelection
         // A square page counts as portrait.
         var landscape = sizePoints.Width > sizePoints.Height;
         // Points to hundredths of an inch: 612 pt / 72 * 100 = 850 for a US Letter width.
-        var pw = sizePoints.Width / PointsPerInch * 100f;  // page width
-        var ph = sizePoints.Height / PointsPerInch * 100f;
+        var pageWidth = sizePoints.Width / PointsPerInch * 100f;
+        var pageHeight = sizePoints.Height / PointsPerInch * 100f;
         // Printer papers are listed portrait, so the short side is compared with Width whatever
         // the page orientation.
-        var (w, h) = landscape ? (ph, pw) : (pw, ph);      // short side along Width
+        var (w, h) = landscape ? (pageHeight, pageWidth) : (pageWidth, pageHeight);      // short side along Width
 
         // Both sides must be within 8 hundredths; among those, the smallest summed difference
         // wins, and on a tie the printer's own list order decides.
@@ -84,12 +84,12 @@ public static class PaperSelection
         }
 
         // One scale for both axes keeps the aspect ratio; e.g. bounds 800x1100 and bitmap
-        // 1600x2000 give k = 0.4 (800/1600 = 0.5 and 1100/2000 = 0.55, smaller is 0.55? no: 0.5 vs
-        // 0.55 gives 0.5), leaving a vertical gap that centering splits.
-        var k = Math.Min((float)pageBounds.Width / bitmapPixels.Width,
-                         (float)pageBounds.Height / bitmapPixels.Height);
-        var w = bitmapPixels.Width * k;
-        var h = bitmapPixels.Height * k;
+        // 1600x2000 give scale 0.5 (800/1600 = 0.5 and 1100/2000 = 0.55; the smaller wins),
+        // leaving a vertical gap that centering splits.
+        var scale = Math.Min((float)pageBounds.Width / bitmapPixels.Width,
+                             (float)pageBounds.Height / bitmapPixels.Height);
+        var w = bitmapPixels.Width * scale;
+        var h = bitmapPixels.Height * scale;
         return new System.Drawing.RectangleF(
             -hardX + (pageBounds.Width - w) / 2f,
             -hardY + (pageBounds.Height - h) / 2f,

@@ -26,22 +26,22 @@ public sealed class CertificateFiles
     /// <summary>Every way the certificate settings can be wrong, as sentences (empty = fine).</summary>
     public static IReadOnlyList<string> Problems(HttpsOptions o)
     {
-        var p = new List<string>();
+        var problems = new List<string>();
         bool pem = !string.IsNullOrWhiteSpace(o.CertFile) || !string.IsNullOrWhiteSpace(o.KeyFile);
         bool pfx = !string.IsNullOrWhiteSpace(o.PfxFile);
-        if (pem && pfx) p.Add("Listen:Https: use either CertFile and KeyFile, or PfxFile, not both.");
+        if (pem && pfx) problems.Add("Listen:Https: use either CertFile and KeyFile, or PfxFile, not both.");
         if (pem && (string.IsNullOrWhiteSpace(o.CertFile) || string.IsNullOrWhiteSpace(o.KeyFile)))
-            p.Add("Listen:Https: CertFile and KeyFile must be given together.");
+            problems.Add("Listen:Https: CertFile and KeyFile must be given together.");
         if (!string.IsNullOrWhiteSpace(o.PfxPasswordFile) && !pfx)
-            p.Add("Listen:Https:PfxPasswordFile needs PfxFile.");
+            problems.Add("Listen:Https:PfxPasswordFile needs PfxFile.");
         foreach (var (name, file) in new[] {
             ("CertFile", o.CertFile), ("KeyFile", o.KeyFile),
             ("PfxFile", o.PfxFile), ("PfxPasswordFile", o.PfxPasswordFile) })
         {
             if (!string.IsNullOrWhiteSpace(file) && !Path.IsPathFullyQualified(file))
-                p.Add($"Listen:Https:{name} must be an absolute path.");
+                problems.Add($"Listen:Https:{name} must be an absolute path.");
         }
-        return p;
+        return problems;
     }
 
     /// <summary>Reads the configured certificate files, caching until they change. Refuses anything

@@ -1,12 +1,12 @@
 namespace JalnoBex.Server.Security;
 
 /// <summary>Sanitizer for filenames that travel as HTTP headers/paths: the base
-/// <see cref="TextTruncator.A(string?, int)"/> cut to 96 characters, plus ".pdf".</summary>
+/// <see cref="TextTruncator.BaseName(string?, int)"/> cut to 96 characters, plus ".pdf".</summary>
 public static class FileNameSanitizer
 {
     private const int MaxLength = 100; // base 96 + ".pdf"
 
-    public static string Sanitize(string? name) => TextTruncator.A(name, 96) + ".pdf";
+    public static string Sanitize(string? name) => TextTruncator.BaseName(name, 96) + ".pdf";
 
     /// <summary>Full path for a (sanitised) filename inside <paramref name="folder"/>, guaranteed to
     /// stay inside it. The sanitiser allows dots and spaces, so "..\.." passes it unchanged:

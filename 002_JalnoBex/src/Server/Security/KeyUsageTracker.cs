@@ -68,8 +68,8 @@ public static class KeyUsageFile
             if (!File.Exists(paths.KeyUsageFile)) return usage;
             // A file that is not a JSON object, such as an array, is treated as empty. Entries
             // that are not parseable time strings are skipped one by one.
-            if (JsonNode.Parse(File.ReadAllText(paths.KeyUsageFile)) is not JsonObject obj) return usage;
-            foreach (var (id, node) in obj)
+            if (JsonNode.Parse(File.ReadAllText(paths.KeyUsageFile)) is not JsonObject root) return usage;
+            foreach (var (id, node) in root)
                 if (node is JsonValue v && v.TryGetValue<string>(out var text) &&
                     DateTimeOffset.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var t))
                     usage[id] = t;
@@ -83,10 +83,10 @@ public static class KeyUsageFile
 
     public static void Write(ServerPaths paths, IReadOnlyDictionary<string, DateTimeOffset> usage)
     {
-        var obj = new JsonObject();
+        var root = new JsonObject();
         foreach (var (id, time) in usage.OrderBy(kv => kv.Key, StringComparer.OrdinalIgnoreCase))
-            obj[id] = time.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
+            root[id] = time.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
         Platform.UnixSecurity.CreateDirectory(paths.DataDir);
-        AtomicFile.Write(paths.KeyUsageFile, obj.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+        AtomicFile.Write(paths.KeyUsageFile, root.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
     }
 }

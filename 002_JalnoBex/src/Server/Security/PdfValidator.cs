@@ -29,10 +29,10 @@ public static partial class PdfValidator
 
         // Must have an EOF marker near the end; otherwise it's truncated and
         // may be trying to exploit a partial parser.
-        var tailStart = Math.Min(pdf.Length, 2048);
+        var tailLength = Math.Min(pdf.Length, 2048);
         // Only the last 2 KB or less is searched, so a marker buried earlier in a large file does
         // not count.
-        var tail = pdf[^tailStart..];
+        var tail = pdf[^tailLength..];
         if (tail.LastIndexOf(Eof) < 0)
             return PdfCheck.Truncated;
 

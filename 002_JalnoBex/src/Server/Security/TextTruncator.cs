@@ -11,7 +11,7 @@ public static class TextTruncator
     /// sanitised does not become "x.pdf.pdf"), cut to <paramref name="max"/> characters;
     /// "document" when nothing is left.
     /// </summary>
-    public static string A(string? text, int max)
+    public static string BaseName(string? text, int max)
     {
         var s = new string((text ?? "").Where(c => !char.IsControl(c) && !Unsafe.Contains(c)).ToArray()).Trim();
         if (s.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase)) s = s[..^4].TrimEnd();

@@ -274,10 +274,10 @@ public static class CliCommands
 
         if (asJson)
         {
-            var array = new JsonArray();
+            var jsonKeys = new JsonArray();
             foreach (var k in options.ApiKeys)
             {
-                array.Add(new JsonObject
+                jsonKeys.Add(new JsonObject
                 {
                     ["id"] = k.Id,
                     ["label"] = k.Label,
@@ -288,7 +288,7 @@ public static class CliCommands
                     ["enabled"] = k.Enabled,
                 });
             }
-            output.WriteLine(array.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+            output.WriteLine(jsonKeys.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
             return 0;
         }
 

@@ -119,7 +119,7 @@ public static class InstallCommands
             };
         }
         catch (Exception e) when (e is ArgumentException or InvalidOperationException or IdentityNotMappedException
-                                       or UnauthorizedAccessException or IOException or System.Security.Cryptography.CryptographicException)
+                                       or UnauthorizedAccessException or IOException or CryptographicException)
         {
             Console.Error.WriteLine($"{args[0]} failed: {e.Message}");
             return 1;
@@ -241,10 +241,10 @@ public static class InstallCommands
         {
             acl.RemoveAccessRuleAll(rule);
         }
-        foreach (var well in new[] { WellKnownSidType.LocalSystemSid, WellKnownSidType.BuiltinAdministratorsSid })
+        foreach (var wellKnownSid in new[] { WellKnownSidType.LocalSystemSid, WellKnownSidType.BuiltinAdministratorsSid })
         {
             acl.AddAccessRule(new FileSystemAccessRule(
-                new SecurityIdentifier(well, null),
+                new SecurityIdentifier(wellKnownSid, null),
                 FileSystemRights.FullControl,
                 InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                 PropagationFlags.None,

@@ -24,7 +24,7 @@ public sealed class CupsToolMissingException : Exception
 /// <summary>
 /// The one way this program starts another process. Arguments are a list, set with <c>ProcessStartInfo.ArgumentList</c>:
 /// .NET builds the quoted command line itself, so a printer name such as <c>Office "Duplex"; rm -rf /</c> reaches CUPS as a
-/// single argument and cannot be split into several special meanings (chapter 08.8).
+/// single argument and cannot be split into several special meanings.
 /// </summary>
 public sealed class ProcessCupsRunner : ICupsRunner
 {
@@ -94,7 +94,7 @@ public sealed class ProcessCupsRunner : ICupsRunner
         }
 
         // The CUPS commands report errors in the language of the session; their output is matched against English text,
-        // so the process always gets the English locale (chapter 08.17).
+        // so the process always gets the English locale.
         info.Environment["LC_ALL"] = "C";
         info.Environment["LANG"] = "C";
         info.Environment.Remove("LANGUAGE");
@@ -140,11 +140,11 @@ public sealed class ProcessCupsRunner : ICupsRunner
                 {
                     throw; // the server itself is stopping; let the caller cancel, do not report a job failure.
                 }
-                string out0 = await stdout.ConfigureAwait(false);
-                string err0 = await stderr.ConfigureAwait(false);
+                string partialOutput = await stdout.ConfigureAwait(false);
+                string partialError = await stderr.ConfigureAwait(false);
                 // A timed-out run reports exit code -1 with whatever output was read before the
                 // kill.
-                return new CupsResult(-1, out0, err0, TimedOut: true);
+                return new CupsResult(-1, partialOutput, partialError, TimedOut: true);
             }
 
             // WaitForExitAsync has completed here, so ExitCode is available without blocking.

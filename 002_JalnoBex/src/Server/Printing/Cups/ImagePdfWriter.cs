@@ -85,7 +85,7 @@ public sealed class ImagePdfWriter : IDisposable
         WriteBytes(compressed);
         WriteAscii("\nendstream\nendobj\n");
 
-        // The picture is the size of the page, and the page only shows it: the drawing scales it to the page's size (chapter 08.23).
+        // The picture is the size of the page, and the page only shows it: the drawing scales it to the page's size.
         byte[] drawing = Encoding.ASCII.GetBytes($"q {width} 0 0 {height} 0 0 cm /Im0 Do Q\n");
         int contents = BeginObject();
         WriteAscii($"<< /Length {drawing.Length} >>\nstream\n");
@@ -100,7 +100,7 @@ public sealed class ImagePdfWriter : IDisposable
 
     /// <summary>
     /// Writes the page list, the cross references between them and the finish. A document that has no page is not written: the
-    /// spooler would undertake a printing with no content at all (chapter 08.20).
+    /// spooler would undertake a printing with no content at all.
     /// </summary>
     public void Finish()
     {
@@ -127,7 +127,7 @@ public sealed class ImagePdfWriter : IDisposable
         var table = new StringBuilder();
         // The count includes the free entry 0, so three objects give a table of four rows.
         table.Append("xref\n0 ").Append(_offsets.Count + 1).Append('\n');
-        table.Append("0000000000 65535 f \n"); // the first entry is always the free row; it points at nothing (chapter 08.20).
+        table.Append("0000000000 65535 f \n"); // the first entry is always the free row; it points at nothing.
         foreach (long offset in _offsets)
         {
             // Each cross-reference row must be exactly 20 bytes: ten digits, space, five digits,
@@ -156,7 +156,7 @@ public sealed class ImagePdfWriter : IDisposable
         return number;
     }
 
-    /// <summary>The pixel buffer the engine returns (BGRA, with the top row first) packed into rows of red, green, blue (chapter 08.18).</summary>
+    /// <summary>The pixel buffer the engine returns (BGRA, with the top row first) packed into rows of red, green, blue.</summary>
     private static byte[] PackRgb(PixelBuffer image)
     {
         // checked turns an oversized picture into an OverflowException instead of a short buffer.
