@@ -10,9 +10,9 @@ namespace JalnoBex.Client.Core;
 /// rename. A claim that cannot be printed is restored to its original name. When the original name is
 /// taken, it goes to a <c>.refused.cprint</c> sibling instead.
 /// </summary>
-public static partial class ClaimedFile
+public static class ClaimedFile
 {
-    private const string EnvelopeParserExtension = ".cprint";
+    private const string CprintExtension = ".cprint";
 
     /// <summary>A stable short hash of machine and user, written into every claim name.</summary>
     public static string Identity { get; } = ComputeIdentity(Environment.MachineName, UserId());
@@ -162,14 +162,14 @@ public static partial class ClaimedFile
     {
         if (!IsClaim(claimed) || !File.Exists(claimed)) return claimed;
         var basePath = OriginalOf(claimed);
-        // Names explicitly, not by stripping twice: the original already ends in the parser extension.
-        var stem = basePath[..^EnvelopeParserExtension.Length];
+        // Names explicitly, not by stripping twice: the original already ends in the .cprint extension.
+        var stem = basePath[..^CprintExtension.Length];
         List<string> targets =
         [
             basePath,
             stem + ".refused.cprint",
             // Past that, numbered siblings 2 to 9; if all are taken the claim keeps its own name.
-            .. Enumerable.Range(2, 8).Select(i => $"{stem}.refused-{i}{EnvelopeParserExtension}"),
+            .. Enumerable.Range(2, 8).Select(i => $"{stem}.refused-{i}{CprintExtension}"),
         ];
 
         // A rename refused for a moment, for example by a scanner still holding the file, is retried with a

@@ -1,4 +1,4 @@
-using System.Text.Json;
+using System.Text.Json.Serialization;
 using JalnoBex.Core;
 
 namespace JalnoBex.Client.Core;
@@ -32,13 +32,13 @@ public sealed class ClientSettings
     // Whether the client also picks up files that appear in its Downloads folder.
     public bool WatchDownloads { get; set; } = true;
 
-    [System.Text.Json.Serialization.JsonIgnore] public long MaxPdfBytes => Math.Clamp(MaxPdfMegabytes, 1, 250) * 1024L * 1024L;
-    [System.Text.Json.Serialization.JsonIgnore] public long MaxBatchBytes => Math.Clamp(MaxBatchMegabytes, 1, 1000) * 1024L * 1024L;
+    [JsonIgnore] public long MaxPdfBytes => Math.Clamp(MaxPdfMegabytes, 1, 250) * 1024L * 1024L;
+    [JsonIgnore] public long MaxBatchBytes => Math.Clamp(MaxBatchMegabytes, 1, 1000) * 1024L * 1024L;
     /// <summary>
     /// These getters clamp on their own, so the limits stay in range even on an instance that was
     /// never normalized. The 256 is passed as given.
     /// </summary>
-    [System.Text.Json.Serialization.JsonIgnore] public JobLimits Limits => new(MaxPdfBytes, 256, Math.Clamp(MaxDocumentsPerFile, 1, 500), MaxBatchBytes);
+    [JsonIgnore] public JobLimits Limits => new(MaxPdfBytes, 256, Math.Clamp(MaxDocumentsPerFile, 1, 500), MaxBatchBytes);
 
     public ClientSettings Normalize()
     {

@@ -90,11 +90,11 @@ public sealed class DownloadReadiness(IFileProbe probe, TimeSpan? longestWait = 
         // timeout applies.
         if (!HasPartialSuffix(file.Path) && !probe.Exists(file.Path + ".part"))
         {
-            var st = probe.Length(file.Path);
+            var length = probe.Length(file.Path);
             // Readiness needs two checks in a row with the same non-zero length, for example 0
             // then 5000 then 5000, which is ready on the third.
-            var stable = st > 0 && st == file.LastLength;
-            file.LastLength = st;
+            var stable = length > 0 && length == file.LastLength;
+            file.LastLength = length;
             // The open test runs last, and only on a stable, non-empty file.
             readable = stable && probe.OpensWithoutWriter(file.Path);
         }

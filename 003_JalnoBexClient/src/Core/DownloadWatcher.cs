@@ -244,8 +244,8 @@ public sealed class DownloadWatcher : IDownloadWatcher, IDisposable
             if (_thread is null || _pending.ContainsKey(path)) return;
             // A recovered file that has not changed since recovery is picked up only by a
             // scan; a change event with the same size and time is ignored.
-            if (!fromScan && stamp is not null && _quiet.TryGetValue(path, out var still)
-                && stamp.Value.Length == still.Length && stamp.Value.TimeUtc == still.TimeUtc)
+            if (!fromScan && stamp is not null && _quiet.TryGetValue(path, out var recovered)
+                && stamp.Value.Length == recovered.Length && stamp.Value.TimeUtc == recovered.TimeUtc)
                 return;
             // Fingerprint rather than a bare name: a file that reuses the name with new
             // contents is still picked up.
@@ -337,7 +337,7 @@ public sealed class DownloadWatcher : IDownloadWatcher, IDisposable
                     _recoverClaims = false;
                     // This runs before ScanRecent, so the fingerprints of recovered claims are
                     // noted before the scan meets the same files.
-                    ClaimRecovery.Recover(_folder, _isRunningClient, null, null, null, null, null, NoteRecovering, null);
+                    ClaimRecovery.Recover(_folder, _isRunningClient, beforeRestore: NoteRecovering);
                 }
                 ScanRecent();
             }
@@ -398,7 +398,7 @@ public sealed class DownloadWatcher : IDownloadWatcher, IDisposable
         // HashSet.Add returns false for a path that was already logged. A file that times out
         // again on a later pass therefore writes at most one history entry.
         lock (_gate) log = _timedOutLogged.Add(file.Path);
-        if (log) _history.Append(new HistoryEntry(_time.GetUtcNow(), Guid.Empty, Path.GetFileName(file.Path), null, 0, "Ignored",
+        if (log) _history.Append(new HistoryEntry(_time.GetUtcNow(), Guid.Empty, Path.GetFileName(file.Path), null, 0, HistoryKind.Ignored,
             "The download did not finish within 2 minutes. The file was left alone."));
     }
 
@@ -414,7 +414,7 @@ public sealed class DownloadWatcher : IDownloadWatcher, IDisposable
         {
             // A failed hand-over is recorded with its reason and the file is dropped from
             // the pending list; it stays in the folder.
-            _history.Append(new HistoryEntry(_time.GetUtcNow(), Guid.Empty, Path.GetFileName(path), null, 0, "Failed", ex.Message));
+            _history.Append(new HistoryEntry(_time.GetUtcNow(), Guid.Empty, Path.GetFileName(path), null, 0, HistoryKind.Failed, ex.Message));
             // Returning true removes the file from pending. A hand-over that throws is therefore
             // not retried, unlike one that returns false.
             return true;

@@ -209,23 +209,23 @@ public sealed class JobProcessor(
             return Refuse(ex.Message, null, keepFile: ex.KeepFile, origin: origin);
         }
 
-        var crint = SignatureChecker.Check(raw, cfg, sourceKeys);
-        if (crint.Status == SignatureStatus.Rejected)
-            return Refuse(crint.Message, null, keepFile: crint.KeepFile, origin: origin, detail: crint.Detail);
+        var signature = SignatureChecker.Check(raw, cfg, sourceKeys);
+        if (signature.Status == SignatureStatus.Rejected)
+            return Refuse(signature.Message, null, keepFile: signature.KeepFile, origin: origin, detail: signature.Detail);
 
         // Only a file the user opened deliberately may print without a
         // verified signature.
-        if (origin != JobOrigin.Opened && crint.Status != SignatureStatus.Verified)
+        if (origin != JobOrigin.Opened && signature.Status != SignatureStatus.Verified)
         {
             // The detail keeps the checker's own message next to the general rule, so History
             // shows why the signature did not count.
-            string detail = "Files picked up from the Downloads folder or started by a link print only with a verified signature, even when unsigned documents are allowed. " + crint.Message;
+            string detail = UnsignedNotForPickedUpFilesDetail + " " + signature.Message;
             return Refuse(UnsignedNotForPickedUpFiles, null, origin: origin, detail: detail);
         }
 
         // A verified local-retry copy is exempt from the age limit.
-        bool localRetry = crint.Status == SignatureStatus.Verified
-            && string.Equals(raw.Signer?.Kind, "local-retry", StringComparison.Ordinal);
+        bool localRetry = signature.Status == SignatureStatus.Verified
+            && string.Equals(raw.Signer?.Kind, Signer.LocalRetry, StringComparison.Ordinal);
 
         // A limit of zero hours or less turns the age check off, as does a verified local-retry
         // copy.
@@ -274,7 +274,7 @@ public sealed class JobProcessor(
             docNames[i] = name;
 
             // A document skipped as already printed keeps a null choice, so it is left out of
-            // printerNames and never sent again.
+            // routedIndexes and never sent again.
             if (multi && seen.HasSeen(DocumentKey(job, i)))
             {
                 results[i] = new DocumentResult(i, name, JobOutcome.Refused, AlreadyPrinted, 0);
@@ -296,13 +296,12 @@ public sealed class JobProcessor(
         // The copies each document prints, which a single-document confirmation
         // may change, and the documents that have a printer to go to.
         var requestCopies = job.Documents.Select(d => d.Printing.Copies).ToArray();
-        // printerNames holds document indices, not names: only the documents that resolved to a
-        // printer.
-        var printerNames = Enumerable.Range(0, n).Where(i => choices[i] != null).ToList();
+        // routedIndexes holds the indices of the documents that resolved to a printer.
+        var routedIndexes = Enumerable.Range(0, n).Where(i => choices[i] != null).ToList();
 
         // With no printer for any document, Finish records every document as refused without
         // asking for confirmation.
-        if (printerNames.Count == 0)
+        if (routedIndexes.Count == 0)
             return Finish(job, Complete(results), choices);
 
         bool approvalRequired = cfg.ConfirmBeforePrint || job.Documents.Any(d => d.Printing.RequiresConfirmation);
@@ -311,7 +310,7 @@ public sealed class JobProcessor(
             // The user may only pick an installed printer that is allowed.
             var installed = catalogInstalled
                 .Where(p => PrinterResolver.IsAllowed(p, cfg)).ToList();
-            // choices[0] cannot be null here, because printerNames is not empty and there is only
+            // choices[0] cannot be null here, because routedIndexes is not empty and there is only
             // one document.
             var pick = confirmation.Confirm(job, choices[0]!, installed);
             // A single document is the whole file: cancelling it cancels the print.
@@ -335,24 +334,24 @@ public sealed class JobProcessor(
 
         // Remember the key that vouched for this job, unless the job is a
         // local-retry copy.
-        if (crint.Status == SignatureStatus.Verified && raw.Signer is { } verified
-            && verified.Kind != "local-retry")
+        if (signature.Status == SignatureStatus.Verified && raw.Signer is { } verified
+            && verified.Kind != Signer.LocalRetry)
         {
             (sourceKeys as IVerifiedKeySink)
                 ?.KeyVerified(verified.SourceIdentity, verified.MachinePin, verified.Kind);
         }
         // Once one document is cancelled, every later document is recorded as cancelled rather
         // than started.
-        bool abandoned = false;
-        for (int k = 0; k < printerNames.Count; k++)
+        bool cancelled = false;
+        for (int k = 0; k < routedIndexes.Count; k++)
         {
-            int i = printerNames[k];
+            int i = routedIndexes[k];
             var name = docNames[i];
             // Work still to do, but cancelled: the entries say the print was
             // cancelled, not that the driver refused the page.
-            if (abandoned || ct.IsCancellationRequested)
+            if (cancelled || ct.IsCancellationRequested)
             {
-                abandoned = true;
+                cancelled = true;
                 results[i] = new DocumentResult(i, name, JobOutcome.Cancelled, "Printing was cancelled.", 0);
                 continue;
             }
@@ -374,7 +373,7 @@ public sealed class JobProcessor(
             {
                 // Nothing more is started after a cancellation; documents
                 // already done stay done.
-                abandoned = true;
+                cancelled = true;
                 results[i] = new DocumentResult(i, name, JobOutcome.Cancelled, "Printing was cancelled.", 0);
             }
             catch (PdfRejectedException ex)
@@ -541,7 +540,7 @@ public sealed class JobProcessor(
     /// The per-document results as a fresh array.
     /// </summary>
     private static DocumentResult[] Complete(DocumentResult[] results) =>
-        results.Cast<DocumentResult>().ToArray();
+        results.ToArray();
 
     private JobResult Finish(JobView job, DocumentResult[] results, string?[] choices)
     {
@@ -627,9 +626,9 @@ public sealed class JobProcessor(
         if (keepFile)
             message += " The file was kept; open it again once this is resolved.";
         // The detail goes to History only; the toast shows just the message.
-        string history1 = string.IsNullOrEmpty(detail) ? message : $"{message} ({detail})";
+        string historyMessage = string.IsNullOrEmpty(detail) ? message : $"{message} ({detail})";
         history.Append(new HistoryEntry(time.GetUtcNow(), job?.Id ?? Guid.Empty,
-            job == null ? "(unreadable)" : job.Name, printerName, 0, JobOutcome.Refused.ToString(), history1,
+            job == null ? "(unreadable)" : job.Name, printerName, 0, JobOutcome.Refused.ToString(), historyMessage,
             job?.Tenant, job?.Environment, job?.Company));
         if (!quiet)
         {

@@ -24,7 +24,7 @@ public sealed class RetryStore : IRetryStore
     public string RetryDirectory => Path.Combine(_directory, "retry");
 
     /// <summary>
-    /// Writes a signed copy of the job holding only the copies at the given indexes.
+    /// Writes a signed copy of the job holding only the documents at the given indexes.
     /// Returns the path of the copy, or null when it could not be written.
     /// </summary>
     public string? Save(JobView job, IReadOnlyList<int> indexes, DateTimeOffset now)
@@ -36,13 +36,13 @@ public sealed class RetryStore : IRetryStore
             byte[] key = _keys.LocalKey(true);
             string name = Guid.NewGuid().ToString("D");
 
-            // Each index must be valid for job.Copies(); an index out of range throws, and that
+            // Each index must be valid for job.Documents; an index out of range throws, and that
             // exception is not caught below.
             var retained = indexes.Select(i => job.Documents[i]).ToList();
             // Signed under the "local-retry" key id, which SignatureChecker accepts without a
             // tenant or environment.
             byte[] package = DocumentWriter.Write(
-                "local-retry", key, name, now,
+                Signer.LocalRetry, key, name, now,
                 job.Tenant ?? "", job.Environment ?? "",
                 job.Printer ?? "", job.Name, retained, job.Watermark, job.Format, job.Company);
 

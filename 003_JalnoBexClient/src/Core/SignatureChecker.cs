@@ -33,7 +33,7 @@ public static class SignatureChecker
 
         // A retry copy signed by this PC is looked up even when it names no tenant or
         // environment; every other signed file must name both.
-        if (!string.Equals(signature.KeyId, "local-retry", StringComparison.Ordinal)
+        if (!string.Equals(signature.KeyId, Signer.LocalRetry, StringComparison.Ordinal)
             && (signature.TenantId.Length == 0 || signature.Environment.Length == 0))
             return new SignatureResult(SignatureStatus.Rejected,
                 "The file is signed but does not name its tenant and environment, so the key cannot be selected.");

@@ -46,7 +46,7 @@ public static class SourceCommands
                     var text = string.Join(' ', arguments).Trim();
                     // Only the exact, case-sensitive CPSRC1: prefix marks a string; anything else
                     // is treated as a file path.
-                    var isString = text.StartsWith("CPSRC1:", StringComparison.Ordinal);
+                    var isString = text.StartsWith(Provisioning.Prefix, StringComparison.Ordinal);
                     // The zone identifier is read only for files; strings have no download origin,
                     // which is also why the origin warnings below are skipped for them.
                     var decision = SourceImport.Decide(isString ? text : ReadFile(text), store, isString ? null : SourceImport.ReadZoneIdentifier(text), now, allowV1: true);

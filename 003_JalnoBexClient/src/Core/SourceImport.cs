@@ -147,9 +147,9 @@ public static class SourceImport
         if (!Uri.TryCreate(url, UriKind.Absolute, out var uri))
             return false;
         var segments = uri.AbsolutePath.Split(['/'], StringSplitOptions.RemoveEmptyEntries).Select(Uri.UnescapeDataString).ToList();
-        var tenant = segments.FindIndex(segment => Guid.TryParse(segment, out _));
-        return tenant >= 0 && (!TrustedSourceStore.Same(segments[tenant], file.TenantId)
-            || (tenant + 1 < segments.Count && !TrustedSourceStore.Same(segments[tenant + 1], file.Environment)));
+        var tenantIndex = segments.FindIndex(segment => Guid.TryParse(segment, out _));
+        return tenantIndex >= 0 && (!TrustedSourceStore.Same(segments[tenantIndex], file.TenantId)
+            || (tenantIndex + 1 < segments.Count && !TrustedSourceStore.Same(segments[tenantIndex + 1], file.Environment)));
     }
 
     private static bool SameUser(TrustedSource source, Provisioning file) => file.UserId is not null
