@@ -75,10 +75,10 @@ public sealed class PdfiumPrinter : IPdfPrinter
 	{
 		using IPdfDoc doc = OpenChecked(pdf, request);
 		var pageCount = doc.PageCount;
-		var size = new SizeF[pageCount];
+		var pageSizes = new SizeF[pageCount];
 		for (var i = 0; i < pageCount; i++)
 		{
-			size[i] = doc.PageSizePoints(i);
+			pageSizes[i] = doc.PageSizePoints(i);
 		}
 
 		using var document = new PrintDocument();
@@ -119,7 +119,7 @@ public sealed class PdfiumPrinter : IPdfPrinter
 
 			// QueryPageSettings runs before PrintPage for the same page, and page is only advanced
 			// in PrintPage, so both handlers see the same index.
-			ApplyPaper(e.PageSettings, size[page]);
+			ApplyPaper(e.PageSettings, pageSizes[page]);
 		};
 
 		document.PrintPage += (_, e) =>
@@ -132,7 +132,7 @@ public sealed class PdfiumPrinter : IPdfPrinter
 
 			try
 			{
-				DrawRaster(e, doc, page, size[page], request, ct);
+				DrawRaster(e, doc, page, pageSizes[page], request, ct);
 			}
 			catch (Exception ex)
 			{

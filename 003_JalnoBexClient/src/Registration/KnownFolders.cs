@@ -9,7 +9,7 @@ namespace JalnoBex.Client.Registration;
 /// <remarks>
 /// Resolved through the shell rather than assumed; the profile folder is only the fallback.
 /// </remarks>
-public static partial class KnownFolders
+public static class KnownFolders
 {
     /// <summary>{374DE290-123F-4565-9164-39C4925E467B}, FOLDERID_Downloads.</summary>
     private static readonly Guid DownloadsId = new("374DE290-123F-4565-9164-39C4925E467B");

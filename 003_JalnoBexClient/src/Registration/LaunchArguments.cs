@@ -19,7 +19,7 @@ public static class LaunchArguments
     /// This must match Registrar.SourceExtension, or Startup would not recognise files that the
     /// association hands over.
     /// </summary>
-    public const string SourceExtension = ".cpsource";
+    public const string SourceExtension = Registrar.SourceExtension;
 
     /// <summary>
     /// What a launch may act on, in argument order, and what it refused; every accepted path

@@ -13,10 +13,10 @@ namespace JalnoBex.Client.Registration;
 /// Claiming the *system* extension key instead changes nothing, because browsers resolve
 /// downloads through their own internal map and never read it.
 ///
-/// So the away-proof association is a custom URI scheme. Browsers do not compete for a scheme
+/// So the steal-proof association is a custom URI scheme. Browsers do not compete for a scheme
 /// name nobody else claims, and typing the URL in the address bar bypasses the browser's download
 /// handling entirely. The .cprint handler stays as a convenience for anyone shown the file;
-/// PrintJobVerifier is what makes opening one safe, and this layer never pretends to be able to
+/// JobProcessor is what makes opening one safe, and this layer never pretends to be able to
 /// prevent it.
 /// </summary>
 /// <param name="exePath">
@@ -181,7 +181,7 @@ public sealed class Registrar(
 /// each browser registers the same .cprint extension under its *own* ProgId and the last one
 /// registered wins. A web page navigates to these to hand over a printable job.
 /// </summary>
-public static partial class UriCommand
+public static class UriCommand
 {
     public static Result? Parse(string arg)
     {
@@ -238,7 +238,7 @@ public static partial class UriCommand
     /// where the user put it deliberately.
     /// </summary>
     public static string ResolveInDownloads(string fileName, string downloadsFolder) =>
-        System.IO.Path.Combine(downloadsFolder, fileName);
+        Path.Combine(downloadsFolder, fileName);
 
     public sealed record Result(string Action, string? FileName);
 

@@ -120,7 +120,7 @@ public sealed class TrayApp : ApplicationContext
     /// <summary>Called by SingleInstance with what a second instance was started with.</summary>
     public void OnMessage(string message)
     {
-        if (message == "--quit")
+        if (message == ClientQuit.Message)
         {
             // The listener calls this from another thread, so the quit is posted onto the UI
             // thread.
@@ -143,7 +143,7 @@ public sealed class TrayApp : ApplicationContext
         }
 
         // A second instance was handed a file (double-click while we are already running).
-        if (uri is null && message.EndsWith(".cprint", StringComparison.OrdinalIgnoreCase)
+        if (uri is null && message.EndsWith(Registrar.Extension, StringComparison.OrdinalIgnoreCase)
             && LaunchArguments.IsAcceptableLocalPath(message))
         {
             Enqueue(message);

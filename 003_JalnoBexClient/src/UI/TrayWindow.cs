@@ -67,10 +67,10 @@ internal static class TrayBranding
 /// </summary>
 internal sealed class TrayWindow : Form
 {
-    private const int WmClose = 16;
-    private const int WmQueryEndSession = 17;
-    private const int WmEndSession = 22;
-    private const int WsExToolWindow = 128;
+    private const int WmClose = 0x0010;
+    private const int WmQueryEndSession = 0x0011;
+    private const int WmEndSession = 0x0016;
+    private const int WsExToolWindow = 0x00000080;
 
     private readonly Action _exit;
 
